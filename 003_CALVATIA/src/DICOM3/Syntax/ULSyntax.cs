@@ -1,0 +1,35 @@
+using System;
+
+namespace CALVATIA.DICOM3.Syntax
+{
+	/// <summary>
+	/// An unsigned 32-bit integer, fixed at 4 bytes per value.
+	/// </summary>
+	public class ULSyntax : ValueSyntax
+	{
+		protected ULSyntax () : this(new ValueMultiplicity(1, 1))
+		{
+		}
+		
+		public ULSyntax (ValueMultiplicity vm) : base (0x4, 0x4, vm)
+		{
+		}
+
+		public override bool IsNumeric
+		{
+			get { return true; }
+		}
+
+		public override bool IsUnsigned
+		{
+			get { return true; }
+		}
+
+		public override Type ValueType
+		{
+			get { return _type; }
+		}
+
+		private static readonly Type _type = typeof (uint);
+	}	
+}

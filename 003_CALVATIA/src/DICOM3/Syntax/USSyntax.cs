@@ -1,0 +1,35 @@
+using System;
+
+namespace CALVATIA.DICOM3.Syntax
+{
+	/// <summary>
+	/// An unsigned 16-bit integer, fixed at 2 bytes per value.
+	/// </summary>
+	public class USSyntax : ValueSyntax
+	{
+		protected USSyntax () : this(new ValueMultiplicity(1, 1))
+		{
+		}
+		
+		public USSyntax (ValueMultiplicity vm) : base (0x2, 0x2, vm)
+		{
+		}
+
+		public override bool IsNumeric
+		{
+			get { return true; }
+		}
+
+		public override bool IsUnsigned
+		{
+			get { return true; }
+		}
+
+		public override Type ValueType
+		{
+			get { return _type; }
+		}
+
+		private static readonly Type _type = typeof (ushort);
+	}	
+}

@@ -1,0 +1,54 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace CALVATIA.Owin.FileSystems
+{
+    /// <summary>
+    /// Walks a folder tree lazily, yielding each subdirectory and file as an ItemInfo relative to
+    /// the lowercased root path.
+    /// </summary>
+    public class PhysicalDirectoryEnumerator : IEnumerable<ItemInfo>
+    {
+        protected PhysicalDirectoryEnumerator() { }
+        public PhysicalDirectoryEnumerator(string directoryPath)
+        {
+            // Null becomes an empty path; lowercasing lets the root be compared with lowercased
+            // FullName values below.
+            DirectoryPath = (directoryPath ?? "").ToLower();
+            DirectoryPathLength = DirectoryPath.Length;
+        }
+        public string DirectoryPath { get; }
+        int DirectoryPathLength { get; }
+
+        public IEnumerator<ItemInfo> GetEnumerator()
+        {
+            var dirInfo = new DirectoryInfo(DirectoryPath);
+            if (!dirInfo.Exists)
+                throw new DirectoryNotFoundException($"Could not find a part of the path '{DirectoryPath}'.");
+
+            return GetDirectories(dirInfo).GetEnumerator();
+        }
+
+        IEnumerable<ItemInfo> GetDirectories(DirectoryInfo info)
+        {
+            // The root itself is skipped, so only its contents are yielded, files of a folder
+            // before its subfolders.
+            if (info.FullName.ToLower() != DirectoryPath)
+                yield return new ItemInfo(info, DirectoryPath);
+
+            foreach (var file in info.GetFiles())
+                yield return new ItemInfo(file, DirectoryPath);
+
+            foreach (var d in info.GetDirectories().SelectMany(d => GetDirectories(d)))
+                yield return d;
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}

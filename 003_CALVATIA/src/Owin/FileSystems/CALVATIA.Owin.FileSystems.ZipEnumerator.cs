@@ -1,0 +1,101 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+
+namespace CALVATIA.Owin.FileSystems
+{
+    /// <summary>
+    /// Holds a whole zip archive in memory and yields a directory entry per folder plus a file
+    /// entry per file.
+    /// </summary>
+    public class ZipEnumerator : IEnumerable<MemoryFileInfo>
+    {
+        protected ZipEnumerator() { }
+
+        public ZipEnumerator(Stream stream)
+        {
+            var length = stream.Length;
+            Data = new byte[length];
+            // A single Read call may return fewer bytes than requested; the rest of Data then
+            // stays zero.
+            stream.Read(Data, 0, (int)length);
+        }
+
+        public ZipEnumerator(string filePath)
+        {
+            Data = File.ReadAllBytes(filePath);
+        }
+
+        public byte[] Data { get; }
+
+        public IEnumerator<MemoryFileInfo> GetEnumerator()
+        {
+            using (var zipStream = new MemoryStream(Data))
+            using (var zip = new ZipArchive(zipStream, ZipArchiveMode.Read))
+            {
+                // Folder names already yielded, so a folder holding several entries is emitted
+                // only once.
+                var directories = new HashSet<string>();
+                foreach (var entry in zip.Entries)
+                {
+                    //folder
+                    var directoryName = Path.GetDirectoryName(entry.FullName).ToLower();
+                    var subpath = "/";
+                    if (!string.IsNullOrEmpty(directoryName))
+                    {
+                        // Parent of the folder becomes its subpath, with root "/" when it has
+                        // none, e.g. "a\b" gives subpath "a" and name "b".
+                        subpath = Path.GetDirectoryName(directoryName);
+                        if (string.IsNullOrEmpty(subpath))
+                            subpath = "/";
+
+                        subpath = subpath.Replace('\\', '/');
+                        var name = Path.GetFileName(directoryName).Replace('\\', '/');
+                        if (!directories.Contains(directoryName))
+                        {
+                            directories.Add(directoryName);
+                            yield return new MemoryFileInfo(subpath, name, entry.LastWriteTime.LocalDateTime);
+                        }
+                    }
+
+                    //file
+                    var fileName = entry.FullName.TrimEnd('\\').ToLower().Replace('\\', '/');
+                    var i = fileName.LastIndexOf('/');
+                    subpath = "/";
+                    if (i > -1)
+                    {
+                        subpath += fileName.Substring(0, i);
+                        fileName = fileName.Substring(i = i + 1);
+                    }
+
+                    // Thumbs.db entries are dropped from the output.
+                    if (fileName == "thumbs.db")
+                        continue;
+
+                    using (var ms = entry.Open())
+                    {
+                        var buffer = new byte[entry.Length];
+                        var read = 0;
+                        // Stream reads may return partial chunks, so reading loops until the
+                        // buffer is full or the stream ends.
+                        while (read < buffer.Length)
+                        {
+                            var count = ms.Read(buffer, read, buffer.Length - read);
+                            if (count <= 0)
+                                break;
+                            read += count;
+                        }
+                        yield return new MemoryFileInfo(subpath, fileName, entry.LastWriteTime.LocalDateTime, buffer);
+                    }
+                }
+            }
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}

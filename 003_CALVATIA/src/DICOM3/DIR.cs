@@ -23,6 +23,7 @@ namespace CALVATIA.DICOM3
         private Dictionary<string, DIRSeries> _series = new Dictionary<string, DIRSeries>();
         private Dictionary<string, List<DIRImage>> _imagesFromSeries = new Dictionary<string, List<DIRImage>>();
         private Dictionary<string, DIRImage> _images = new Dictionary<string, DIRImage>();
+        private uint _offsetLastPatient;
 
         public DIR()
         {
@@ -91,8 +92,8 @@ namespace CALVATIA.DICOM3
                     _studiesKeyPatient[dirItem.DIRPatient].Add(dirItem);
 
                     // A duplicate StudyInstanceUID keeps the first study for lookup, but every
-                    // study still appears under its patient.
-                    if (!_studies.ContainsKey(dirItem.StudyInstanceUID))
+                    // study still appears under its patient; a study without one is not looked up.
+                    if (dirItem.StudyInstanceUID != null && !_studies.ContainsKey(dirItem.StudyInstanceUID))
                     {
                         _studies.Add(dirItem.StudyInstanceUID, dirItem);
                     }
@@ -120,6 +121,9 @@ namespace CALVATIA.DICOM3
                 _series.Clear();
                 foreach (DIRSeries dirItem in value)
                 {
+                    // A series without its own or its study's UID cannot be looked up.
+                    if (dirItem.StudyInstanceUID == null || dirItem.SeriesInstanceUID == null)
+                        continue;
                     if (!_seriesFromStudy.ContainsKey(dirItem.StudyInstanceUID))
                     {
                         _seriesFromStudy.Add(dirItem.StudyInstanceUID, new List<DIRSeries>());
@@ -154,6 +158,9 @@ namespace CALVATIA.DICOM3
                 _images.Clear();
                 foreach (DIRImage dirItem in value)
                 {
+                    // An image without a series UID or any SOP Instance UID cannot be looked up.
+                    if (dirItem.SeriesInstanceUID == null || (dirItem.SOPInstanceUID ?? dirItem.ReferencedSOPInstanceUIDInFile) == null)
+                        continue;
                     if (!_imagesFromSeries.ContainsKey(dirItem.SeriesInstanceUID))
                     {
                         _imagesFromSeries.Add(dirItem.SeriesInstanceUID, new List<DIRImage>());
@@ -320,6 +327,7 @@ namespace CALVATIA.DICOM3
             Item study = null;
             Item series = null;
             Item image = null;
+            _offsetLastPatient = 0;
 
             foreach (DIRItem dirItem in GetDIRItems())
             {
@@ -336,6 +344,7 @@ namespace CALVATIA.DICOM3
                     // Starting a new patient resets lower levels so their next links do not cross
                     // into another patient's subtree.
                     patient = items[items.Count - 1];
+                    _offsetLastPatient = offset;
                     study = null;
                     series = null;
                     image = null;
@@ -401,7 +410,6 @@ namespace CALVATIA.DICOM3
             ElementSet set = new ElementSet();
 
             ElementCreator creator = new ElementCreator(Tag.TRANSFER_SYNTAX_UID, "1.2.840.10008.1.2.1");
-            creator = new ElementCreator(Tag.TRANSFER_SYNTAX_UID, "1.2.840.10008.1.2.1");
             set.Add(creator.Create(new UID[] { new UID("1.2.840.10008.1.2.1") }));
 
             creator = new ElementCreator(Tag.MEDIA_STORAGE_SOP_CLASS_UID, "1.2.840.10008.1.2.1");
@@ -475,8 +483,8 @@ namespace CALVATIA.DICOM3
 
             creator = new ElementCreator(Tag.OFFSET_LAST_ROOT_DIRECTORY, "1.2.840.10008.1.2.1");
             set.Remove(Tag.OFFSET_LAST_ROOT_DIRECTORY);
-            // After InitItems, offset points past the last record, not at the last root record.
-            set.Add(creator.Create(new uint[] { offset }));
+            // The last root record is the last patient record InitItems placed.
+            set.Add(creator.Create(new uint[] { _offsetLastPatient }));
 
             return set;
         }

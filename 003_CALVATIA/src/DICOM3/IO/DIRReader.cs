@@ -230,9 +230,9 @@ namespace CALVATIA.DICOM3.IO
 
 								img.SOPInstanceUID = uid;
 								img.StudyInstanceUID = studyUID;
-								// Relative path with leading backslashes removed, e.g. folder
+								// Relative path with leading separators removed, e.g. folder
 								// "D:\x" and file "D:\x\A\1" give "A\1".
-								img.ReferencedFileID = file.FullName.Substring(idx_folder).TrimStart('\\');
+								img.ReferencedFileID = file.FullName.Substring(idx_folder).TrimStart('\\', '/');
 
 								img.FileSize = fs.Length;
 								img.NumberOfFrames = 1;
@@ -292,7 +292,9 @@ namespace CALVATIA.DICOM3.IO
 
 			foreach (var b in byteData)
 			{
-				str += b.ToString();
+				// A component never starts with 0, so zero bytes right after a dot are skipped.
+				if (!(b == 0 && str.EndsWith(".")))
+					str += b.ToString();
 				if (str.Length > 64)
 					break;
 			}
@@ -547,9 +549,7 @@ namespace CALVATIA.DICOM3.IO
 										case "IMAGE":
 											DIRStudy studyOfImage = studies[studies.Count - 1];
 											DIRSeries seriesOfImage = series[series.Count - 1];
-											// Unlike a scan, a read image defaults frames only
-											// when the tag is present but empty or unreadable; a
-											// missing tag leaves it at whatever DIRImage starts
+											// A missing tag leaves the one frame DIRImage starts
 											// with.
 											DIRImage img = new DIRImage(seriesOfImage.SeriesInstanceUID, specificCharSet);
 
@@ -564,9 +564,10 @@ namespace CALVATIA.DICOM3.IO
 												img.ReferencedFileID = Util.DataReader.ReadString(set[Tag.REFERENCED_FILE_ID], specificCharSet);
 												if(!string.IsNullOrEmpty(img.ReferencedFileID))
 												{
-													// Leading backslashes are removed so read and
+													// Leading backslashes are removed and the rest
+													// become this system's separator, so read and
 													// scanned IDs share one form.
-													img.ReferencedFileID = img.ReferencedFileID.TrimStart('\\');
+													img.ReferencedFileID = img.ReferencedFileID.TrimStart('\\').Replace('\\', Path.DirectorySeparatorChar);
 												}
 											}
 

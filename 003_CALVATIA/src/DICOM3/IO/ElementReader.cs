@@ -58,7 +58,7 @@ namespace CALVATIA.DICOM3.IO
             }
         }
 
-        private void SetEndianReader()
+        private void SetEndianReader(bool metaGroup = false)
         {
             if (!string.IsNullOrEmpty(ReservedTransferSyntaxUID) && Stream.Position == EndOfMetaElementGroupOfPosition)
             {
@@ -66,7 +66,8 @@ namespace CALVATIA.DICOM3.IO
                 ReservedTransferSyntaxUID = null;
             }
 
-            var endian = TransferSyntaxUID == TransferSyntaxUIDs.ExplicitBig ? CALVATIA.IO.Endian.Big : CALVATIA.IO.Endian.Little;
+            // The file meta group is always Explicit VR Little Endian.
+            var endian = !metaGroup && TransferSyntaxUID == TransferSyntaxUIDs.ExplicitBig ? CALVATIA.IO.Endian.Big : CALVATIA.IO.Endian.Little;
 
             if (EndianReader == null || EndianReader.Endian != endian)
             {
@@ -95,12 +96,13 @@ namespace CALVATIA.DICOM3.IO
         {
             SetEndianReader();
 
-            var ele = new Util.ElementCreator(TransferSyntaxUID);
+            var ele = new Util.ElementCreator(string.IsNullOrEmpty(TransferSyntaxUID) ? TransferSyntaxUIDs.ExplicitLittle : TransferSyntaxUID);
             ele.GroupNumber = EndianReader.ReadUInt16();
+            if (EndianReader.Endian == CALVATIA.IO.Endian.Big && ele.GroupNumber == 0x0200) ele.GroupNumber = 0x0002;
             if (ele.GroupNumber == 0x0002 || ele.GroupNumber == 0x0001)
             {
-                if (string.IsNullOrEmpty(TransferSyntaxUID)) ele.TransferSyntaxUID = TransferSyntaxUIDs.ExplicitLittle;
-                SetEndianReader();
+                ele.TransferSyntaxUID = TransferSyntaxUIDs.ExplicitLittle;
+                SetEndianReader(true);
             }
             ele.ElementNumber = EndianReader.ReadUInt16();
 

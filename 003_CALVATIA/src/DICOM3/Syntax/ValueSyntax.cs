@@ -76,11 +76,11 @@ namespace CALVATIA.DICOM3.Syntax
 
         /// <summary>
         /// Gives an array type when more than one value is allowed, e.g. string[] for a maximum of
-        /// 2; otherwise the single value type.
+        /// 2 or for no maximum (zero or below); otherwise the single value type.
         /// </summary>
         public virtual Type GetValueType()
         {
-            if (this.ValueMultiplicity.Max > 1)
+            if (this.ValueMultiplicity.Max > 1 || this.ValueMultiplicity.Max <= 0)
             {
                 return this.ValueType.MakeArrayType();
             }

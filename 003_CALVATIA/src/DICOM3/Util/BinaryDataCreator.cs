@@ -239,9 +239,9 @@ namespace CALVATIA.DICOM3.Util
 
             ValueSyntax syntax = ValueSyntaxCreator.Create(tagNumber, vr);
 
-            // Multiplicity is checked on the element count. For AT this is twice the tag count,
-            // because each tag was split into two ushorts.
-            if (!syntax.ValueType.IsArray && !ValidateValueMultiplicity(syntax.ValueMultiplicity, numbers.Length))
+            // Multiplicity is checked on the value count. For AT each tag was split into two
+            // ushorts, so the tag count is half the number count.
+            if (!syntax.ValueType.IsArray && !ValidateValueMultiplicity(syntax.ValueMultiplicity, syntax.IsAttributeTag ? numbers.Length / 2 : numbers.Length))
             {
                 throw new ArgumentOutOfRangeException("numbers.Length");
             }

@@ -15,7 +15,7 @@ namespace CALVATIA.DICOM3.Util
         /// Keys are the defined terms with padding trimmed. Several terms share one code page, such
         /// as both JIS X 0201 terms mapping to 50221.
         /// </summary>
-        static Dictionary<string, int> EncodingMap = new Dictionary<string, int>()
+        internal static Dictionary<string, int> EncodingMap = new Dictionary<string, int>()
         {
             { "ISO_IR 100", 28591 },
             { "ISO_IR 101", 28592 },
@@ -165,7 +165,7 @@ namespace CALVATIA.DICOM3.Util
                     {
                         if (src[j] == 0x1B)
                         {
-                            i2 += (src[j + 1] == (byte)'(' && src[j + 2] == (byte)'J' ? 3 : 0);
+                            i2 += (j + 2 < src.Length && src[j + 1] == (byte)'(' && src[j + 2] == (byte)'J' ? 3 : 0);
 
                             break;
                         }

@@ -49,6 +49,8 @@ namespace CALVATIA.DICOM3.Util
 				return new Syntax.LTSyntax ();
 			case VR.OB :
 				return new Syntax.OBSyntax ();
+			case VR.OD :
+				return new Syntax.ODSyntax ();
 			case VR.OF :
 				return new Syntax.OFSyntax ();
 			case VR.OW :

@@ -1,0 +1,24 @@
+namespace CALVATIA.DICOM3
+{
+    public class DIRPatient : DIRItem
+    {
+        public DIRPatient(params string[] specificCharacterSets) : base(specificCharacterSets) { }
+
+        protected override CodeString DirectoryRecodeType => CALVATIA.DICOM3.DirectoryRecodeType.PATIENT;
+
+        public string PatientAge { get; set; }
+
+        /// <summary>
+        /// "yyyy/MM/dd".
+        /// </summary>
+        public string PatientBirthDate { get; set; }
+
+        public string PatientComments { get; set; }
+
+        public string PatientID { get; set; }
+
+        public string PatientName { get; set; }
+
+        public string PatientSex { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CALVATIA.DICOM3.Util
+{
+    public enum VREncoding
+    {
+        Explicit,
+        Implicit
+    }
+}

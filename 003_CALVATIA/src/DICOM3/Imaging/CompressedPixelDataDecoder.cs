@@ -1,4 +1,3 @@
-using CSJ2K;
 using CALVATIA.DICOM3.IO;
 using System;
 using System.Collections.Concurrent;
@@ -18,6 +17,12 @@ namespace CALVATIA.DICOM3.Imaging
         {
             this.Image = image;
         }
+
+        /// <summary>
+        /// The pixel data is read again from Image.SourceFile at Image.PixelData, so the stream
+        /// is not used.
+        /// </summary>
+        public CompressedPixelDataDecoder(Image image, Stream pixelData) : this(image) { }
 
         public Image Image { get; set; }
 
@@ -215,7 +220,7 @@ namespace CALVATIA.DICOM3.Imaging
                     }
                     else
                     {
-                        return new JpegFrameDecoder(input).MonochromeFrameDecode(out this.Image.MaxValues[frameIndex], out this.Image.MinValues[frameIndex]);
+                        return new JpegFrameDecoder(input).MonochromeFrameDecode(this.Image.Unsigned, this.Image.BitsStored, out this.Image.MaxValues[frameIndex], out this.Image.MinValues[frameIndex]);
                     }
                 case "1.2.840.10008.1.2.4.91":
                 case "1.2.840.10008.1.2.4.90":

@@ -34,7 +34,7 @@ namespace CALVATIA.DICOM3.Imaging
                 result.TransferSyntaxUID = "1.2.840.10008.1.2";
                 result.PixelSpacing = new Point(0, 0);
                 result.PixelAspectRatio = new Point(1, 1);
-                result.PhotoMatricInterpretation = "MONOCHROME2";
+                result.PhotometricInterpretation = "MONOCHROME2";
                 result.RescaleSlope = 1;
                 result.SamplesPerPixel = 1;
                 result.BitsAllocated = 8;
@@ -65,7 +65,7 @@ namespace CALVATIA.DICOM3.Imaging
                         case Tag.PATIENT_ORIENTATION: result.PatientOrientation = DataReader.ReadString(element); break;
                         case Tag.IMAGE_POSITION_PATIENT: result.ImagePositionPatient = DataReader.ReadString(element).ToImagePositionPatient(); break;
                         case Tag.IMAGE_ORIENTATION_PATIENT: result.ImageOrientationPatient = DataReader.ReadString(element).ToImageOrientationPatient(); break;
-                        case Tag.PHOTOMETRIC_INTERPRETATION: result.PhotoMatricInterpretation = (DataReader.ReadString(element) ?? "MONOCHROME2").TrimEnd('\0'); break;
+                        case Tag.PHOTOMETRIC_INTERPRETATION: result.PhotometricInterpretation = (DataReader.ReadString(element) ?? "MONOCHROME2").TrimEnd('\0'); break;
                         case Tag.MODALITY: modality = DataReader.ReadString(element); break;
                         case Tag.COLUMNS: result.Width = DataReader.ReadInt32(element) ?? 0; break;
                         case Tag.ROWS: result.Height = DataReader.ReadInt32(element) ?? 0; break;
@@ -89,8 +89,8 @@ namespace CALVATIA.DICOM3.Imaging
                     result.RescaleType = "HU";
                 }
 
-                if (result.PhotoMatricInterpretation == "MONOCHROME2" ||
-                    result.PhotoMatricInterpretation == "MONOCHROME1"
+                if (result.PhotometricInterpretation == "MONOCHROME2" ||
+                    result.PhotometricInterpretation == "MONOCHROME1"
                     )
                 {
 

@@ -60,7 +60,7 @@ namespace CALVATIA.DICOM3.Imaging
             this.Image.LossyImageCompression = this.Images[0].LossyImageCompression;
             this.Image.NumberOfFrames = 1;
             this.Image.PatientOrientation = this.Images[0].PatientOrientation;
-            this.Image.PhotoMatricInterpretation = this.Images[0].PhotoMatricInterpretation;
+            this.Image.PhotometricInterpretation = this.Images[0].PhotoMatricInterpretation;
             this.Image.PixelAspectRatio = this.Images[0].PixelAspectRatio;
             this.Image.PixelData = 1;
             this.Image.PixelRepresentation = this.Images[0].PixelRepresentation;
@@ -118,7 +118,7 @@ namespace CALVATIA.DICOM3.Imaging
             this.Image.LossyImageCompression = this.Images[0].LossyImageCompression;
             this.Image.NumberOfFrames = 1;
             this.Image.PatientOrientation = this.Images[0].PatientOrientation;
-            this.Image.PhotoMatricInterpretation = this.Images[0].PhotoMatricInterpretation;
+            this.Image.PhotometricInterpretation = this.Images[0].PhotoMatricInterpretation;
             this.Image.PixelAspectRatio = this.Images[0].PixelAspectRatio;
             this.Image.PixelData = 1;
             this.Image.PixelRepresentation = this.Images[0].PixelRepresentation;

@@ -1,162 +1,721 @@
 using System;
-using System.Threading.Tasks;
+
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-namespace CALVATIA.DICOM3.Imaging
-{
-	public partial class NearestNeighborFilter : ScaleFilter
-	{
-		protected NearestNeighborFilter() : base()
-		{
-		}
-		public NearestNeighborFilter(Image image) : base(image)
-		{
-		}
+using System.Threading.Tasks;
 
-		protected override unsafe BitmapSource GetBitmapColor(void* scan0, double zoom, int srcX, int srcY, int width, int height, bool invertColor, bool flipHorizontal, bool flipVertical)
-		{
-			var inv = zoom == 1d ? 1f : (float)(1d / zoom);
+namespace CALVATIA.DICOM3.Imaging {
+#region Public Classes
 
-			var byteSource = (byte*)scan0;
+	public class NearestNeighborFilter : ScaleFilter {
+	#region Protected Constructors
 
-			var bitmap = new WriteableBitmap(width, height, 96d, 96d, PixelFormats.Rgb24, null);
-			bitmap.Lock();
+		protected NearestNeighborFilter() { }
 
-			var po = new ParallelOptions();
-			po.MaxDegreeOfParallelism = Util.ProcessorCount;
+	#endregion
 
-			var data = (byte*)bitmap.BackBuffer;
-			var stride = bitmap.BackBufferStride;
-			var srcStride = Image.Width * 3;
 
-			Parallel.For(0, height, po, y =>
-			{
-				var sy = y - srcY;
-				if (sy < 0)
-					return;
+	#region Public Constructors
 
-				var iy = (int)(sy * inv + 0.5f);
-				if (iy >= Image.Height)
-					return;
+		public NearestNeighborFilter(Imaging.Image image) : base(image) { }
 
-				if (flipVertical)
-					iy = Image.Height - 1 - iy;
+	#endregion
 
-				var dstIndex = y * stride;
-				var srcIndex = iy * srcStride;
 
-				var p = data + dstIndex;
-				var pSrc = byteSource + srcIndex;
+	#region Protected Methods
 
-				var sx = 0;
-				var ix = 0;
-				for (var x = 0; x < width; x++)
-				{
-					sx = x - srcX;
-					if (sx >= 0)
-					{
-						ix = (int)(sx * inv + 0.5f) * 3;
-						if (ix < srcStride)
-						{
-							if (flipHorizontal)
-								ix = srcStride - 3 - ix;
+		protected override unsafe BitmapSource GetBitmapColor(void* scan0, double zoom, int srcX, int srcY, int width, int height, bool invertColor, bool flipHorizontal, bool flipVertical, int ww, int wc) {
+			float scale = zoom == 1 ? 1 : (float)(1.0f / zoom);
+			byte* source = (byte*) scan0;
+			WriteableBitmap wmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Rgb24, null);
+			wmap.Lock();
 
-							*p = pSrc[ix];
-							p[1] = pSrc[ix + 1];
-							p[2] = pSrc[ix + 2];
+			try {
+			#region ::: LUT :::
 
-							if (invertColor)
-							{
-								*p = (byte)(*p ^ 0xFF);
-								p[1] = (byte)(p[1] ^ 0xFF);
-								p[2] = (byte)(p[2] ^ 0xFF);
-							}
-						}
-					}
-					p += 3;
-				}
-			});
+				byte[] i8bitTrans = new byte[GetLUTLength(255, 0)];
 
-			bitmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
-			bitmap.Unlock();
+				fixed (void* p8bitTrans = &i8bitTrans[0]) {
+					byte* i8bit = (byte*)p8bitTrans;
 
-			return bitmap;
-		}
+					WriteWindowLevelTable(true, false, 255, 0, ww, wc, i8bit);
 
-		protected override unsafe BitmapSource GetBitmapRotateColor(int angle, void* scan0, double zoom, int srcX, int srcY, int width, int height, bool invertColor, bool flipHorizontal, bool flipVertical)
-		{
-			var inv = zoom == 1d ? 1d : 1d / zoom;
+			#endregion
 
-			var byteSource = (byte*)scan0;
 
-			var bitmap = new WriteableBitmap(width, height, 96d, 96d, PixelFormats.Rgb24, null);
-			bitmap.Lock();
+					byte* data = (byte*)wmap.BackBuffer;
+					int stride = wmap.BackBufferStride;
 
-			var po = new ParallelOptions();
-			po.MaxDegreeOfParallelism = Util.ProcessorCount;
+					int srcStride = this.Image.Width * 3;
 
-			var data = (byte*)bitmap.BackBuffer;
-			var stride = bitmap.BackBufferStride;
-			var srcStride = Image.Width * 3;
+					Parallel.For(0, height, Util.ParallelOptions, y => {
+						int srcLocationY = y - srcY;
 
-			var center = new Point(Image.Width / 2d, Image.Height / 2d);
+						if (srcLocationY < 0)
+							return;
 
-			var d = Math.PI * (360 - angle) / 180d;
-			var cos = Math.Cos(d);
-			var sin = Math.Sin(d);
+						int dstLocationY = (int)(srcLocationY * scale + 0.5f);
 
-			Parallel.For(0, height, po, y =>
-			{
-				var tmpY = (y - srcY) * inv;
+						if (dstLocationY >= this.Image.Height)
+							return;
 
-				var dstIndex = y * stride;
-
-				var yy = tmpY - center.Y;
-
-				var p = data + dstIndex;
-				var pSrc = byteSource;
-
-				var ix = 0;
-				var iy = 0;
-				var index = 0;
-				for (var x = 0; x < width; x++)
-				{
-					var tmpX = (x - srcX) * inv - center.X;
-
-					ix = (int)(tmpX * cos - yy * sin + center.X + 0.5);
-					iy = (int)(tmpX * sin + yy * cos + center.Y + 0.5);
-
-					if (ix >= 0 && iy >= 0 && ix < Image.Width && iy < Image.Height)
-					{
 						if (flipVertical)
-							iy = Image.Height - 1 - iy;
+							dstLocationY = this.Image.Height - 1 - dstLocationY;
 
-						if (flipHorizontal)
-							ix = Image.Width - 1 - ix;
+						int positionY = y * stride;
+						int sourceY = dstLocationY * srcStride;
 
-						index = iy * srcStride + ix * 3;
+						byte* buffer = data + positionY;
+						byte* pSource = source + sourceY;
 
-						*p = pSrc[index];
-						p[1] = pSrc[index + 1];
-						p[2] = pSrc[index + 2];
+						int srcLocationX = 0;
+						int srcIdx = 0;
+						for (int x = 0; x < width; x++) {
+							srcLocationX = x - srcX;
 
-						if (invertColor)
-						{
-							*p = (byte)(*p ^ 0xFF);
-							p[1] = (byte)(p[1] ^ 0xFF);
-							p[2] = (byte)(p[2] ^ 0xFF);
+							if (srcLocationX >= 0) {
+								srcIdx = (int)(srcLocationX * scale + 0.5f) * 3;
+
+								if (srcIdx < srcStride) {
+									if (flipHorizontal)
+										srcIdx = srcStride - 3 - srcIdx;
+
+									*buffer = i8bit[pSource[srcIdx]];
+									buffer[1] = i8bit[pSource[srcIdx + 1]];
+									buffer[2] = i8bit[pSource[srcIdx + 2]];
+
+									if (invertColor) {
+										*buffer = (byte)(*buffer ^ 255);
+										buffer[1] = (byte)(buffer[1] ^ 255);
+										buffer[2] = (byte)(buffer[2] ^ 255);
+									}
+								}
+							}
+
+							buffer += 3;
 						}
-					}
-					p += 3;
+					});
+
+					wmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
 				}
-			});
+			} catch (Exception ex) {
+				wmap.Unlock();
 
-			bitmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
-			bitmap.Unlock();
+				if (wmap.CanFreeze)
+					wmap.Freeze();
 
-			return bitmap;
+				throw ex;
+			}
+
+			wmap.Unlock();
+			return wmap;
 		}
-	}
+
+
+		protected override unsafe BitmapSource GetBitmapMonochrome(void* scan0, double zoom, int srcX, int srcY, int width, int height, bool invertColor, bool flipHorizontal, bool flipVertical, int ww, int wc, int max, int min) {
+			bool mono1 = (this.Image.PhotometricInterpretation == PhotometricInterpretation.MONOCHROME1);
+
+			#region ::: Init :::
+
+			double scale = zoom == 1 ? 1 : 1.0 / zoom;
+
+			#endregion
+
+
+			#region ::: LUT :::
+
+			byte[] i = new byte[GetLUTLength(max, min)];
+
+			fixed (void* p = &i[0]) {
+				byte* trans = (byte*)p;
+
+				bool is8bit = (this.Image.BitsAllocated == 8);
+				bool isUshort = (this.Image.Unsigned && this.Image.BitsStored == 16);
+				if (isUshort && this.Image.HighBit == 7)
+					isUshort = false;
+				bool isInt = (this.Image.BitsAllocated == 32);
+
+				WriteWindowLevelTable(is8bit, isUshort, max, min, ww, wc, trans);
+
+			#endregion
+
+
+			#region ::: Source :::
+
+				ushort* unsignedSource = (ushort*) scan0;
+				short* signedSource = (short*) scan0;
+
+				byte* byteSource = (byte*) scan0;
+				int* intSource = (int*) scan0;
+
+			#endregion
+
+
+				WriteableBitmap wmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Gray8, null);
+				wmap.Lock();
+
+				try {
+					byte* data = (byte*)wmap.BackBuffer;
+					int stride = wmap.BackBufferStride;
+
+					Parallel.For(0, height, Util.ParallelOptions, y => {
+						int srcLocationY = y - srcY;
+
+						if (srcLocationY < 0)
+							return;
+
+						int dstLocationY = (int)(srcLocationY * scale + 0.5);
+
+						if (dstLocationY >= this.Image.Height)
+							return;
+
+						if (flipVertical)
+							dstLocationY = this.Image.Height - 1 - dstLocationY;
+
+
+						int positionY = y * stride;
+						int sourceY = dstLocationY * this.Image.Width;
+
+						byte* buffer = data + positionY;
+
+						ushort* pUnsignedSource = unsignedSource + sourceY;
+						short* pSignedSource = signedSource + sourceY;
+
+						byte* pByteSource = byteSource + sourceY;
+						int* pIntSource = intSource + sourceY;
+
+
+						int srcLocationX = 0, dstLocationX = 0;
+
+						for (int x = 0; x < width; x++) {
+							srcLocationX = x - srcX;
+
+							if (srcLocationX >= 0) {
+								dstLocationX = (int)(srcLocationX * scale + 0.5);
+
+								if (dstLocationX < this.Image.Width) {
+									if (flipHorizontal)
+										dstLocationX = this.Image.Width - 1 - dstLocationX;
+
+									if (is8bit) {
+										*buffer = trans[pByteSource[dstLocationX]];
+									} else if (isInt) {
+										*buffer = trans[pIntSource[dstLocationX] - min];
+									} else if (isUshort) {
+										*buffer = trans[pUnsignedSource[dstLocationX]];
+									} else {
+										*buffer = trans[pSignedSource[dstLocationX] - min];
+									}
+
+									if (mono1)
+										*buffer = (byte)(*buffer ^ 255);
+
+									if (invertColor)
+										*buffer = (byte)(*buffer ^ 255);
+								}
+							}
+
+							buffer++;
+						}
+					});
+
+					wmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
+				} catch (Exception ex) {
+					wmap.Unlock();
+
+					if (wmap.CanFreeze)
+						wmap.Freeze();
+
+					throw ex;
+				}
+
+				wmap.Unlock();
+				return wmap;
+			}
+		}
+
+
+		protected override unsafe BitmapSource GetBitmapPseudoColor(Color[] colors, void* scan0, double zoom, int srcX, int srcY, int width, int height, bool invertColor, bool flipHorizontal, bool flipVertical, int ww, int wc, int max, int min) {
+			bool mono1 = (this.Image.PhotometricInterpretation == PhotometricInterpretation.MONOCHROME1);
+
+			#region ::: Init :::
+
+			double scale = zoom == 1 ? 1 : 1.0 / zoom;
+
+			#endregion
+
+
+			#region ::: LUT :::
+
+			byte[] ti = new byte[GetLUTLength(max, min)];
+			
+			fixed (void* pTrans = &ti[0]) {
+				byte* trans = (byte*)pTrans;
+
+				bool is8bit = (this.Image.BitsAllocated == 8);
+				bool isUshort = (this.Image.Unsigned && this.Image.BitsStored == 16);
+				if (isUshort && this.Image.HighBit == 7)
+					isUshort = false;
+				bool isInt = (this.Image.BitsAllocated == 32);
+
+				WriteWindowLevelTable(is8bit, isUshort, max, min, ww, wc, trans);
+
+			#endregion
+
+
+			#region ::: Source :::
+
+				ushort* unsignedSource = (ushort*) scan0;
+				short* signedSource = (short*) scan0;
+
+				byte* byteSource = (byte*) scan0;
+				int* intSource = (int*) scan0;
+
+			#endregion
+
+
+				WriteableBitmap wmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Rgb24, null);
+				wmap.Lock();
+
+				try {
+					byte* data = (byte*)wmap.BackBuffer;
+					int stride = wmap.BackBufferStride;
+
+					Parallel.For(0, height, Util.ParallelOptions, y => {
+						int srcLocationY = y - srcY;
+
+						if (srcLocationY < 0)
+							return;
+
+						int dstLocationY = (int)(srcLocationY * scale + 0.5);
+
+						if (dstLocationY >= this.Image.Height)
+							return;
+
+						if (flipVertical)
+							dstLocationY = this.Image.Height - 1 - dstLocationY;
+
+
+						int positionY = y * stride;
+						int sourceY = dstLocationY * this.Image.Width;
+
+						byte* buffer = data + positionY;
+
+						ushort* pUnsignedSource = unsignedSource + sourceY;
+						short* pSignedSource = signedSource + sourceY;
+
+						byte* pByteSource = byteSource + sourceY;
+						int* pIntSource = intSource + sourceY;
+
+
+						int srcLocationX = 0, dstLocationX = 0;
+						Color clr = Color.FromRgb(0, 0, 0);
+
+						for (int x = 0; x < width; x++) {
+							srcLocationX = x - srcX;
+
+							if (srcLocationX >= 0) {
+								dstLocationX = (int)(srcLocationX * scale + 0.5);
+
+								if (dstLocationX < this.Image.Width) {
+									if (flipHorizontal)
+										dstLocationX = this.Image.Width - 1 - dstLocationX;
+
+
+									if (is8bit) {
+										*buffer = trans[pByteSource[dstLocationX]];
+									} else if (isInt) {
+										*buffer = trans[pIntSource[dstLocationX] - min];
+									} else if (isUshort) {
+										*buffer = trans[pUnsignedSource[dstLocationX]];
+									} else {
+										*buffer = trans[pSignedSource[dstLocationX] - min];
+									}
+
+
+									if (mono1)
+										*buffer = (byte)(*buffer ^ 255);
+
+									if (invertColor)
+										*buffer = (byte)(*buffer ^ 255);
+
+
+									clr = colors[*buffer];
+									*buffer = clr.R;
+									buffer[1] = clr.G;
+									buffer[2] = clr.B;
+								}
+							}
+
+							buffer += 3;
+						}
+					});
+
+					wmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
+				} catch (Exception ex) {
+					wmap.Unlock();
+
+					if (wmap.CanFreeze)
+						wmap.Freeze();
+
+					throw ex;
+				}
+
+				wmap.Unlock();
+				return wmap;
+			}
+		}
+
+
+		protected override unsafe BitmapSource GetBitmapRotateColor(int angle, void* scan0, double zoom, int srcX, int srcY, int width, int height, bool invertColor, bool flipHorizontal, bool flipVertical, int ww, int wc) {
+			#region ::: Init :::
+
+			double scale = zoom == 1 ? 1 : 1.0 / zoom;
+
+			#endregion
+
+
+			byte* source = (byte*) scan0;
+
+
+			#region ::: LUT :::
+
+			byte[] i8bitTrans = new byte[GetLUTLength(255, 0)];
+
+			fixed (void* pTrans = &i8bitTrans[0]) {
+				byte* i8bit = (byte*)pTrans;
+
+				WriteWindowLevelTable(true, false, 255, 0, ww, wc, i8bit);
+			#endregion
+
+
+				WriteableBitmap wmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Rgb24, null);
+				wmap.Lock();
+
+				try {
+					byte* data = (byte*)wmap.BackBuffer;
+					int stride = wmap.BackBufferStride;
+					int srcStride = this.Image.Width * 3;
+
+					Point center = new Point(this.Image.Width / 2.0, this.Image.Height / 2.0);
+
+					double radians = Math.PI * (360 - angle) / 180.0;
+					double cos = Math.Cos(radians);
+					double sin = Math.Sin(radians);
+
+
+					Parallel.For(0, height, Util.ParallelOptions, y => {
+						double dstLocationY = (y - srcY) * scale;
+						int positionY = y * stride;
+
+						double tmpY = dstLocationY - center.Y;
+
+						byte* pBuffer = data + positionY;
+
+						byte* pSource = source;
+
+						int srcLocationX = 0, srcLocationY = 0, colBlock = 0;
+
+
+						for (int x = 0; x < width; x++) {
+							double tmpX = (x - srcX) * scale - center.X;
+
+							srcLocationX = (int)(tmpX * cos - tmpY * sin + center.X + 0.5);
+							srcLocationY = (int)(tmpY * cos + tmpX * sin + center.Y + 0.5);
+
+
+							if (srcLocationX >= 0 && srcLocationY >= 0 && srcLocationX < this.Image.Width && srcLocationY < this.Image.Height) {
+								if (flipVertical)
+									srcLocationY = this.Image.Height - 1 - srcLocationY;
+
+								if (flipHorizontal)
+									srcLocationX = this.Image.Width - 1 - srcLocationX;
+
+								colBlock = srcLocationY * srcStride + srcLocationX * 3;
+
+								*pBuffer = i8bit[pSource[colBlock]];
+								pBuffer[1] = i8bit[pSource[colBlock + 1]];
+								pBuffer[2] = i8bit[pSource[colBlock + 2]];
+
+								if (invertColor) {
+									*pBuffer = (byte)(*pBuffer ^ 255);
+									pBuffer[1] = (byte)(pBuffer[1] ^ 255);
+									pBuffer[2] = (byte)(pBuffer[2] ^ 255);
+								}
+							}
+							
+							pBuffer += 3;
+						}
+					});
+
+					wmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
+				} catch (Exception ex) {
+					wmap.Unlock();
+
+					if (wmap.CanFreeze)
+						wmap.Freeze();
+
+					throw ex;
+				}
+
+				wmap.Unlock();
+				return wmap;
+			}
+		}
+
+
+		protected override unsafe BitmapSource GetBitmapRotateMonochrome(int angle, void* scan0, double zoom, int srcX, int srcY, int width, int height, bool invertColor, bool flipHorizontal, bool flipVertical, int ww, int wc, int max, int min) {
+			bool mono1 = (this.Image.PhotometricInterpretation == PhotometricInterpretation.MONOCHROME1);
+
+			#region ::: Init :::
+
+			float scale = zoom == 1 ? 1 : (float)(1.0f / zoom);
+
+			#endregion
+
+
+			#region ::: LUT :::
+
+			byte[] i = new byte[GetLUTLength(max, min)];
+			fixed (void* p = &i[0]) {
+				byte* trans = (byte*) p;
+
+				bool is8bit = (this.Image.BitsAllocated == 8);
+				bool isUshort = (this.Image.Unsigned && this.Image.BitsStored == 16);
+				if (isUshort && this.Image.HighBit == 7)
+					isUshort = false;
+				bool isInt = (this.Image.BitsAllocated == 32);
+
+				WriteWindowLevelTable(is8bit, isUshort, max, min, ww, wc, trans);
+
+			#endregion
+
+
+			#region ::: Source :::
+
+				ushort* unsignedSource = (ushort*) scan0;
+				short* signedSource = (short*) scan0;
+
+				byte* byteSource = (byte*) scan0;
+				int* intSource = (int*) scan0;
+
+			#endregion
+
+
+				WriteableBitmap wmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Gray8, null);
+				wmap.Lock();
+
+				try {
+					byte* data = (byte*)wmap.BackBuffer;
+					int stride = wmap.BackBufferStride;
+
+					Point center = new Point(this.Image.Width / 2.0, this.Image.Height / 2.0);
+
+					double radians = Math.PI * (360 - angle) / 180.0;
+					double cos = Math.Cos(radians);
+					double sin = Math.Sin(radians);
+
+
+					Parallel.For(0, height, Util.ParallelOptions, y => {
+						float dstLocationY = (y - srcY) * scale;
+						int positionY = y * stride;
+
+						double tmpY = dstLocationY - center.Y;
+
+						byte* buffer = data + positionY;
+
+						ushort* pUnsignedSource = unsignedSource;
+						short* pSignedSource = signedSource;
+						byte* pByteSource = byteSource;
+						int* pIntSource = intSource;
+
+						int srcLocationX = 0, srcLocationY = 0;
+
+
+						for (int x = 0; x < width; x++) {
+							double tmpX = (x - srcX) * scale - center.X;
+
+							srcLocationX = (int)(tmpX * cos - tmpY * sin + center.X + 0.5);
+							srcLocationY = (int)(tmpX * sin + tmpY * cos + center.Y + 0.5);
+
+
+							if (srcLocationX >= 0 && srcLocationY >= 0 && srcLocationX < this.Image.Width && srcLocationY < this.Image.Height) {
+								if (flipVertical)
+									srcLocationY = this.Image.Height - 1 - srcLocationY;
+
+								if (flipHorizontal)
+									srcLocationX = this.Image.Width - 1 - srcLocationX;
+
+
+								if (is8bit) {
+									*buffer = trans[pByteSource[srcLocationY * this.Image.Width + srcLocationX]];
+								} else if (isInt) {
+									*buffer = trans[pIntSource[srcLocationY * this.Image.Width + srcLocationX] - min];
+								} else if (isUshort) {
+									*buffer = trans[pUnsignedSource[srcLocationY * this.Image.Width + srcLocationX]];
+								} else {
+									*buffer = trans[pSignedSource[srcLocationY * this.Image.Width + srcLocationX] - min];
+								}
+
+
+								if (mono1)
+									*buffer = (byte)(*buffer ^ 255);
+
+								if (invertColor)
+									*buffer = (byte)(*buffer ^ 255);
+							}
+
+							buffer++;
+						}
+					});
+
+					wmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
+				} catch (Exception ex) {
+					wmap.Unlock();
+
+					if (wmap.CanFreeze)
+						wmap.Freeze();
+
+					throw ex;
+				}
+
+				wmap.Unlock();
+				return wmap;
+			}
+		}
+
+
+		protected override unsafe BitmapSource GetBitmapRotatePseudoColor(Color[] colors, int angle, void* scan0, double zoom, int srcX, int srcY, int width, int height, bool invertColor, bool flipHorizontal, bool flipVertical, int ww, int wc, int max, int min) {
+			bool mono1 = (this.Image.PhotometricInterpretation == PhotometricInterpretation.MONOCHROME1);
+
+			#region ::: Init :::
+
+			float scale = zoom == 1 ? 1 : (float)(1.0f / zoom);
+
+			#endregion
+
+
+			#region ::: LUT :::
+
+			byte[] i = new byte[GetLUTLength(max, min)];
+
+			fixed (void* p = &i[0]) {
+				byte* trans = (byte*)p;
+
+				bool is8bit = (this.Image.BitsAllocated == 8);
+				bool isUshort = (this.Image.Unsigned && this.Image.BitsStored == 16);
+				if (isUshort && this.Image.HighBit == 7)
+					isUshort = false;
+				bool isInt = (this.Image.BitsAllocated == 32);
+
+				WriteWindowLevelTable(is8bit, isUshort, max, min, ww, wc, trans);
+
+			#endregion
+
+
+			#region ::: Source :::
+
+				ushort* unsignedSource = (ushort*) scan0;
+				short* signedSource = (short*) scan0;
+
+				byte* byteSource = (byte*) scan0;
+				int* intSource = (int*) scan0;
+
+			#endregion
+
+
+				WriteableBitmap wmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Rgb24, null);
+				wmap.Lock();
+
+				try {
+					byte* data = (byte*)wmap.BackBuffer;
+					int stride = wmap.BackBufferStride;
+
+					Point center = new Point(this.Image.Width / 2.0, this.Image.Height / 2.0);
+
+					double radians = Math.PI * (360 - angle) / 180.0;
+					double cos = Math.Cos(radians);
+					double sin = Math.Sin(radians);
+
+
+					Parallel.For(0, height, Util.ParallelOptions, y => {
+						float dstLocationY = (y - srcY) * scale;
+						int positionY = y * stride;
+
+						double tmpY = dstLocationY - center.Y;
+
+						byte* buffer = data + positionY;
+
+						ushort* pUnsignedSource = unsignedSource;
+						short* pSignedSource = signedSource;
+						byte* pByteSource = byteSource;
+						int* pIntSource = intSource;
+
+						int srcLocationX = 0, srcLocationY = 0;
+						Color clr = Color.FromRgb(0, 0, 0);
+
+
+						for (int x = 0; x < width; x++) {
+							double tmpX = (x - srcX) * scale - center.X;
+
+							srcLocationX = (int)(tmpX * cos - tmpY * sin + center.X + 0.5);
+							srcLocationY = (int)(tmpX * sin + tmpY * cos + center.Y + 0.5);
+
+
+							if (srcLocationX >= 0 && srcLocationY >= 0 && srcLocationX < this.Image.Width && srcLocationY < this.Image.Height) {
+								if (flipVertical)
+									srcLocationY = this.Image.Height - 1 - srcLocationY;
+
+								if (flipHorizontal)
+									srcLocationX = this.Image.Width - 1 - srcLocationX;
+
+
+								if (is8bit) {
+									*buffer = trans[pByteSource[srcLocationY * this.Image.Width + srcLocationX]];
+								} else if (isInt) {
+									*buffer = trans[pIntSource[srcLocationY * this.Image.Width + srcLocationX] - min];
+								} else if (isUshort) {
+									*buffer = trans[pUnsignedSource[srcLocationY * this.Image.Width + srcLocationX]];
+								} else {
+									*buffer = trans[pSignedSource[srcLocationY * this.Image.Width + srcLocationX] - min];
+								}
+
+
+								if (mono1)
+									*buffer = (byte)(*buffer ^ 255);
+
+								if (invertColor)
+									*buffer = (byte)(*buffer ^ 255);
+
+
+								clr = colors[*buffer];
+								*buffer = clr.R;
+								buffer[1] = clr.G;
+								buffer[2] = clr.B;
+							}
+
+							buffer += 3;
+						}
+					});
+
+					wmap.AddDirtyRect(new Int32Rect(0, 0, width, height));
+				} catch (Exception ex) {
+					wmap.Unlock();
+
+					if (wmap.CanFreeze)
+						wmap.Freeze();
+
+					throw ex;
+				}
+
+				wmap.Unlock();
+				return wmap;
+			}
+		}
+
+	#endregion
+	};
+#endregion
 }

@@ -1,129 +1,152 @@
 using CALVATIA.DICOM3.IO;
+using CALVATIA.DICOM3.Util;
+using System;
 using System.IO;
 
 namespace CALVATIA.DICOM3.Imaging
 {
-    internal partial class PaletteColorTable
+    class PaletteColorTable
     {
         protected PaletteColorTable()
         {
+
         }
+
         protected PaletteColorTable(Image image)
         {
             Image = image;
         }
+
         public Image Image { get; set; }
 
         public static PaletteColorTable Load(Image image)
         {
-            PaletteColorTable table = new PaletteColorTable(image);
-            using (FileStream stream = new FileStream(image.SourceFile, FileMode.Open, FileAccess.Read, FileShare.Read))
-            using (ElementReader reader = new ElementReader(stream, image.TransferSyntaxUID))
+            var value = new PaletteColorTable(image);
+
+            using (var fs = new FileStream(image.SourceFile, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                if (stream.Length < 132)
-                    return null;
-
-                stream.Position = 0x80;
-                if ((stream.ReadByte() << 24) + (stream.ReadByte() << 16)
-                    + (stream.ReadByte() << 8) + stream.ReadByte() != 0x4449434D)
+                using (var reader = new ElementReader(fs))
                 {
-                    stream.Position = 0;
+                    if (fs.Length < 132)
+                        return null;
+
+                    fs.Position = 128;
+                    int magic = (fs.ReadByte() << 24) + (fs.ReadByte() << 16) + (fs.ReadByte() << 8) + fs.ReadByte();
+                    if (magic != 0x4449434D)//DICM
+                        fs.Position = 0;
+
+                    ElementSet set = new ElementSet();
+
+                    long len = fs.Length;
+                    while (len > fs.Position)
+                        set.Add(reader.Read());
+
+                    Element element = set[Tag.RED_PALETTE_COLOR_LOOKUP_TABLE_DESCRIPTOR];
+                    var descripterR = DataReader.Read(element).ToDoubleArray();
+
+                    element = set[Tag.GREEN_PALETTE_COLOR_LOOKUP_TABLE_DESCRIPTOR];
+                    var descripterG = DataReader.Read(element).ToDoubleArray();
+
+                    element = set[Tag.BLUE_PALETTE_COLOR_LOOKUP_TABLE_DESCRIPTOR];
+                    var descripterB = DataReader.Read(element).ToDoubleArray();
+
+                    bool containsSegmented = set.Contains(Tag.SEGMENTED_RED_PALETTE_COLOR_LOOKUP_TABLE_DATA);
+
+                    if (containsSegmented)
+                        element = set[Tag.SEGMENTED_RED_PALETTE_COLOR_LOOKUP_TABLE_DATA];
+                    else
+                        element = set[Tag.RED_PALETTE_COLOR_LOOKUP_TABLE_DATA];
+
+                    value.RedTable = new byte[element.Data.Length];
+                    element.Data.GetStream().Read(value.RedTable, 0, value.RedTable.Length);
+
+                    if (containsSegmented)
+                        value.RedTable = DecodeSegmentedData((int)descripterR[0], value.RedTable);
+
+                    if ((int)descripterR[2] == 16)
+                        To8bitColorTable(image, value.RedTable);
+
+                    if (containsSegmented)
+                        element = set[Tag.SEGMENTED_GREEN_PALETTE_COLOR_LOOKUP_TABLE_DATA];
+                    else
+                        element = set[Tag.GREEN_PALETTE_COLOR_LOOKUP_TABLE_DATA];
+
+                    value.GreenTable = new byte[element.Data.Length];
+                    element.Data.GetStream().Read(value.GreenTable, 0, value.GreenTable.Length);
+
+                    if (containsSegmented)
+                        value.GreenTable = DecodeSegmentedData((int)descripterG[0], value.GreenTable);
+
+                    if ((int)descripterG[2] == 16)
+                        To8bitColorTable(image, value.GreenTable);
+
+                    if (containsSegmented)
+                        element = set[Tag.SEGMENTED_BLUE_PALETTE_COLOR_LOOKUP_TABLE_DATA];
+                    else
+                        element = set[Tag.BLUE_PALETTE_COLOR_LOOKUP_TABLE_DATA];
+
+                    value.BlueTable = new byte[element.Data.Length];
+                    element.Data.GetStream().Read(value.BlueTable, 0, value.BlueTable.Length);
+
+                    if (containsSegmented)
+                        value.BlueTable = DecodeSegmentedData((int)descripterB[0], value.BlueTable);
+
+                    if ((int)descripterB[2] == 16)
+                        To8bitColorTable(image, value.BlueTable);
                 }
-
-                ElementSet set = new ElementSet();
-
-                long endposition = stream.Length;
-                while (endposition > stream.Position)
-                {
-                    set.Add(reader.Read());
-                }
-
-                Element element = set[Tag.RED_PALETTE_COLOR_LOOKUP_TABLE_DESCRIPTOR];
-                double[] redDescriptor = CALVATIA.DICOM3.Util.DataReader.Read(element).ToDoubleArray();
-                element = set[Tag.GREEN_PALETTE_COLOR_LOOKUP_TABLE_DESCRIPTOR];
-                double[] greenDescriptor = CALVATIA.DICOM3.Util.DataReader.Read(element).ToDoubleArray();
-                element = set[Tag.BLUE_PALETTE_COLOR_LOOKUP_TABLE_DESCRIPTOR];
-                double[] blueDescriptor = CALVATIA.DICOM3.Util.DataReader.Read(element).ToDoubleArray();
-                bool segmented = set.Contains(Tag.SEGMENTED_RED_PALETTE_COLOR_LOOKUP_TABLE_DATA);
-                if (segmented)
-                    element = set[Tag.SEGMENTED_RED_PALETTE_COLOR_LOOKUP_TABLE_DATA];
-                else
-                    element = set[Tag.RED_PALETTE_COLOR_LOOKUP_TABLE_DATA];
-                table.RedTable = new byte[element.Data.Length];
-                element.Data.GetStream().Read(table.RedTable, 0, table.RedTable.Length);
-                if (segmented)
-                    table.RedTable = DecodeSegmentedData((int)redDescriptor[0], table.RedTable);
-                if ((int)redDescriptor[2] == 16)
-                    To8bitColorTable(image, table.RedTable);
-
-                if (segmented)
-                    element = set[Tag.SEGMENTED_GREEN_PALETTE_COLOR_LOOKUP_TABLE_DATA];
-                else
-                    element = set[Tag.GREEN_PALETTE_COLOR_LOOKUP_TABLE_DATA];
-                table.GreenTable = new byte[element.Data.Length];
-                element.Data.GetStream().Read(table.GreenTable, 0, table.GreenTable.Length);
-                if (segmented)
-                    table.GreenTable = DecodeSegmentedData((int)greenDescriptor[0], table.GreenTable);
-                if ((int)greenDescriptor[2] == 16)
-                    To8bitColorTable(image, table.GreenTable);
-
-                if (segmented)
-                    element = set[Tag.SEGMENTED_BLUE_PALETTE_COLOR_LOOKUP_TABLE_DATA];
-                else
-                    element = set[Tag.BLUE_PALETTE_COLOR_LOOKUP_TABLE_DATA];
-                table.BlueTable = new byte[element.Data.Length];
-                element.Data.GetStream().Read(table.BlueTable, 0, table.BlueTable.Length);
-                if (segmented)
-                    table.BlueTable = DecodeSegmentedData((int)blueDescriptor[0], table.BlueTable);
-                if ((int)blueDescriptor[2] == 16)
-                    To8bitColorTable(image, table.BlueTable);
             }
-
-            return table;
+            return value;
         }
 
         public byte[] RedTable { get; set; }
         public byte[] GreenTable { get; set; }
         public byte[] BlueTable { get; set; }
 
-        unsafe static void To8bitColorTableLittleEndian(void* data, int count)
+        unsafe private static void To8bitColorTable(Image image, byte[] data)
         {
-            ushort* samples = (ushort*)data;
-            byte* src = (byte*)data;
-
-            for (int i = 0; i < count; i++)
+            fixed (void* fdata = &data[0])
             {
-                *src = (byte)(*samples >> 8);
-                src++;
-                samples++;
+                int count = data.Length / 2;
+                if (image.TransferSyntaxUID == "1.2.840.10008.1.2.2")
+                    To8bitColorTableBigEndian(fdata, count);
+                else
+                    To8bitColorTableLittleEndian(fdata, count);
             }
         }
-        unsafe static void To8bitColorTableBigEndian(void* data, int count)
-        {
-            byte* src = (byte*)data;
 
+        unsafe private static void To8bitColorTableLittleEndian(void* data, int count)
+        {
+            var  ushortData = (ushort*)data;
+            byte* byteData = (byte*)data;
             for (int i = 0; i < count; i++)
             {
-                src[i] = (byte)(((src[i * 2] << 8) | src[i * 2 + 1]) >> 8);
+                *byteData = (byte)(*ushortData >> 8);
+                byteData++;
+                ushortData++;
             }
         }
-        static byte[] DecodeSegmentedData(int descripter, byte[] src)
+
+        unsafe private static void To8bitColorTableBigEndian(void* data, int count)
         {
-            throw new System.NotSupportedException("Segmented lut.");
+            var byteData = (byte*)data;
+            for (int i = 0; i < count; i++)
+                byteData[i] = (byte)(((byteData[i * 2] << 8) | (byteData[(i * 2) + 1])) >> 8);
         }
-        static int Linear(int y1, byte[] result, int x, int len)
+
+        private static byte[] DecodeSegmentedData(int descripter, byte[] src)
         {
-            if (x == 0)
-                throw new System.Exception("Segmented lut3.");
+            throw new NotSupportedException("Segmented lut.");
+        }
+
+        private static int Linear(int y1, byte[] result, int x, int len)
+        {
+            if(x == 0)
+                throw new Exception("Segmented lut3.");
 
             int y0 = result[x - 1];
-            int yd = y1 - y0;
-
+            int deltay = y1 - y0;
             for (int i = 1; i <= len; i++)
-            {
-                result[x++] = (byte)((y0 + (yd * i / len)) >> 8);
-            }
-
+                result[x++] = (byte)(y0 + deltay * i / len >> 8);
             return x;
         }
     }

@@ -1,10 +1,18 @@
+using CALVATIA.DICOM3.IO;
+using CALVATIA.DICOM3.Util;
+using System;
+using System.Collections;
 using System.Linq;
 using System.Threading.Tasks;
+
 namespace CALVATIA.DICOM3.Imaging
 {
     internal class UncompressedMonochromeFrameDecoder
     {
-        protected UncompressedMonochromeFrameDecoder() { }
+        protected UncompressedMonochromeFrameDecoder()
+        {
+        }
+
         public UncompressedMonochromeFrameDecoder(Image image)
         {
             Image = image;
@@ -14,40 +22,51 @@ namespace CALVATIA.DICOM3.Imaging
 
         public unsafe void DecodeFrame(void* data, out int max, out int min)
         {
-            ParallelOptions options = new ParallelOptions();
-            options.MaxDegreeOfParallelism = Util.ProcessorCount;
-            int[] arrayMax = new int[Image.Height];
-            int[] arrayMin = new int[Image.Height];
-            Parallel.For(0, Image.Height, options, y =>
-            {
-                GetDecodeMonochromeHandler().Invoke(y, data, out arrayMax[y], out arrayMin[y]);
-            });
-            max = arrayMax.Max();
-            min = arrayMin.Min();
+            var maxArray = new int[Image.Height];
+            var minArray = new int[Image.Height];
 
+            if (Image.BitsAllocated == 1 && Image.BitsStored == 1)
+            {
+                DecodeMonochrome1bit(data);
+                max = 255;
+                min = 0;
+            }
+            else
+            {
+                var decodeHandler = GetDecodeMonochromeHandler();
+                Parallel.For(0, Image.Height, Util.ParallelOptions, y =>
+                {
+                    decodeHandler(y, data, out maxArray[y], out minArray[y]);
+                });
+
+                max = maxArray.Max();
+                min = minArray.Min();
+            }
         }
 
-        unsafe delegate void DecodeMonochromeHandler(int y, void* data, out int max, out int min);
-
-        unsafe DecodeMonochromeHandler GetDecodeMonochromeHandler()
+        unsafe private delegate void DecodeMonochromeHandler(int y, void* data, out int max, out int min);
+        unsafe private DecodeMonochromeHandler GetDecodeMonochromeHandler()
         {
             if (Image.BitsAllocated == 8)
                 return DecodeMonochrome8bit;
+
             switch (Image.TransferSyntaxUID)
             {
-                case "1.2.840.10008.1.2.5":
                 case "1.2.840.10008.1.2":
                 case "1.2.840.10008.1.2.1":
-                    if (Image.BitsStored == 16 && Image.Unsigned == true)
+                case "1.2.840.10008.1.2.5":
+                    if (Image.BitsStored == 16 && Image.Unsigned)
                         return DecodeMonochrome16bitUnsigned;
-                    if (Image.Unsigned == true)
+                    else if (Image.BitsStored == 32)
+                        return DecodeMonochrome32bitSigned;
+                    else if (Image.Unsigned)
                         return DecodeMonochromeUnsigned;
                     else
                         return DecodeMonochromeSigned;
                 case "1.2.840.10008.1.2.2":
-                    if (Image.BitsStored == 16 && Image.Unsigned == true)
+                    if (Image.BitsStored == 16 && Image.Unsigned)
                         return DecodeMonochrome16bitUnsignedBigEndian;
-                    if (Image.Unsigned == true)
+                    else if (Image.Unsigned)
                         return DecodeMonochromeUnsignedBigEndian;
                     else
                         return DecodeMonochromeSignedBigEndian;
@@ -56,126 +75,172 @@ namespace CALVATIA.DICOM3.Imaging
             }
         }
 
-        unsafe void DecodeMonochrome8bit(int y, void* data, out int max, out int min)
+        unsafe private void DecodeMonochrome1bit(void* data)
         {
-            byte* ptr = (byte*)data + y * Image.Width;
-            max = byte.MinValue;
-            min = byte.MaxValue;
+            var byteData = (byte*)data;
+            var allocated = (int)Math.Ceiling(Image.Height * Image.Width * 0.125);
+            var sourceData = new byte[allocated];
+            for (int i = 0; i < allocated; i++)
+                sourceData[i] = byteData[i];
 
-            for (int x = 0; x < Image.Width; x++)
+            var bitArray = new BitArray(sourceData);
+            foreach (var bit in bitArray)
             {
-                if (*ptr < min)
-                    min = *ptr;
-                if (*ptr > max)
-                    max = *ptr;
-                ptr++;
+                *(byteData++) = (bool)bit ? (byte)0xFF : (byte)0x00;
             }
         }
 
-        unsafe void DecodeMonochromeUnsigned(int y, void* data, out int max, out int min)
+        unsafe private void DecodeMonochrome8bit(int y, void* data, out int max, out int min)
         {
-            short* ptr = (short*)data + y * Image.Width;
+            var byteData = (byte*)data + y * Image.Width;
+            max = 0;
+            min = 255;
+
+            for (int x = 0; x < Image.Width; x++)
+            {
+                if (*byteData < min)
+                    min = *byteData;
+                if (*byteData > max)
+                    max = *byteData;
+
+                byteData++;
+            }
+        }
+
+        unsafe private void DecodeMonochromeUnsigned(int y, void* data, out int max, out int min)
+        {
+            var ushortData = (short*)data + y * Image.Width;
             max = short.MinValue;
             min = short.MaxValue;
 
             for (int x = 0; x < Image.Width; x++)
             {
-                *ptr = (short)Util.SignedToUnsigned(*ptr, Image.BitsStored);
-                if (*ptr < min)
-                    min = *ptr;
-                if (*ptr > max)
-                    max = *ptr;
-                ptr++;
+                *ushortData = (short)Util.SignedToUnsigned(*ushortData, Image.BitsStored);
+
+                if (*ushortData < min)
+                    min = *ushortData;
+                if (*ushortData > max)
+                    max = *ushortData;
+
+                ushortData++;
             }
         }
 
-        unsafe void DecodeMonochromeSigned(int y, void* data, out int max, out int min)
+        unsafe private void DecodeMonochromeSigned(int y, void* data, out int max, out int min)
         {
-            short* ptr = (short*)data + y * Image.Width;
+            var ushortData = (short*)data + y * Image.Width;
             max = short.MinValue;
             min = short.MaxValue;
 
             for (int x = 0; x < Image.Width; x++)
             {
-                *ptr = (short)Util.UnsignedToSigned(*ptr, Image.HighBit+1);
-                if (*ptr < min)
-                    min = *ptr;
-                if (*ptr > max)
-                    max = *ptr;
-                ptr++;
+                *ushortData = (short)Util.UnsignedToSigned(*ushortData, Image.HighBit + 1);
+
+                if (*ushortData < min)
+                    min = *ushortData;
+                if (*ushortData > max)
+                    max = *ushortData;
+
+                ushortData++;
             }
         }
 
-        unsafe void DecodeMonochrome16bitUnsigned(int y, void* data, out int max, out int min)
+        unsafe private void DecodeMonochrome32bitSigned(int y, void* data, out int max, out int min)
         {
-            ushort* ptr = (ushort*)((short*)data + y * Image.Width);
-            max = ushort.MinValue;
+            var uintData = (int*)data + y * Image.Width;
+            max = int.MinValue;
+            min = int.MaxValue;
+
+            for (int x = 0; x < Image.Width; x++)
+            {
+                *uintData = Util.SignedToUnsigned(*uintData, Image.BitsStored);
+
+                if (*uintData < min)
+                    min = *uintData;
+                if (*uintData > max)
+                    max = *uintData;
+
+                uintData++;
+            }
+        }
+
+        unsafe private void DecodeMonochrome16bitUnsigned(int y, void* data, out int max, out int min)
+        {
+            var ushortData = (ushort*)((short*)data + y * Image.Width);
+            max = 0;
             min = ushort.MaxValue;
 
             for (int x = 0; x < Image.Width; x++)
             {
-                if (*ptr < min)
-                    min = *ptr;
-                if (*ptr > max)
-                    max = *ptr;
-                ptr++;
+                if(*ushortData < min)
+                    min = *ushortData;
+                if(*ushortData > max)
+                    max = *ushortData;
+
+                ushortData++;
             }
         }
 
-        unsafe void DecodeMonochrome16bitUnsignedBigEndian(int y, void* data, out int max, out int min)
+        unsafe private void DecodeMonochrome16bitUnsignedBigEndian(int y, void* data, out int max, out int min)
         {
-            byte* ptrSrc = (byte*)data + y * Image.Width * 2;
-            ushort* ptrDst = (ushort*)((short*)data + y * Image.Width);
-            max = ushort.MinValue;
+            var byteData = (byte*)data + y * Image.Width * 2;
+            var ushortData = (ushort*)((short*)data + y * Image.Width);
+            max = 0;
             min = ushort.MaxValue;
 
             for (int x = 0; x < Image.Width; x++)
             {
-                *ptrDst = (ushort)((*ptrSrc << 8) | *(++ptrSrc));
-                if (*ptrDst < min)
-                    min = *ptrDst;
-                if (*ptrDst > max)
-                    max = *ptrDst;
-                ptrDst++;
-                ptrSrc++;
+                *ushortData = (ushort)((*byteData << 8) | (*(++byteData)));
+
+                if (*ushortData < min)
+                    min = *ushortData;
+                if (*ushortData > max)
+                    max = *ushortData;
+
+                ushortData++;
+                byteData++;
             }
         }
 
-        unsafe void DecodeMonochromeUnsignedBigEndian(int y, void* data, out int max, out int min)
+        unsafe private void DecodeMonochromeUnsignedBigEndian(int y, void* data, out int max, out int min)
         {
-            byte* ptrSrc = (byte*)data + y * Image.Width * 2;
-            short* ptrDst = (short*)data + y * Image.Width;
+            var byteData = (byte*)data + y * Image.Width * 2;
+            var ushortData = (short*)data + y * Image.Width;
             max = short.MinValue;
             min = short.MaxValue;
 
             for (int x = 0; x < Image.Width; x++)
             {
-                *ptrDst = (short)Util.SignedToUnsigned((short)((*ptrSrc << 8) | *(++ptrSrc)), Image.BitsStored);
-                if (*ptrDst < min)
-                    min = *ptrDst;
-                if (*ptrDst > max)
-                    max = *ptrDst;
-                ptrDst++;
-                ptrSrc++;
+                *ushortData = (short)Util.SignedToUnsigned((short)((*byteData << 8) | (*(++byteData))), Image.BitsStored);
+
+                if (*ushortData < min)
+                    min = *ushortData;
+                if (*ushortData > max)
+                    max = *ushortData;
+
+                ushortData++;
+                byteData++;
             }
         }
 
-        unsafe void DecodeMonochromeSignedBigEndian(int y, void* data, out int max, out int min)
+        unsafe private void DecodeMonochromeSignedBigEndian(int y, void* data, out int max, out int min)
         {
-            byte* ptrSrc = (byte*)data + y * Image.Width * 2;
-            short* ptrDst = (short*)data + y * Image.Width;
+            var byteData = (byte*)data + y * Image.Width * 2;
+            var ushortData = (short*)data + y * Image.Width;
             max = short.MinValue;
             min = short.MaxValue;
 
             for (int x = 0; x < Image.Width; x++)
             {
-                *ptrDst = (short)Util.UnsignedToSigned((short)((*ptrSrc << 8) | *(++ptrSrc)), Image.HighBit + 1);
-                if (*ptrDst < min)
-                    min = *ptrDst;
-                if (*ptrDst > max)
-                    max = *ptrDst;
-                ptrDst++;
-                ptrSrc++;
+                *ushortData = (short)Util.UnsignedToSigned((short)((*byteData << 8) | (*(++byteData))), Image.HighBit + 1);
+
+                if (*ushortData < min)
+                    min = *ushortData;
+                if (*ushortData > max)
+                    max = *ushortData;
+
+                ushortData++;
+                byteData++;
             }
         }
     }

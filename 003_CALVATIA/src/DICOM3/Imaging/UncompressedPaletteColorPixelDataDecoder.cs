@@ -1,159 +1,203 @@
-using CALVATIA.DICOM3.IO;
+using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading.Tasks;
+using CALVATIA.DICOM3.IO;
+
 namespace CALVATIA.DICOM3.Imaging
 {
-    internal partial class UncompressedPaletteColorPixelDataDecoder
+    internal class UncompressedPaletteColorPixelDataDecoder
     {
-        protected UncompressedPaletteColorPixelDataDecoder() { }
+        #region Constructor
+        protected UncompressedPaletteColorPixelDataDecoder()
+        { }
+
+        /// <summary>
+        /// Create a new instance of UncompressedPaletteColorPixelDataDecoder
+        /// </summary>
+        /// <param name="image">The source Image</param>
         public UncompressedPaletteColorPixelDataDecoder(Image image)
         {
-            Image = image;
+            this.Image = image;
         }
 
+        /// <summary>
+        /// Create a new instance of UncompressedPaletteColorPixelDataDecoder
+        /// </summary>
+        /// <param name="image">The source Image</param>
+        /// <param name="pixelData">The Pixel Data stream</param>
+        public UncompressedPaletteColorPixelDataDecoder(Image image, System.IO.Stream pixelData)
+        {
+            this.Image = image;
+            this.PixelData = pixelData;
+        }
+        #endregion
+
+        #region Properties
         public Image Image { get; set; }
 
+        public System.IO.Stream PixelData { get; set; }
+        #endregion
+
+        #region Methods
         public IEnumerable<byte[]> DecodeFrames()
         {
-            Image.LoadPaletteColorTable();
-            int entries = Image.BitsAllocated > 8 ? 0x10000 : 0x100;
-            byte[] red = ExpandTable(Image.PaletteColorTable.RedTable, entries);
-            byte[] green = ExpandTable(Image.PaletteColorTable.GreenTable, entries);
-            byte[] blue = ExpandTable(Image.PaletteColorTable.BlueTable, entries);
-            using (FileStream stream = new FileStream(Image.SourceFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+            this.Image.LoadPaletteColorTable();
+
+            var fs = this.PixelData;
+            fs.Position = 0;
+            var size = 1;
+            if (this.Image.BitsAllocated > 8)
+                size = 2;
+
+            for (var i = 0; i < this.Image.NumberOfFrames; i++)
             {
-                stream.Position = Image.PixelData;
-                for (int i = 0; i < Image.NumberOfFrames; i++)
-                {
-                    int sampleSize = 1;
-                    if (Image.BitsAllocated > 8)
-                        sampleSize = 2;
-                    byte[] buffer = new byte[Image.Width * Image.Height * sampleSize];
-                    stream.Position = Image.PixelData + (long)buffer.Length * i;
-                    if (stream.Position % 2 == 1)
-                        stream.Position += 1;
-                    stream.Read(buffer, 0, buffer.Length);
-                    yield return DecodeFrame(buffer, red, green, blue);
-                }
+                var raw = new byte[this.Image.Width * this.Image.Height * size];
+                fs.Position = raw.Length * i;
+                if (fs.Position != 0 && fs.Position % 2 == 1)
+                    fs.Position++;
+
+                fs.Read(raw, 0, raw.Length);
+                yield return this.DecodeFrame(raw, this.Image.PaletteColorTable.RedTable, this.Image.PaletteColorTable.GreenTable, this.Image.PaletteColorTable.BlueTable);
             }
         }
 
         public byte[] DecodeFirstFrame()
         {
-            Image.LoadPaletteColorTable();
-            using (FileStream stream = new FileStream(Image.SourceFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+            this.Image.LoadPaletteColorTable();
+
+            using (var fs = new System.IO.FileStream(this.Image.SourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
             {
-                stream.Position = Image.PixelData;
-                int sampleSize = 1;
-                if (Image.BitsAllocated > 8)
-                    sampleSize = 2;
-                byte[] buffer = new byte[Image.Width * Image.Height * sampleSize];
-                if (stream.Position % 2 == 1)
-                    stream.Position += 1;
-                stream.Read(buffer, 0, buffer.Length);
-                int entries = Image.BitsAllocated > 8 ? 0x10000 : 0x100;
-                return DecodeFrame(buffer,
-                    ExpandTable(Image.PaletteColorTable.RedTable, entries),
-                    ExpandTable(Image.PaletteColorTable.GreenTable, entries),
-                    ExpandTable(Image.PaletteColorTable.BlueTable, entries));
+                fs.Position = this.Image.PixelData;
+                var size = 1;
+                if (this.Image.BitsAllocated > 8)
+                    size = 2;
+
+                var raw = new byte[this.Image.Width * this.Image.Height * size];
+                if (fs.Position != 0 && fs.Position % 2 == 1)
+                    fs.Position++;
+
+                fs.Read(raw, 0, raw.Length);
+                return this.DecodeFrame(raw, this.Image.PaletteColorTable.RedTable, this.Image.PaletteColorTable.GreenTable, this.Image.PaletteColorTable.BlueTable);
             }
         }
 
-        static byte[] ExpandTable(byte[] table, int entries)
+        public unsafe byte[] DecodeFrame(byte[] src, byte[] reds, byte[] greens, byte[] blues)
         {
-            if (table != null && table.Length >= entries)
+            var data = new byte[this.Image.Width * this.Image.Height * 3];
+
+            var entries = this.Image.BitsAllocated > 8 ? 65536 : 256;
+            reds = ExpandTable(reds, entries);
+            greens = ExpandTable(greens, entries);
+            blues = ExpandTable(blues, entries);
+
+            fixed (void* pData = &data[0], pSrc = &src[0], pRed = &reds[0], pGreen = &greens[0], pBlue = &blues[0])
+            {
+                this.DecodeFrame(pData, pSrc, pRed, pGreen, pBlue);
+            }
+            return data;
+        }
+
+        private static byte[] ExpandTable(byte[] table, int entries)
+        {
+            if (table == null || table.Length == 0 || table.Length >= entries)
                 return table;
-            byte[] result = new byte[entries];
-            if (table != null)
-                System.Buffer.BlockCopy(table, 0, result, 0, table.Length);
-            return result;
+
+            var expanded = new byte[entries];
+            Array.Copy(table, expanded, table.Length);
+            var last = table[table.Length - 1];
+            for (var i = table.Length; i < entries; i++)
+                expanded[i] = last;
+            return expanded;
         }
 
-        unsafe void DecodeFrame(void* data, void* src, void* red, void* green, void* blue)
+
+        private unsafe void DecodeFrame(void* data, void* src, void* red, void* green, void* blue)
         {
-            ParallelOptions options = new ParallelOptions();
-            options.MaxDegreeOfParallelism = Util.ProcessorCount;
-            Parallel.For(0, Image.Height, options, y =>
+            Parallel.For(0, this.Image.Height, Util.ParallelOptions, (y) =>
             {
-                GetDecodePaletteColorHandler().Invoke(y, data, src, red, green, blue);
+                this.GetDecodePaletteColorHandler().Invoke(y, data, src, red, green, blue);
             });
-
         }
 
-        unsafe delegate void DecodePaletteColorHandler(int y, void* data, void* src, void* red, void* green, void* blue);
-
-        unsafe DecodePaletteColorHandler GetDecodePaletteColorHandler()
+        private unsafe DecodePaletteColorHandler GetDecodePaletteColorHandler()
         {
-            if (Image.BitsAllocated > 8)
+            if (this.Image.BitsAllocated > 8)
             {
-                if (Image.TransferSyntaxUID == "1.2.840.10008.1.2.2")
-                    return DecodePaletteColor16bitBigEndian;
+                if (this.Image.TransferSyntaxUID == "1.2.840.10008.1.2.2")
+                    return this.DecodePaletteColor16bitBigEndian;
                 else
-                    return DecodePaletteColor16bit;
+                    return this.DecodePaletteColor16bit;
             }
-
-            return DecodePaletteColor8bit;
+            else
+                return this.DecodePaletteColor8bit;
         }
 
-        unsafe void DecodePaletteColor8bit(int y, void* data, void* src, void* red, void* green, void* blue)
+        private unsafe void DecodePaletteColor8bit(int y, void* data, void* src, void* red, void* green, void* blue)
         {
-            byte* ptrRed = (byte*)red;
-            byte* ptrGreen = (byte*)green;
-            byte* ptrBlue = (byte*)blue;
-            byte* ptrColor = (byte*)data + y * Image.Width * 3;
-            byte* ptrPixel = (byte*)src + y * Image.Width;
-            byte index = 0;
+            var pr = (byte*)red;
+            var pb = (byte*)blue;
+            var pg = (byte*)green;
 
-            for (int x = 0; x < Image.Width; x++)
+            var dst = (byte*)data + y * this.Image.Width * 3;
+            var pSrc = (byte*)src + y * this.Image.Width;
+            byte val = 0;
+            for (var x = 0; x < this.Image.Width; x++)
             {
-                index = *ptrPixel;
-                *ptrColor = ptrRed[index];
-                ptrColor[1] = ptrGreen[index];
-                ptrColor[2] = ptrBlue[index];
-                ptrColor += 3;
-                ptrPixel++;
+                val = *pSrc;
+                *dst = pr[val];
+                *(dst + 1) = pg[val];
+                *(dst + 2) = pb[val];
+
+                dst += 3;
+                pSrc++;
             }
         }
 
-        unsafe void DecodePaletteColor16bit(int y, void* data, void* src, void* red, void* green, void* blue)
+        private unsafe void DecodePaletteColor16bit(int y, void* data, void* src, void* red, void* green, void* blue)
         {
-            byte* ptrRed = (byte*)red;
-            byte* ptrGreen = (byte*)green;
-            byte* ptrBlue = (byte*)blue;
-            byte* ptrColor = (byte*)data + y * Image.Width * 3;
-            ushort* ptrPixel = (ushort*)((short*)src + y * Image.Width);
-            ushort index = 0;
+            var pr = (byte*)red;
+            var pb = (byte*)blue;
+            var pg = (byte*)green;
 
-            for (int x = 0; x < Image.Width; x++)
+            var dst = (byte*)data + y * this.Image.Width * 3;
+            var pSrc = (ushort*)((short*)src + y * this.Image.Width);
+            ushort val = 0;
+            for (var x = 0; x < this.Image.Width; x++)
             {
-                index = *ptrPixel;
-                *ptrColor = ptrRed[index];
-                ptrColor[1] = ptrGreen[index];
-                ptrColor[2] = ptrBlue[index];
-                ptrColor += 3;
-                ptrPixel++;
+                val = *pSrc;
+                *dst = pr[val];
+                *(dst + 1) = pg[val];
+                *(dst + 2) = pb[val];
+
+                dst += 3;
+                pSrc++;
             }
         }
 
-        unsafe void DecodePaletteColor16bitBigEndian(int y, void* data, void* src, void* red, void* green, void* blue)
+        private unsafe void DecodePaletteColor16bitBigEndian(int y, void* data, void* src, void* red, void* green, void* blue)
         {
-            byte* ptrRed = (byte*)red;
-            byte* ptrGreen = (byte*)green;
-            byte* ptrBlue = (byte*)blue;
-            byte* ptrColor = (byte*)data + y * Image.Width * 3;
-            byte* ptrPixel = (byte*)src + y * Image.Width * 2;
-            ushort index = 0;
+            var pr = (byte*)red;
+            var pb = (byte*)blue;
+            var pg = (byte*)green;
 
-            for (int x = 0; x < Image.Width; x++)
+            var dst = (byte*)data + y * this.Image.Width * 3;
+            var pSrc = (byte*)src + y * this.Image.Width * 2;
+            ushort val = 0;
+            for (var x = 0; x < this.Image.Width; x++)
             {
-                index = (ushort)((*ptrPixel << 8) | *(++ptrPixel));
-                *ptrColor = ptrRed[index];
-                ptrColor[1] = ptrGreen[index];
-                ptrColor[2] = ptrBlue[index];
-                ptrColor += 3;
-                ptrPixel++;
+                val = (ushort)(*pSrc << 8 | *(++pSrc));
+                *dst = pr[val];
+                *(dst + 1) = pg[val];
+                *(dst + 2) = pb[val];
+
+                dst += 3;
+                pSrc++;
             }
         }
+        #endregion
+
+        #region Delegates
+        private unsafe delegate void DecodePaletteColorHandler(int y, void* data, void* src, void* red, void* green, void* blue);
+        #endregion
     }
 }

@@ -1,74 +1,181 @@
-using CALVATIA.DICOM3.IO;
+using System;
 using System.Collections.Generic;
-using System.IO;
+using CALVATIA.DICOM3.IO;
 
 namespace CALVATIA.DICOM3.Imaging
 {
-    internal partial class UncompressedPixelDataDecoder
+    internal class UncompressedPixelDataDecoder
     {
-        protected UncompressedPixelDataDecoder() { }
+        #region Constructor
+        protected UncompressedPixelDataDecoder()
+        { }
+
+        /// <summary>
+        /// Create a new instance of UncompressedPixelDataDecoder
+        /// </summary>
+        /// <param name="image">The source Image</param>
         public UncompressedPixelDataDecoder(Image image)
         {
-            Image = image;
+            this.Image = image;
         }
 
+        /// <summary>
+        /// Create a new instance of UncompressedPixelDataDecoder
+        /// </summary>
+        /// <param name="image">The source Image</param>
+        /// <param name="pixelData">The Pixel Data stream</param>
+        public UncompressedPixelDataDecoder(Image image, System.IO.Stream pixelData)
+        {
+            this.Image = image;
+            this.PixelData = pixelData;
+        }
+        #endregion
+
+        #region Properties
         public Image Image { get; set; }
 
+        public System.IO.Stream PixelData { get; set; }
+        #endregion
+
+        #region Methods
         public IEnumerable<byte[]> DecodeFrames()
         {
-            if (Image.PhotoMatricInterpretation == "MONOCHROME2"
-                || Image.PhotoMatricInterpretation == "MONOCHROME1")
+            if (this.Image.PhotometricInterpretation == "MONOCHROME2" || this.Image.PhotometricInterpretation == "MONOCHROME1")
             {
-                Image.MaxValues = new int[Image.NumberOfFrames];
-                Image.MinValues = new int[Image.NumberOfFrames];
+                this.Image.MaxValues = new int[this.Image.NumberOfFrames];
+                this.Image.MinValues = new int[this.Image.NumberOfFrames];
             }
-            int sampleSize = 1;
-            if (Image.BitsAllocated > 8)
-                sampleSize = 2;
-            if (PhotoMatricInterpretation.IsColor(Image.PhotoMatricInterpretation))
+
+            var size = 1.0;
+            if (PhotometricInterpretation.IsColor(this.Image.PhotometricInterpretation))
+                size = 3.0;
+            else if (this.Image.BitsAllocated == 32)
+                size = 4.0;
+            else if (this.Image.BitsAllocated > 8)
+                size = 2.0;
+            else if (this.Image.BitsAllocated == 1 && this.Image.BitsStored == 1)
+                size = 0.125;
+
+            if (this.PixelData != null)
             {
-                sampleSize = 3;
-            }
-            for (int i = 0; i < Image.NumberOfFrames; i++)
-            {
-                byte[] buffer = new byte[Image.Width * Image.Height * sampleSize];
-                using (FileStream stream = new FileStream(Image.SourceFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                for (var i = 0; i < this.Image.NumberOfFrames; i++)
                 {
-                    stream.Position = Image.PixelData + (i * buffer.Length);
-                    if (stream.Position % 2 == 1)
-                        stream.Position += 1;
-                    stream.Read(buffer, 0, buffer.Length);
+                    var length = (int)Math.Ceiling(this.Image.Width * this.Image.Height * size);
+                    var raw = new byte[(int)(this.Image.Width * this.Image.Height * Math.Max(1.0, size))];
+                    this.PixelData.Read(raw, 0, length);
+                    this.DecodeFrame(raw, i);
+                    yield return raw;
                 }
-                DecodeFrame(buffer, i);
-                yield return buffer;
+            }
+        }
+
+
+        public unsafe void DecodeFrame(byte[] src, int frameIndex)
+        {
+            fixed (void* pBuffer = &src[0])
+            {
+                if (this.Image.PhotometricInterpretation == "MONOCHROME1" || this.Image.PhotometricInterpretation == "MONOCHROME2")
+                    new UncompressedMonochromeFrameDecoder(this.Image).DecodeFrame(pBuffer, out this.Image.MaxValues[frameIndex], out this.Image.MinValues[frameIndex]);
+                else if (this.Image.PhotometricInterpretation == "YBR_FULL" || this.Image.PhotometricInterpretation == "YBR_FULL_422")
+                    new UncompressedYBRFrameDecoder(this.Image).DecodeFrame(pBuffer);
+                else
+                    new UncompressedRGBFrameDecoder(this.Image).DecodeFrame(pBuffer);
             }
         }
 
         public byte[] DecodeFirstFrame()
         {
-            if (Image.PhotoMatricInterpretation == "MONOCHROME2"
-                || Image.PhotoMatricInterpretation == "MONOCHROME1")
+            if (this.Image.PhotometricInterpretation == "MONOCHROME2" || this.Image.PhotometricInterpretation == "MONOCHROME1")
             {
-                Image.MaxValues = new int[Image.NumberOfFrames];
-                Image.MinValues = new int[Image.NumberOfFrames];
+                this.Image.MaxValues = new int[this.Image.NumberOfFrames];
+                this.Image.MinValues = new int[this.Image.NumberOfFrames];
             }
-            int sampleSize = 1;
-            if (Image.BitsAllocated > 8)
-                sampleSize = 2;
-            if (PhotoMatricInterpretation.IsColor(Image.PhotoMatricInterpretation))
+
+            var size = 1;
+            if (PhotometricInterpretation.IsColor(this.Image.PhotometricInterpretation))
+                size = 3;
+            else if (this.Image.BitsAllocated == 32)
+                size = 4;
+            else if (this.Image.BitsAllocated > 8)
+                size = 2;
+
+            var raw = new byte[this.Image.Width * this.Image.Height * size];
+            using (var fs = new System.IO.FileStream(this.Image.SourceFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
             {
-                sampleSize = 3;
+                if (this.Image.VOILUT != null && this.Image.VOILUT > 0 && this.Image.VOILUTData == null)
+                {
+                    fs.Position = (long)this.Image.VOILUT;
+                    using (var er = new ElementReader(fs, this.Image.TransferSyntaxUID, true))
+                    {
+                        var e = er.Read();
+                        if (e.Tag == Tag.VOI_LUT_SEQUENCE)
+                        {
+                            this.Image.VOILUTData = new VOILUT();
+                            foreach (var item in er.Read(e))
+                            {
+                                if (item.HasItems)
+                                {
+                                    var isValid = false;
+                                    foreach (var sq in er.Read(item))
+                                    {
+                                        switch (sq.Tag)
+                                        {
+                                            case Tag.LUT_DESCRIPTOR:
+                                                if (!isValid)
+                                                {
+                                                    var arr = CALVATIA.DICOM3.Util.DataReader.ReadStringArray(sq);
+                                                    if (arr != null && arr.Length == 3)
+                                                    {
+                                                        isValid = true;
+                                                        var val = new ushort[3];
+                                                        for (var i = 0; i < val.Length; i++)
+                                                        {
+                                                            if (ushort.TryParse(arr[i], out ushort s))
+                                                            {
+                                                                val[i] = s;
+                                                            }
+                                                            else
+                                                                isValid = false;
+                                                        }
+
+                                                        if (isValid)
+                                                        {
+                                                            this.Image.VOILUTData.DescriptorCount = val[0];
+                                                            this.Image.VOILUTData.DescriptorFirstValue = val[1];
+                                                            this.Image.VOILUTData.DescriptorBitsStored = val[2];
+                                                        }
+                                                    }
+                                                }
+                                                break;
+                                            case Tag.LUT_EXPLANATION:
+                                                this.Image.VOILUTData.Explanation = CALVATIA.DICOM3.Util.DataReader.ReadString(sq);
+                                                break;
+                                            case Tag.LUT_DATA:
+                                                if (isValid && this.Image.VOILUTData.Data == null)
+                                                {
+                                                    var raw2 = new byte[(int)sq.Data.Length];
+                                                    sq.Data.GetStream().Read(raw2, 0, (int)sq.Data.Length);
+                                                    this.Image.VOILUTData.Data = ScaleFilter.GetVOILUT(raw2, this.Image.VOILUTData.DescriptorFirstValue, this.Image.VOILUTData.DescriptorBitsStored, this.Image.VOILUTData.DescriptorCount, this.Image.TransferSyntaxUID == "1.2.840.10008.1.2.2", this.Image.PixelRepresentation != 0);
+                                                }
+                                                break;
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+
+                fs.Position = this.Image.PixelData;
+                if (fs.Position % 2 == 1)
+                    fs.Position++;
+
+                fs.Read(raw, 0, raw.Length);
             }
-            byte[] buffer = new byte[Image.Width * Image.Height * sampleSize];
-            using (FileStream stream = new FileStream(Image.SourceFile, FileMode.Open, FileAccess.Read, FileShare.Read))
-            {
-                stream.Position = Image.PixelData;
-                if (stream.Position % 2 == 1)
-                    stream.Position += 1;
-                stream.Read(buffer, 0, buffer.Length);
-            }
-            DecodeFrame(buffer, 0);
-            return buffer;
+
+            this.DecodeFrame(raw, 0);
+            return raw;
         }
+        #endregion
     }
 }

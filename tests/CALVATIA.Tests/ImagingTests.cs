@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Linq;
+using CALVATIA.DICOM3.Imaging;
+using Xunit;
+
+namespace CALVATIA.Tests
+{
+    public class ImagingTests
+    {
+        private static readonly ushort[] Mono = { 0, 1, 2, 3, 100, 200, 300, 4095, 4000, 2048, 7, 1000 };
+        private static readonly short[] Signed = { -2048, -1, 0, 1, 2047, -100, 5, 6, -7, 100, 300, -300 };
+
+        /// <summary>
+        /// A 4 x 3 image of the given samples, 16 bits allocated, 12 stored.
+        /// </summary>
+        private static string MonoDump(string samples, int signed) => $@"
+(0008,0016) UI =SecondaryCaptureImageStorage
+(0008,0018) UI [1.2.3.9]
+(0008,0060) CS [OT]
+(0020,000d) UI [1.2.3]
+(0020,000e) UI [1.2.3.4]
+(0020,0013) IS [3]
+(0028,0002) US 1
+(0028,0004) CS [MONOCHROME2]
+(0028,0010) US 3
+(0028,0011) US 4
+(0028,0100) US 16
+(0028,0101) US 12
+(0028,0102) US 11
+(0028,0103) US {signed}
+(0028,1050) DS [40\50]
+(0028,1051) DS [400\500]
+(7fe0,0010) OW {samples}
+";
+
+        private static string Hex(ushort[] values) => string.Join("\\", values.Select(v => v.ToString("x4")));
+
+        private static Image Decode(string file, out byte[][] frames)
+        {
+            Image image;
+            using (var stream = File.OpenRead(file)) image = ImageReader.Read(stream);
+            image.SourceFile = file;
+            frames = new PixelDataDecoder(image).DecodeFrames().ToArray();
+            return image;
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("dcmcrle")]
+        [InlineData("dcmcjpeg +el +sv 1")]
+        [InlineData("dcmcjpeg +el +sv 2")]
+        [InlineData("dcmcjpeg +el +sv 4")]
+        [InlineData("dcmcjpeg +el +sv 5")]
+        [InlineData("dcmcjpeg +el +sv 6")]
+        [InlineData("dcmcjpeg +el +sv 7")]
+        public void DecodesMonochromeFramesBitExact(string encoder)
+        {
+            using (var dcmtk = new Dcmtk())
+            {
+                var file = dcmtk.Dump("raw.dcm", MonoDump(Hex(Mono), 0), "+te");
+                if (encoder != "")
+                {
+                    var parts = encoder.Split(new[] { ' ' }, 2);
+                    var encoded = dcmtk.Path_("encoded.dcm");
+                    Dcmtk.Run(parts[0], (parts.Length > 1 ? parts[1] + " " : "") + $"\"{file}\" \"{encoded}\"");
+                    file = encoded;
+                }
+
+                byte[][] frames;
+                var image = Decode(file, out frames);
+
+                Assert.Equal(4, image.Width);
+                Assert.Equal(3, image.Height);
+                Assert.Equal(3, image.InstanceNumber);
+                Assert.Equal(new[] { 400, 500 }, image.WindowLevels.Select(w => w.Width));
+                Assert.Single(frames);
+                Assert.Equal(Mono.SelectMany(BitConverter.GetBytes), frames[0]);
+                Assert.Equal(4095, image.MaxValues[0]);
+                Assert.Equal(0, image.MinValues[0]);
+            }
+        }
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("dcmcjpeg +el +sv 7")]
+        public void DecodesSignedSamples(string encoder)
+        {
+            using (var dcmtk = new Dcmtk())
+            {
+                var file = dcmtk.Dump("raw.dcm", MonoDump(Hex(Signed.Select(v => (ushort)(v & 0x0fff)).ToArray()), 1), "+te");
+                if (encoder != "")
+                {
+                    var encoded = dcmtk.Path_("encoded.dcm");
+                    Dcmtk.Run("dcmcjpeg", $"+el +sv 7 \"{file}\" \"{encoded}\"");
+                    file = encoded;
+                }
+
+                byte[][] frames;
+                var image = Decode(file, out frames);
+
+                Assert.Equal(Signed.SelectMany(BitConverter.GetBytes), frames[0]);
+                Assert.Equal(2047, image.MaxValues[0]);
+                Assert.Equal(-2048, image.MinValues[0]);
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DecodesRgbFrames(bool rle)
+        {
+            var rgb = Enumerable.Range(0, 12 * 3).Select(i => (byte)(i * 7)).ToArray();
+            using (var dcmtk = new Dcmtk())
+            {
+                var dump = MonoDump("", 0).Replace("(0028,0002) US 1", "(0028,0002) US 3\n(0028,0006) US 0").Replace("MONOCHROME2", "RGB")
+                    .Replace("(0028,0100) US 16\n(0028,0101) US 12\n(0028,0102) US 11", "(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7")
+                    .Replace("(7fe0,0010) OW ", "(7fe0,0010) OB " + string.Join("\\", rgb.Select(b => b.ToString("x2"))));
+                var file = dcmtk.Dump("rgb.dcm", dump, "+te");
+                if (rle)
+                {
+                    Dcmtk.Run("dcmcrle", $"\"{file}\" \"{file}.rle\"");
+                    file += ".rle";
+                }
+
+                byte[][] frames;
+                var image = Decode(file, out frames);
+
+                Assert.Equal("RGB", image.PhotometricInterpretation);
+                Assert.Equal(rgb, frames[0]);
+            }
+        }
+    }
+}

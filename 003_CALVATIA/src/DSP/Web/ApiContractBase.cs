@@ -103,7 +103,7 @@ namespace CALVATIA.DSP.Web
                     Start(memberName);
                     action.Invoke();
                     sw.Stop();
-                    Environment.Add("Status", 200);
+                    if (!Environment.ContainsKey("Status")) Environment.Add("Status", 200);
                     Stop(false, sw.Elapsed.TotalMilliseconds, memberName);
                 }
                 catch (ReturnStatusCodeException)
@@ -132,7 +132,7 @@ namespace CALVATIA.DSP.Web
                     Start(memberName);
                     await action.Invoke();
                     sw.Stop();
-                    Environment.Add("Status", 200);
+                    if (!Environment.ContainsKey("Status")) Environment.Add("Status", 200);
                     Stop(false, sw.Elapsed.TotalMilliseconds, memberName);
                 }
                 catch (ReturnStatusCodeException)

@@ -49,7 +49,7 @@ namespace CALVATIA.DSP.Web
                 {
                     //Imports saved file(s)
                     var result = ApiHandler.Import(file.LocalFileName, file.Headers.ContentDisposition.FileName, SignedId, DBMethod.Upload);
-                    if (result.Status == ImportStatus.OK)
+                    if (result.Status == ImportStatus.Success)
                         File.Delete(file.LocalFileName);
                     else
                     {

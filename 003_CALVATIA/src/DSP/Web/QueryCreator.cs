@@ -60,7 +60,7 @@ namespace CALVATIA.DSP.Web
             if (value == null)
                 return null;
 
-            if (typeof(T) == typeof(int))
+            if (typeof(T) == typeof(int) || typeof(T) == typeof(int?))
             {
                 return new FieldQuery(name, SqlOperator.Equal, value, DbType.Int32, number);
             }
@@ -84,7 +84,7 @@ namespace CALVATIA.DSP.Web
                     if (parameter == null || parameter.Length < 2)
                         return null;
 
-                    if (name == "SeriesNumber" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Account" || name == "Status" || name == "Method")
+                    if (name == "SeriesNumber" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Status" || name == "Method")
                     {
                         int parameter1;
                         if (!int.TryParse(parameter[0], out parameter1))
@@ -103,7 +103,7 @@ namespace CALVATIA.DSP.Web
                 }
                 else
                 {
-                    if (name == "SeriesNumber" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Account" || name == "Status" || name == "Method")
+                    if (name == "SeriesNumber" || name == "InstanceNumber" || name == "No" || name == "Port" || name == "Provider" || name == "Status" || name == "Method")
                     {
                         int parameter;
                         if (!int.TryParse(valueString, out parameter))

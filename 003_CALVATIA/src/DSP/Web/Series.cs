@@ -39,16 +39,16 @@ namespace CALVATIA.DSP.Web
                 var queries = new List<QueryBase>();
                 queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.StudyInstanceUID), studyInstanceUID));
                 queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.SeriesInstanceUID), seriesInstanceUID));
-                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.SOPInstanceUID), sopInstanceUID));
-                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.PatientID), patientID));
+                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Instance.SOPInstanceUID), sopInstanceUID));
+                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Instance.PatientID), patientID));
                 queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.Modality), modality));
-                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.StudyID), studyID));
-                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.AccessionNumber), accessionNumber));
+                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Instance.StudyID), studyID));
+                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Instance.AccessionNumber), accessionNumber));
                 queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.BodypartExamined), bodypartExamined));
                 queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.SeriesDescription), seriesDescription));
                 queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.SeriesNumber), seriesNumber));
-                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.Sender), sender));
-                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Series.Method), method));
+                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Instance.Sender), sender));
+                queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.Instance.Method), method));
                 if (queries.Count == 0)
                     return new SearchedItems<Entities.Series>(new Entities.Series[] { }, 0, offset);
                 else

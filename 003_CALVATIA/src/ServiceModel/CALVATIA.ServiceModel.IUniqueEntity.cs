@@ -1,0 +1,14 @@
+namespace CALVATIA.ServiceModel
+{
+    /// <summary>
+    /// An entity with a key: the key property's name, its value, and a key read from text.
+    /// </summary>
+    public interface IUniqueEntity<T>
+    {
+        string KeyFeildName { get; }
+
+        T GetKey();
+
+        T ToKey(string value);
+    }
+}

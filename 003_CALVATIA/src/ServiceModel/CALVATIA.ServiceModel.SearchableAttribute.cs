@@ -1,0 +1,12 @@
+using System;
+
+namespace CALVATIA.ServiceModel
+{
+    /// <summary>
+    /// Marks a property as searchable; it has no members and only flags it.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property)]
+    public class SearchableAttribute : Attribute
+    {
+    }
+}

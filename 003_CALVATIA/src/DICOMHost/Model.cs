@@ -11,6 +11,7 @@ using CALVATIA.DSP;
 using CALVATIA.DSP.Entities;
 using CALVATIA.DSP.Web;
 using CALVATIA.ServiceModel;
+using Series = CALVATIA.DSP.Entities.Series;
 
 namespace DICOMHost
 {
@@ -70,7 +71,7 @@ namespace DICOMHost
             // result do not reach the stored account.
             if (SignedAccount.Id.Equals(id, StringComparison.OrdinalIgnoreCase))
             {
-                return new Account(SignedAccount.Id) { Authority = Authory.Admin, Name = SignedAccount.Id, Settings = SignedAccount.Settings };
+                return new Account(SignedAccount.Id) { Authority = Authory.Admin, Name = SignedAccount.Name, Settings = SignedAccount.Settings };
             }
             return null;
         }
@@ -80,7 +81,7 @@ namespace DICOMHost
         /// <returns>결과</returns>
         /// <param name="account">계정</param>
         /// <param name="password">로그인 시 사용될 암호. Null 일 경우 기존 암호를 유지합니다.</param> 
-        public bool UpdateAccount(Account account, string password)
+        public bool UpdateAccount(Account account, string password = null)
         {
             // Changing the password is refused. Only the name and settings of the built-in admin
             // account can be updated.
@@ -146,7 +147,7 @@ namespace DICOMHost
         {
             if (DIR == null)
                 return new Study[0] { };
-            return DIR.Studies.Where(x => x.AccessionNumber.Equals(number, StringComparison.OrdinalIgnoreCase)).OrderByDescending(x => x.StudyDate).ThenByDescending(x => x.StudyTime).Select(x => x.ToStudy()).ToArray();
+            return DIR.Studies.Where(x => string.Equals(x.AccessionNumber, number, StringComparison.OrdinalIgnoreCase)).OrderByDescending(x => x.StudyDate).ThenByDescending(x => x.StudyTime).Select(x => x.ToStudy()).ToArray();
         }
         /// <summary>
         /// 지정된 환자 ID로 조회된 학습을 불러옵니다.
@@ -157,7 +158,7 @@ namespace DICOMHost
         {
             if (DIR == null)
                 return new Study[0] { };
-            return DIR.Studies.Where(x => x.DIRPatient.PatientID.Equals(id, StringComparison.OrdinalIgnoreCase)).OrderByDescending(x => x.StudyDate).ThenByDescending(x => x.StudyTime).Select(x => x.ToStudy()).ToArray();
+            return DIR.Studies.Where(x => string.Equals(x.DIRPatient.PatientID, id, StringComparison.OrdinalIgnoreCase)).OrderByDescending(x => x.StudyDate).ThenByDescending(x => x.StudyTime).Select(x => x.ToStudy()).ToArray();
         }
         /// <summary>
         /// 지정된 조건으로 모든 학습을 검색합니다.
@@ -171,7 +172,64 @@ namespace DICOMHost
         {
             if (DIR == null)
                 return new SearchedItems<Study>(new Study[0] { }, 0, offset, 0);
-            return null;
+            // A study matches when any of its instances satisfies the query, ordered and paged
+            // like AllStudies.
+            var matches = DIR.Studies.Where(study => DIR.GetSeriesFromStudy(study.StudyInstanceUID).Any(series =>
+                DIR.GetImageFromSeries(series.SeriesInstanceUID).Any(image =>
+                {
+                    var instance = image.ToInstance(study, series);
+                    instance.StudyInstanceUID = study.StudyInstanceUID;
+                    return Matches(instance, query);
+                }))).ToArray();
+            var l = matches.OrderByDescending(x => x.StudyDate).ThenByDescending(x => x.StudyTime).Skip(offset).Take(limit).Select(x => x.ToStudy()).ToArray();
+            return new SearchedItems<Study>(l, matches.Length, offset, l.Length);
+        }
+
+        /// <summary>
+        /// Evaluates the query on one instance with the meaning its SQL has: a field that is null
+        /// or not an Instance property never matches, text compares ignoring case and LIKE takes
+        /// % and _.
+        /// </summary>
+        private static bool Matches(Instance instance, QueryBase query)
+        {
+            if (query is AndQuery)
+                return ((AndQuery)query).QueryList.All(q => Matches(instance, q));
+            if (query is OrQuery)
+                return ((OrQuery)query).QueryList.Count == 0 || ((OrQuery)query).QueryList.Any(q => Matches(instance, q));
+            var property = typeof(Instance).GetProperty(((FieldQueryBase)query).FieldName);
+            var value = property?.GetValue(instance);
+            if (query is IsNullQuery)
+                return property != null && (value == null) != ((IsNullQuery)query).IsNot;
+            if (value == null)
+                return false;
+            if (query is BetweenQuery)
+            {
+                var between = (BetweenQuery)query;
+                return (Compare(value, between.From, between.DbType) >= 0 && Compare(value, between.To, between.DbType) <= 0) != between.IsNot;
+            }
+            var field = (FieldQuery)query;
+            switch (field.SqlOperator)
+            {
+                case SqlOperator.NotEqual: return Compare(value, field.Value, field.DbType) != 0;
+                case SqlOperator.GreaterThan: return Compare(value, field.Value, field.DbType) > 0;
+                case SqlOperator.GreaterThanOrEqual: return Compare(value, field.Value, field.DbType) >= 0;
+                case SqlOperator.LessThan: return Compare(value, field.Value, field.DbType) < 0;
+                case SqlOperator.LessThanOrEqual: return Compare(value, field.Value, field.DbType) <= 0;
+                case SqlOperator.Like:
+                    var pattern = "^" + System.Text.RegularExpressions.Regex.Escape(field.Value.ToString()).Replace("%", ".*").Replace("_", ".") + "$";
+                    return System.Text.RegularExpressions.Regex.IsMatch(value.ToString(), pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
+                case SqlOperator.Flags:
+                    var flags = Convert.ToInt32(field.Value);
+                    return (Convert.ToInt32(value) & flags) == flags;
+                default: return Compare(value, field.Value, field.DbType) == 0;
+            }
+        }
+
+        private static int Compare(object value, object operand, System.Data.DbType dbType)
+        {
+            if (dbType == System.Data.DbType.Int32)
+                return Convert.ToInt64(value).CompareTo(Convert.ToInt64(operand));
+            return string.Compare(value.ToString(), operand?.ToString(), StringComparison.OrdinalIgnoreCase);
         }
         /// <summary>
         /// 지정된 고유 ID에 해당되는 Series를 불러옵니다.
@@ -517,7 +575,7 @@ namespace DICOMHost
             }
 
             // The first instance by instance number is the one used for the thumbnail.
-            var path = DIR.GetImageFromSeries(uid).OrderBy(x => x.InstanceNumber).FirstOrDefault();
+            var path = DIR.GetImageFromSeries(uid).OrderBy(x => x.InstanceNumber.ToInt32()).FirstOrDefault();
             if (path == null)
             {
                 return null;
@@ -604,7 +662,7 @@ namespace DICOMHost
             }
 
             var status = new ViewStatus(id);
-            status.Timestamp = DateTime.Now;
+            status.Timestamp = System.DateTime.Now;
             status.Account = account;
 
             if (ViewStatuses.TryAdd(id, status) == true)
@@ -625,7 +683,7 @@ namespace DICOMHost
                 return;
             }
             var status = new ViewStatus(id);
-            status.Timestamp = DateTime.Now;
+            status.Timestamp = System.DateTime.Now;
             status.Account = account;
 
             if (ViewStatuses.TryAdd(id, status) == true)
@@ -674,7 +732,7 @@ namespace DICOMHost
             {
                 return status;
             }
-            status.Timestamp = DateTime.Now;
+            status.Timestamp = System.DateTime.Now;
             return status;
         }
 
@@ -694,6 +752,94 @@ namespace DICOMHost
                 return GetTempId();
             }
         }
+
+        #endregion
+
+        #region Read-only medium
+
+        // The medium is read-only and has one built-in account, so what would change the store,
+        // or needs a database or a PACS, is refused with false, null, zero or nothing found.
+
+        public SearchedItems<Account> SearchAccounts(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<Account>(new Account[0] { }, 0, offset, 0); }
+        public bool AddAccount(Account account, string password) { return false; }
+        public bool DeleteAccount(string id) { return false; }
+
+        public ExportStatus FindExportStatus(string id) { return null; }
+        public ExportStatus Export(Instance[] instances, ExportRequest request) { return null; }
+        public bool CancelExport(string id) { return false; }
+
+        public StorageStatus FindStorageStatus(string id) { return null; }
+        public StorageStatus Storage(Instance[] instances, SendSetting setting) { return null; }
+        public bool CancelStorage(string id) { return false; }
+
+        public SearchedItems<Document> SearchDocuments(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<Document>(new Document[0] { }, 0, offset, 0); }
+        public Document[] FindDocumentsFromReport(int no, params OrderBy[] orderBys) { return new Document[0] { }; }
+        public Document FindDocument(Guid id) { return null; }
+        public Guid AddDocument(Document document) { return Guid.Empty; }
+        public bool UpdateDocument(Document document) { return false; }
+
+        public SearchedItems<Instance> SearchInstances(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<Instance>(new Instance[0] { }, 0, offset, 0); }
+        public Study UpdateInstance(string account, Instance instance) { return null; }
+        public void DeleteInstance(string account, string uid) { }
+        public ImportResult Import(string filePath, string fileName, string sender, DBMethod method) { return new ImportResult(ImportStatus.CouldNotSaveDB, fileName); }
+        public string GetImportStatusMessage(ImportStatus status) { return status.ToString(); }
+
+        public SearchedItems<Provider> SearchProviders(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<Provider>(new Provider[0] { }, 0, offset, 0); }
+        public Provider[] AllProviders(params OrderBy[] orderBys) { return new Provider[0] { }; }
+        public Provider FindProvider(int no) { return null; }
+        public Provider[] FindProviderFromPort(int port) { return new Provider[0] { }; }
+        public int AddProvider(Provider provider) { return 0; }
+        public bool UpdateProvider(Provider provider) { return false; }
+        public bool DeleteProvider(int no) { return false; }
+
+        public SearchedItems<Report> AllReports(int offset, int limit, params OrderBy[] orderBys) { return new SearchedItems<Report>(new Report[0] { }, 0, offset, 0); }
+        public SearchedItems<Report> SearchReports(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<Report>(new Report[0] { }, 0, offset, 0); }
+        public Report FindReport(int no) { return null; }
+        public Report[] FindReportsFromStudy(string uid) { return new Report[0] { }; }
+        public int AddReport(Report report) { return 0; }
+        public bool UpdateReport(Report report) { return false; }
+
+        public SearchedItems<SendSetting> SearchSendSettings(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<SendSetting>(new SendSetting[0] { }, 0, offset, 0); }
+        public SendSetting[] AllSendSettings(params OrderBy[] orderBys) { return new SendSetting[0] { }; }
+        public SendSetting FindSendSetting(int no) { return null; }
+        public SendSetting[] FindSendSettingsFromAccount(string id, params OrderBy[] orderBys) { return new SendSetting[0] { }; }
+        public int AddSendSetting(SendSetting setting) { return 0; }
+        public bool UpdateSendSetting(SendSetting setting) { return false; }
+        public bool DeleteSendSetting(int no) { return false; }
+
+        public SearchedItems<Series> SearchSeries(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<Series>(new Series[0] { }, 0, offset, 0); }
+        public Study UpdateSeries(string account, Series series) { return null; }
+        public void DeleteSeries(string account, string uid) { }
+
+        public ServerStatus GetServerStatus() { return null; }
+        public string[] GetErrorMessages() { return new string[0]; }
+
+        public Study UpdateStudy(string account, Study study) { return null; }
+        public bool UpdateStudyStatus(Study study) { return false; }
+        public void DeleteStudy(string account, string uid) { }
+
+        public SearchedItems<TemplateFolder> SearchTemplateFolders(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<TemplateFolder>(new TemplateFolder[0] { }, 0, offset, 0); }
+        public TemplateFolder[] FindTemplateFoldersFromParent(string account, int parent, params OrderBy[] orderBys) { return new TemplateFolder[0] { }; }
+        public TemplateFolder FindTemplateFolder(int no) { return null; }
+        public int AddTemplateFolder(TemplateFolder folder) { return 0; }
+        public bool UpdateTemplateFolder(TemplateFolder folder) { return false; }
+        public bool DeleteTemplateFolder(int no) { return false; }
+
+        public SearchedItems<TemplateItem> SearchTemplateItems(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<TemplateItem>(new TemplateItem[0] { }, 0, offset, 0); }
+        public TemplateItem[] FindTemplateItemsFromParent(string account, int parent, params OrderBy[] orderBys) { return new TemplateItem[0] { }; }
+        public TemplateItem FindTemplateItem(int no) { return null; }
+        public int AddTemplateItem(TemplateItem item) { return 0; }
+        public bool UpdateTemplateItem(TemplateItem item) { return false; }
+        public bool DeleteTemplateItem(int no) { return false; }
+
+        public SearchedItems<User> SearchUsers(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<User>(new User[0] { }, 0, offset, 0); }
+        public User[] AllUsers(params OrderBy[] orderBys) { return new User[0] { }; }
+        public User FindUser(int no) { return null; }
+        public User[] FindUsersFromProvider(int provider, params OrderBy[] orderBys) { return new User[0] { }; }
+        public User[] FindUsersFromAETitle(int provider, ApplicationEntity aeTitle) { return new User[0] { }; }
+        public int AddUser(User user) { return 0; }
+        public bool UpdateUser(User user) { return false; }
+        public bool DeleteUser(int no) { return false; }
 
         #endregion
     }

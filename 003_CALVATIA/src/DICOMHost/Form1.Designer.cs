@@ -29,7 +29,6 @@ namespace DICOMHost
 			this.linkLabel1.TabIndex = 0;
 			this.linkLabel1.TabStop = true;
 			this.linkLabel1.Text = "Loading...";
-			this.linkLabel1.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
 			this.linkLabel1.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel1_LinkClicked);
 			// 
 			// Form1

@@ -130,5 +130,66 @@ namespace CALVATIA.Tests
                 Assert.Equal(rgb, frames[0]);
             }
         }
+
+        [Fact]
+        public void DecodesJpeg2000Frames()
+        {
+            using (var dcmtk = new Dcmtk())
+            {
+                var pgm = dcmtk.Path_("m.pgm");
+                File.WriteAllBytes(pgm, System.Text.Encoding.ASCII.GetBytes("P5\n4 3\n4095\n").Concat(Mono.SelectMany(v => new[] { (byte)(v >> 8), (byte)v })).ToArray());
+                var ppm = dcmtk.Path_("c.ppm");
+                var rgb = Enumerable.Range(0, 36).Select(i => (byte)(i * 7)).ToArray();
+                File.WriteAllBytes(ppm, System.Text.Encoding.ASCII.GetBytes("P6\n4 3\n255\n").Concat(rgb).ToArray());
+                Dcmtk.Run("opj_compress", $"-i \"{pgm}\" -o \"{dcmtk.Path_("m.j2k")}\" -n 1");
+                Dcmtk.Run("opj_compress", $"-i \"{ppm}\" -o \"{dcmtk.Path_("c.j2k")}\" -n 1");
+                var encapsulated = "(7fe0,0010) OB (PixelSequence)\n  (fffe,e000) pi (no value available)\n  (fffe,e000) pi ={0}\n(fffe,e0dd) na (SequenceDelimitationItem)\n";
+
+                byte[][] frames;
+                var mono = MonoDump("", 0).Replace("(7fe0,0010) OW \n", string.Format(encapsulated, dcmtk.Path_("m.j2k")));
+                var image = Decode(dcmtk.Dump("m.dcm", "(0002,0010) UI =JPEG2000LosslessOnly\n" + mono, "+t="), out frames);
+                Assert.Equal(Mono.SelectMany(BitConverter.GetBytes), frames[0]);
+                Assert.Equal(4095, image.MaxValues[0]);
+
+                var color = MonoDump("", 0).Replace("(0028,0002) US 1", "(0028,0002) US 3\n(0028,0006) US 0").Replace("MONOCHROME2", "RGB")
+                    .Replace("(0028,0100) US 16\n(0028,0101) US 12\n(0028,0102) US 11", "(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7")
+                    .Replace("(7fe0,0010) OW \n", string.Format(encapsulated, dcmtk.Path_("c.j2k")));
+                Decode(dcmtk.Dump("c.dcm", "(0002,0010) UI =JPEG2000LosslessOnly\n" + color, "+t="), out frames);
+                Assert.Equal(rgb, frames[0]);
+            }
+        }
+
+        [Fact]
+        public void DecodesEightBitPaletteAndJpegBaseline()
+        {
+            var gray = Enumerable.Range(0, 64).Select(i => (byte)(i * 4)).ToArray();
+            using (var dcmtk = new Dcmtk())
+            {
+                var dump = MonoDump("", 0).Replace("(0028,0010) US 3\n(0028,0011) US 4", "(0028,0010) US 8\n(0028,0011) US 8")
+                    .Replace("(0028,0100) US 16\n(0028,0101) US 12\n(0028,0102) US 11", "(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7")
+                    .Replace("(7fe0,0010) OW ", "(7fe0,0010) OB " + string.Join("\\", gray.Select(b => b.ToString("x2"))));
+                var file = dcmtk.Dump("gray.dcm", dump, "+te");
+                byte[][] frames;
+                Decode(file, out frames);
+                Assert.Equal(gray, frames[0]);
+
+                Dcmtk.Run("dcmcjpeg", $"+eb \"{file}\" \"{file}.jpg.dcm\"");
+                Decode(file + ".jpg.dcm", out frames);
+                Assert.Equal(gray.Length, frames[0].Length);
+                Assert.True(gray.Zip(frames[0], (a, b) => Math.Abs(a - b)).Average() < 4);
+
+                var lut = string.Join("\\", Enumerable.Range(0, 256).Select(i => (i * 256).ToString("x4")));
+                var palette = dump.Replace("MONOCHROME2", "PALETTE COLOR") + $@"
+(0028,1101) US 256\0\16
+(0028,1102) US 256\0\16
+(0028,1103) US 256\0\16
+(0028,1201) OW {lut}
+(0028,1202) OW {lut}
+(0028,1203) OW {lut}
+";
+                Decode(dcmtk.Dump("palette.dcm", palette, "+te"), out frames);
+                Assert.Equal(gray.SelectMany(g => new[] { g, g, g }), frames[0]);
+            }
+        }
     }
 }

@@ -32,7 +32,7 @@ namespace CALVATIA.Tests
 
     public class HostTests : IClassFixture<MediumFixture>
     {
-        private const string Account = "sonicdicom_media_guest";
+        private static readonly string Account = new DICOMHost.Model(".").AllAccounts()[0].Id;
         private readonly Host _host;
 
         public HostTests(MediumFixture medium)
@@ -141,7 +141,7 @@ namespace CALVATIA.Tests
         [Fact]
         public void ScansAFolderWithoutDicomdirAndClearsTheTempFolderAtStart()
         {
-            var stale = Path.Combine(Path.GetTempPath(), "DICOM", "sonicdicom_media_guest", "stale");
+            var stale = Path.Combine(new DICOMHost.Model(".").GetTempFolder(), "stale");
             Directory.CreateDirectory(stale);
             using (var dcmtk = new Dcmtk())
             {

@@ -160,7 +160,7 @@ namespace CALVATIA.Tests
         }
 
         [Fact]
-        public void DecodesEightBitPaletteAndJpegBaseline()
+        public void DecodesEightBitPaletteAndJpeg()
         {
             var gray = Enumerable.Range(0, 64).Select(i => (byte)(i * 4)).ToArray();
             using (var dcmtk = new Dcmtk())
@@ -177,6 +177,9 @@ namespace CALVATIA.Tests
                 Decode(file + ".jpg.dcm", out frames);
                 Assert.Equal(gray.Length, frames[0].Length);
                 Assert.True(gray.Zip(frames[0], (a, b) => Math.Abs(a - b)).Average() < 4);
+                Dcmtk.Run("dcmcjpeg", $"+el +sv 5 \"{file}\" \"{file}.ll.dcm\"");
+                Decode(file + ".ll.dcm", out frames);
+                Assert.Equal(gray, frames[0]);
 
                 var lut = string.Join("\\", Enumerable.Range(0, 256).Select(i => (i * 256).ToString("x4")));
                 var palette = dump.Replace("MONOCHROME2", "PALETTE COLOR") + $@"

@@ -81,12 +81,28 @@ namespace CALVATIA.Tests
             var instances = _host.Json("api/Instances/FromSeries?uid=1.2.3.4.5");
             Assert.Equal(new[] { 1, 10 }, instances.Select(i => (int)i["InstanceNumber"]).ToArray());
             Assert.All(instances, i => Assert.Equal(1, (int)i["NumberOfFrames"]));
+            Assert.All(instances, i => Assert.Equal("1.2.3.4", (string)i["StudyInstanceUID"]));
 
             var tags = _host.Json("api/Instances/MetaData?uid=1.2.3.4.5.1");
             Assert.Equal("DOE^JOHN", (string)tags.Single(t => (string)t["TagName"] == "PATIENT NAME")["Value"]);
             var sequence = tags.Single(t => (int)t["GroupNumber"] == 0x40 && (int)t["ElementNumber"] == 0x275);
             Assert.Equal("CODE1", (string)sequence["Elements"][0]["Elements"][0]["Value"]);
             Assert.Equal(404, _host.Status("GET", "api/Instances/MetaData?uid=9.9"));
+        }
+
+        [Fact]
+        public void SearchesSeriesInstancesAndAccounts()
+        {
+            var series = _host.Json("api/Series/Search?offset=0&limit=10&patientID=PID002");
+            Assert.Equal(new[] { "1.2.9.1" }, Uids(series["Items"], "SeriesInstanceUID"));
+            Assert.Equal(0, (int)_host.Json("api/Series/Search?offset=0&limit=10&modality=MR")["Count"]);
+
+            var instances = _host.Json("api/Instances/Search?offset=0&limit=10&patientID=pid001");
+            Assert.Equal(new[] { 1, 10 }, instances["Items"].Select(i => (int)i["InstanceNumber"]).ToArray());
+            Assert.Equal(0, (int)_host.Json("api/Instances/Search?offset=0&limit=10&patientID=PID404")["Count"]);
+
+            Assert.Equal(new[] { Account }, Uids(_host.Json("api/Accounts/Search?offset=0&limit=10&id=" + Account)["Items"], "Id"));
+            Assert.Equal(0, (int)_host.Json("api/Accounts/Search?offset=0&limit=10&id=nobody")["Count"]);
         }
 
         [Fact]

@@ -95,7 +95,7 @@ namespace DICOMHost
 			entity.ImageType = value.ImageType;
 			entity.SeriesInstanceUID = value.SeriesInstanceUID;
 			entity.InstanceNumber = value.InstanceNumber.ToInt32();
-			entity.SeriesInstanceUID = value.SeriesInstanceUID;
+			entity.StudyInstanceUID = study.StudyInstanceUID;
 
 
 

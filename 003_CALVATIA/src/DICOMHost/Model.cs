@@ -174,30 +174,33 @@ namespace DICOMHost
                 return new SearchedItems<Study>(new Study[0] { }, 0, offset, 0);
             // A study matches when any of its instances satisfies the query, ordered and paged
             // like AllStudies.
-            var matches = DIR.Studies.Where(study => DIR.GetSeriesFromStudy(study.StudyInstanceUID).Any(series =>
-                DIR.GetImageFromSeries(series.SeriesInstanceUID).Any(image =>
-                {
-                    var instance = image.ToInstance(study, series);
-                    instance.StudyInstanceUID = study.StudyInstanceUID;
-                    return Matches(instance, query);
-                }))).ToArray();
+            var matches = DIR.Studies.Where(study => MediumInstances(study).Any(x => Matches(x.Item2, query))).ToArray();
             var l = matches.OrderByDescending(x => x.StudyDate).ThenByDescending(x => x.StudyTime).Skip(offset).Take(limit).Select(x => x.ToStudy()).ToArray();
             return new SearchedItems<Study>(l, matches.Length, offset, l.Length);
         }
 
         /// <summary>
-        /// Evaluates the query on one instance with the meaning its SQL has: a field that is null
-        /// or not an Instance property never matches, text compares ignoring case and LIKE takes
-        /// % and _.
+        /// Each instance of the study on the medium with the series that holds it.
         /// </summary>
-        private static bool Matches(Instance instance, QueryBase query)
+        private System.Collections.Generic.IEnumerable<Tuple<DIRSeries, Instance>> MediumInstances(DIRStudy study)
+        {
+            return DIR.GetSeriesFromStudy(study.StudyInstanceUID).SelectMany(series =>
+                DIR.GetImageFromSeries(series.SeriesInstanceUID).Select(image => Tuple.Create(series, image.ToInstance(study, series))));
+        }
+
+        /// <summary>
+        /// Evaluates the query on one item with the meaning its SQL has: a field that is null or
+        /// not a property of the item's type never matches, text compares ignoring case and LIKE
+        /// takes % and _.
+        /// </summary>
+        private static bool Matches(object item, QueryBase query)
         {
             if (query is AndQuery)
-                return ((AndQuery)query).QueryList.All(q => Matches(instance, q));
+                return ((AndQuery)query).QueryList.All(q => Matches(item, q));
             if (query is OrQuery)
-                return ((OrQuery)query).QueryList.Count == 0 || ((OrQuery)query).QueryList.Any(q => Matches(instance, q));
-            var property = typeof(Instance).GetProperty(((FieldQueryBase)query).FieldName);
-            var value = property?.GetValue(instance);
+                return ((OrQuery)query).QueryList.Count == 0 || ((OrQuery)query).QueryList.Any(q => Matches(item, q));
+            var property = item.GetType().GetProperty(((FieldQueryBase)query).FieldName);
+            var value = property?.GetValue(item);
             if (query is IsNullQuery)
                 return property != null && (value == null) != ((IsNullQuery)query).IsNot;
             if (value == null)
@@ -231,6 +234,40 @@ namespace DICOMHost
                 return Convert.ToInt64(value).CompareTo(Convert.ToInt64(operand));
             return string.Compare(value.ToString(), operand?.ToString(), StringComparison.OrdinalIgnoreCase);
         }
+        /// <summary>
+        /// The series that hold an instance satisfying the query, ordered like FindSeriesFromStudy.
+        /// </summary>
+        public SearchedItems<Series> SearchSeries(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
+        {
+            if (DIR == null)
+                return new SearchedItems<Series>(new Series[0] { }, 0, offset, 0);
+            var matches = DIR.Studies.SelectMany(MediumInstances).Where(x => Matches(x.Item2, query)).Select(x => x.Item1).Distinct().ToArray();
+            var l = matches.OrderBy(s => s.SeriesDate).ThenBy(s => s.SeriesTime).ThenBy(s => s.SeriesNumber.ToInt32()).Skip(offset).Take(limit).Select(s => s.ToSeries()).ToArray();
+            return new SearchedItems<Series>(l, matches.Length, offset, l.Length);
+        }
+
+        /// <summary>
+        /// The instances of the medium satisfying the query, ordered by instance number.
+        /// </summary>
+        public SearchedItems<Instance> SearchInstances(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
+        {
+            if (DIR == null)
+                return new SearchedItems<Instance>(new Instance[0] { }, 0, offset, 0);
+            var matches = DIR.Studies.SelectMany(MediumInstances).Select(x => x.Item2).Where(x => Matches(x, query)).ToArray();
+            var l = matches.OrderBy(x => x.InstanceNumber).Skip(offset).Take(limit).ToArray();
+            return new SearchedItems<Instance>(l, matches.Length, offset, l.Length);
+        }
+
+        /// <summary>
+        /// The accounts of AllAccounts satisfying the query, in its order.
+        /// </summary>
+        public SearchedItems<Account> SearchAccounts(int offset, int limit, QueryBase query, params OrderBy[] orderBys)
+        {
+            var matches = AllAccounts().Where(x => Matches(x, query)).ToArray();
+            var l = matches.Skip(offset).Take(limit).ToArray();
+            return new SearchedItems<Account>(l, matches.Length, offset, l.Length);
+        }
+
         /// <summary>
         /// 지정된 고유 ID에 해당되는 Series를 불러옵니다.
         /// </summary>
@@ -760,7 +797,6 @@ namespace DICOMHost
         // The medium is read-only and has one built-in account, so what would change the store,
         // or needs a database or a PACS, is refused with false, null, zero or nothing found.
 
-        public SearchedItems<Account> SearchAccounts(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<Account>(new Account[0] { }, 0, offset, 0); }
         public bool AddAccount(Account account, string password) { return false; }
         public bool DeleteAccount(string id) { return false; }
 
@@ -778,7 +814,6 @@ namespace DICOMHost
         public Guid AddDocument(Document document) { return Guid.Empty; }
         public bool UpdateDocument(Document document) { return false; }
 
-        public SearchedItems<Instance> SearchInstances(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<Instance>(new Instance[0] { }, 0, offset, 0); }
         public Study UpdateInstance(string account, Instance instance) { return null; }
         public void DeleteInstance(string account, string uid) { }
         public ImportResult Import(string filePath, string fileName, string sender, DBMethod method) { return new ImportResult(ImportStatus.CouldNotSaveDB, fileName); }
@@ -807,7 +842,6 @@ namespace DICOMHost
         public bool UpdateSendSetting(SendSetting setting) { return false; }
         public bool DeleteSendSetting(int no) { return false; }
 
-        public SearchedItems<Series> SearchSeries(int offset, int limit, QueryBase query, params OrderBy[] orderBys) { return new SearchedItems<Series>(new Series[0] { }, 0, offset, 0); }
         public Study UpdateSeries(string account, Series series) { return null; }
         public void DeleteSeries(string account, string uid) { }
 

@@ -34,10 +34,12 @@ namespace CALVATIA.Tests
     {
         private static readonly string Account = new DICOMHost.Model(".").AllAccounts()[0].Id;
         private readonly Host _host;
+        private readonly string _folder;
 
         public HostTests(MediumFixture medium)
         {
             _host = medium.Host;
+            _folder = medium.Dcmtk.Folder;
         }
 
         private static string[] Uids(JToken items, string name) => items.Select(i => (string)i[name]).OrderBy(s => s).ToArray();
@@ -121,6 +123,18 @@ namespace CALVATIA.Tests
             Assert.Equal(4094, (int)info["WindowLevels"][0]["Width"]);
             Assert.Equal(3071.0, (double)_host.Json($"api/Images/Pixel?id={id}&uid=1.2.3.4.5.1&x=1&y=1"));
             Assert.Equal(400, _host.Status("GET", $"api/Images/Pixel?id={id}&uid=1.2.3.4.5.1&x=1"));
+            Assert.Equal(404, _host.Status("GET", $"api/Images/Info?id={id}&uid=9.9"));
+        }
+
+        [Fact]
+        public void DecodingAnInstanceAgainKeepsOnlyItsFrameFiles()
+        {
+            var model = new DICOMHost.Model(_folder) { DIR = CALVATIA.DICOM3.IO.DIRReader.Read(Path.Combine(_folder, "DICOMDIR")) };
+            var status = model.View(Account);
+            Assert.NotNull(model.GetImage(Account, status.Id, "1.2.3.4.5.1"));
+            status.Images.Clear();
+            Assert.NotNull(model.GetImage(Account, status.Id, "1.2.3.4.5.1"));
+            Assert.Equal(new[] { "0" }, Directory.GetFiles(Path.Combine(model.GetTempFolder(), status.Id, "1.2.3.4.5.1")).Select(Path.GetFileName));
         }
 
         [Fact]

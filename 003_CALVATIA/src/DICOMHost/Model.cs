@@ -398,6 +398,10 @@ namespace DICOMHost
             }
 
             image = ToImage(DIR.GetImage(uid));
+            if (image == null)
+            {
+                return null;
+            }
             image.TempFolder = folder;
 
             if (Directory.Exists(folder) == false)
@@ -417,12 +421,19 @@ namespace DICOMHost
                     stream.Write(bytes, 0, bytes.Length);
                 }
                 var filePath = Path.Combine(folder, index.ToString());
-                // When a frame file with this index already exists, it is kept and the new copy is
-                // not moved over it.
-                if (!File.Exists(filePath))
+                // When a frame file with this index already exists, or another decode of the same
+                // instance moves its copy there first, it is kept and the new copy is deleted.
+                try
                 {
-                    File.Move(tempPath, filePath);
+                    if (!File.Exists(filePath))
+                    {
+                        File.Move(tempPath, filePath);
+                    }
                 }
+                catch (IOException) when (File.Exists(filePath))
+                {
+                }
+                File.Delete(tempPath);
             });
 
             // MIN/MAX Values는 Decoding 시에 추출됨.
@@ -549,7 +560,7 @@ namespace DICOMHost
 
         private CALVATIA.DICOM3.Imaging.Image ToImage(DIRImage image)
         {
-            var file = GetFile(image);
+            var file = image == null ? null : GetFile(image);
             if (string.IsNullOrEmpty(file))
             {
                 return null;

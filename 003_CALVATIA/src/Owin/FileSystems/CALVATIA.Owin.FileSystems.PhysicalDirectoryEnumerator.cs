@@ -15,9 +15,9 @@ namespace CALVATIA.Owin.FileSystems
         protected PhysicalDirectoryEnumerator() { }
         public PhysicalDirectoryEnumerator(string directoryPath)
         {
-            // Null becomes an empty path; lowercasing lets the root be compared with lowercased
-            // FullName values below.
-            DirectoryPath = (directoryPath ?? "").ToLower();
+            // Null becomes an empty path; a root is made full and loses a trailing separator, and
+            // lowercasing lets it be compared with lowercased FullName values below.
+            DirectoryPath = (string.IsNullOrEmpty(directoryPath) ? "" : Path.GetFullPath(Path.Combine(directoryPath, "."))).ToLower();
             DirectoryPathLength = DirectoryPath.Length;
         }
         public string DirectoryPath { get; }

@@ -16,11 +16,13 @@ namespace CALVATIA.Owin.FileSystems
 
         public ZipEnumerator(Stream stream)
         {
-            var length = stream.Length;
-            Data = new byte[length];
-            // A single Read call may return fewer bytes than requested; the rest of Data then
-            // stays zero.
-            stream.Read(Data, 0, (int)length);
+            // The stream is read to its end, so partial reads and streams that cannot seek give
+            // the whole archive.
+            using (var memory = new MemoryStream())
+            {
+                stream.CopyTo(memory);
+                Data = memory.ToArray();
+            }
         }
 
         public ZipEnumerator(string filePath)
@@ -46,12 +48,12 @@ namespace CALVATIA.Owin.FileSystems
                     if (!string.IsNullOrEmpty(directoryName))
                     {
                         // Parent of the folder becomes its subpath, with root "/" when it has
-                        // none, e.g. "a\b" gives subpath "a" and name "b".
+                        // none, e.g. "a\b" gives subpath "/a" and name "b".
                         subpath = Path.GetDirectoryName(directoryName);
                         if (string.IsNullOrEmpty(subpath))
                             subpath = "/";
 
-                        subpath = subpath.Replace('\\', '/');
+                        subpath = "/" + subpath.Replace('\\', '/').TrimStart('/');
                         var name = Path.GetFileName(directoryName).Replace('\\', '/');
                         if (!directories.Contains(directoryName))
                         {
@@ -70,8 +72,9 @@ namespace CALVATIA.Owin.FileSystems
                         fileName = fileName.Substring(i = i + 1);
                     }
 
-                    // Thumbs.db entries are dropped from the output.
-                    if (fileName == "thumbs.db")
+                    // Thumbs.db entries and folder entries, whose names end with "/", are dropped
+                    // from the output.
+                    if (fileName == "thumbs.db" || fileName.Length == 0)
                         continue;
 
                     using (var ms = entry.Open())

@@ -527,13 +527,13 @@ namespace CALVATIA.ServiceModel
                     if (!info.PropertyType.IsValueType && info.PropertyType != typeof(string) && !info.PropertyType.IsEnum)
                     {
                         // A reference-typed property that is a unique entity is stored as its key
-                        // value in a column named after the property. Other reference types are
-                        // never inserted.
+                        // value, or NULL when it is left empty, in a column named after the
+                        // property. Other reference types are never inserted.
                         Type genericArgType = info.PropertyType.GetIUniqueEntityGenericArgument();
                         if (genericArgType != null)
                         {
                             names.Add(info.Name);
-                            value = info.PropertyType.GetProperty(KeyName).GetValue( value, null );
+                            value = value == null ? null : info.PropertyType.GetProperty(KeyName).GetValue( value, null );
                             cmd.Parameters.Add(cmd.CreateParameter(info.Name, genericArgType.ToDbType(), value));
                         }
                         continue;
@@ -584,7 +584,7 @@ namespace CALVATIA.ServiceModel
                         if (genericArgType != null)
                         {
                             names.Add(info.Name);
-                            value = info.PropertyType.GetProperty(KeyName).GetValue(value, null);
+                            value = value == null ? null : info.PropertyType.GetProperty(KeyName).GetValue(value, null);
                             cmd.Parameters.Add(cmd.CreateParameter(info.Name, genericArgType.ToDbType(), value));
                         }
                         continue;

@@ -50,9 +50,7 @@ namespace CALVATIA.ServiceModel
 		}
 		public override IEnumerable<QueryParameter> GetParameters()
 		{
-			// This reads _list directly, not QueryList, so it can see null when the protected
-			// constructor was used.
-			foreach(var query in _list)
+			foreach(var query in QueryList)
 				foreach(var parameter in query.GetParameters())
 					yield return parameter;
 		}
@@ -95,7 +93,7 @@ namespace CALVATIA.ServiceModel
 
 		public override IEnumerable<QueryParameter> GetParameters()
 		{
-			foreach(var query in _list)
+			foreach(var query in QueryList)
 				foreach(var parameter in query.GetParameters())
 					yield return parameter;
 		}

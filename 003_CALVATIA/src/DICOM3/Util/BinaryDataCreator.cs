@@ -137,7 +137,8 @@ namespace CALVATIA.DICOM3.Util
 
             for (int i = 0; i < values.Length; i++)
             {
-                // A null entry writes no bytes of its own.
+                // A null entry writes no bytes of its own, only its separator, so it stays an
+                // empty value.
                 if (values[i] != null)
                 {
                     // 0x5C is the backslash separator. It is added before every written value
@@ -188,6 +189,10 @@ namespace CALVATIA.DICOM3.Util
                     // Encoding happens per value after all checks pass. A failing value throws
                     // before its bytes are added, and no partial array is returned.
                     bin.AddRange(TextEncoding.GetBytes(encoding, value));
+                }
+                else if (i > 0)
+                {
+                    bin.Add(0x5c);
                 }
             }
 

@@ -22,6 +22,7 @@ namespace CALVATIA.DICOM3.Net.IO
         {
             byte[] header = this.ReadBytes(6);
             uint length = BigEndianBitConverter.ToUInt32(header, 2);
+            if (length > int.MaxValue) throw new InvalidDataException("PDU length");
             byte[] data = this.ReadBytes((int)length);
 
             switch ((PDUType)header[0])

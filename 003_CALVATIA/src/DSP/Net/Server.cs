@@ -69,8 +69,7 @@ namespace CALVATIA.DSP.Net
         IDICOMApiHandlerCreator Creator { get; }
         /// <summary>
         /// A second call does nothing while the server is active or while a listener exists; after
-        /// Stop, TcpListener is null but the object is already disposed, so Dispose will not run a
-        /// second time.
+        /// Stop, TcpListener is null and Start opens a new listener, which the next Stop releases.
         /// </summary>
         public void Start()
         {
@@ -79,6 +78,7 @@ namespace CALVATIA.DSP.Net
                 return;
             }
             Active = true;
+            _disposedValue = false;
             TcpListener = new TcpListener(IPAddress.Any, Port);
             // Buffer sizes of 16384 bytes are set on the listening socket before Start, and the
             // backlog allows up to 1024 connections waiting to be accepted.
@@ -122,7 +122,18 @@ namespace CALVATIA.DSP.Net
             // EndAcceptSocket runs before Begin is called again, so only one accept is pending at
             // any time; the next accept is posted right away so the next caller is not held up
             // while this connection is served.
-            var socket = TcpListener.EndAcceptSocket(ar);
+            Socket socket;
+            try
+            {
+                socket = TcpListener.EndAcceptSocket(ar);
+            }
+            catch (Exception)
+            {
+                // A failed accept, or a Stop that came after the check above, ends only this
+                // accept; Begin posts the next one while the server is still active.
+                Begin();
+                return;
+            }
             // The callback stays on this thread until the association ends, because scp.Read below
             // blocks; each connection therefore keeps one thread busy for as long as it lasts.
             Begin();
@@ -925,8 +936,8 @@ namespace CALVATIA.DSP.Net
             return null;
         }
         /// <summary>
-        /// Stop disposes the server, so it cannot be started again afterwards; Start returns early
-        /// only while a listener exists.
+        /// Stop disposes the listener; Start may open a new one afterwards, and returns early only
+        /// while a listener exists.
         /// </summary>
         public virtual void Stop()
         {

@@ -224,7 +224,7 @@ namespace CALVATIA.DSP.Web
             var stream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
             {
                 var body = (Stream)Environment["owin.ResponseBody"];
-                return stream.CopyToAsync(body).ContinueWith(t => stream.Close());
+                return stream.CopyToAsync(body).ContinueWith(t => { stream.Close(); t.GetAwaiter().GetResult(); });
             }
         }
 
@@ -235,7 +235,7 @@ namespace CALVATIA.DSP.Web
             headers["Content-Length"] = new[] { stream.Length.ToString() };
             {
                 var body = (Stream)Environment["owin.ResponseBody"];
-                return stream.CopyToAsync(body).ContinueWith(t => stream.Close());
+                return stream.CopyToAsync(body).ContinueWith(t => { stream.Close(); t.GetAwaiter().GetResult(); });
             }
         }
     }

@@ -25,6 +25,10 @@ namespace CALVATIA.DSP.Web
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
                 }
+                if (status.Account.ToLower() != SignedId.ToLower())
+                {
+                    throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+                }
                 return status;
             });
         }
@@ -60,7 +64,7 @@ namespace CALVATIA.DSP.Web
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 }
-                var d = ipAddress.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                var d = ipAddress.Split(new[] { '.' }, StringSplitOptions.None);
                 if (d.Length != 4)
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -135,9 +139,14 @@ namespace CALVATIA.DSP.Web
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 }
-                if (ApiHandler.FindStorageStatus(id.ToLower()) == null)
+                var status = ApiHandler.FindStorageStatus(id.ToLower());
+                if (status == null)
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
+                }
+                if (status.Account.ToLower() != SignedId.ToLower())
+                {
+                    throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 }
                 if (!ApiHandler.CancelStorage(id))
                 {

@@ -23,7 +23,7 @@ namespace CALVATIA.DSP.Web
 
                 //Header check
                 var header = Environment["owin.RequestHeaders"] as IDictionary<string, string[]>;
-                if (header["Content-Type"] == null || header["Content-Type"].Length == 0 || !header["Content-Type"][0].ToLower().Contains("multipart/form-data"))
+                if (!header.ContainsKey("Content-Type") || header["Content-Type"] == null || header["Content-Type"].Length == 0 || !header["Content-Type"][0].ToLower().Contains("multipart/form-data"))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
                 //get stream

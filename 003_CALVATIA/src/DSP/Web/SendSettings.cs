@@ -124,7 +124,7 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 if (!ApplicationEntity.TryParse(callingAETitle, out ae))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
-                var hosts = ipAddress.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                var hosts = ipAddress.Split(new[] { '.' }, StringSplitOptions.None);
                 if (hosts.Length != 4)
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 uint octetLong = 0;
@@ -196,7 +196,7 @@ namespace CALVATIA.DSP.Web
                 }
                 if (!string.IsNullOrEmpty(ipAddress))
                 {
-                    var hosts = ipAddress.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                    var hosts = ipAddress.Split(new[] { '.' }, StringSplitOptions.None);
                     if (hosts.Length != 4)
                         throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                     uint octetLong = 0;

@@ -143,6 +143,9 @@ namespace CALVATIA.DSP.Web
                         var par = ApiHandler.FindTemplateFolder(parent.Value);
                         if (par == null) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                         if (par.Account.ToLower() != SignedId.ToLower()) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+                        // The folder may not move under itself or one of its own subfolders.
+                        for (var up = par; up != null; up = up.Parent > 0 ? ApiHandler.FindTemplateFolder(up.Parent) : null)
+                            if (up.No == folder.No) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                     }
                     folder.Parent = parent.Value;
                 }

@@ -107,9 +107,9 @@ namespace CALVATIA.DSP.Web
                 if (usersFromAeTitle != null && usersFromAeTitle.Length > 0) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
                 // Only dotted IPv4 text is accepted: exactly four parts of up to three digits,
-                // each 0 to 255, such as 192.168.0.10. Empty parts are dropped before counting, so
-                // "1..2.3.4" passes with four parts.
-                var splitsIP = ipAddress.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                // each 0 to 255, such as 192.168.0.10. Empty parts count and fail to parse, so
+                // "1..2.3.4" is refused.
+                var splitsIP = ipAddress.Split(new[] { '.' }, StringSplitOptions.None);
                 if (splitsIP.Length != 4) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 uint numPerIP = 0;
                 foreach (var splitIp in splitsIP)
@@ -178,7 +178,7 @@ namespace CALVATIA.DSP.Web
                 // unchanged.
                 if (!string.IsNullOrEmpty(ipAddress))
                 {
-                    var splitsIP = ipAddress.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                    var splitsIP = ipAddress.Split(new[] { '.' }, StringSplitOptions.None);
                     if (splitsIP.Length != 4) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                     uint numPerIP = 0;
                     foreach (var splitIp in splitsIP)

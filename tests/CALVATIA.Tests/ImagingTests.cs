@@ -132,6 +132,44 @@ namespace CALVATIA.Tests
         }
 
         [Fact]
+        public void DecodesYbrFull422Frames()
+        {
+            using (var dcmtk = new Dcmtk())
+            {
+                var dump = MonoDump("", 0).Replace("(0028,0002) US 1", "(0028,0002) US 3\n(0028,0006) US 0").Replace("MONOCHROME2", "YBR_FULL_422")
+                    .Replace("(0028,0010) US 3\n(0028,0011) US 4", "(0028,0010) US 2\n(0028,0011) US 2")
+                    .Replace("(0028,0100) US 16\n(0028,0101) US 12\n(0028,0102) US 11", "(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7")
+                    .Replace("(7fe0,0010) OW ", "(7fe0,0010) OB 64\\c8\\80\\e4\\32\\3c\\80\\80");
+                byte[][] frames;
+                Decode(dcmtk.Dump("ybr.dcm", dump, "+te"), out frames);
+                Assert.Equal(new byte[] { 240, 29, 100, 255, 129, 200, 50, 50, 50, 60, 60, 60 }, frames[0]);
+            }
+        }
+
+        [Fact]
+        public void ReadsDecimalsInAnyCultureAndOnlyTheStoredBits()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using (var dcmtk = new Dcmtk())
+                {
+                    var samples = (ushort[])Mono.Clone();
+                    samples[0] = 0x1005;
+                    byte[][] frames;
+                    var image = Decode(dcmtk.Dump("raw.dcm", MonoDump(Hex(samples), 0).Replace("[400\\500]", "[400.5\\500]"), "+te"), out frames);
+                    Assert.Equal(400, image.WindowLevels[0].Width);
+                    Assert.Equal(5, BitConverter.ToInt16(frames[0], 0));
+                }
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void DecodesJpeg2000Frames()
         {
             using (var dcmtk = new Dcmtk())
@@ -192,6 +230,11 @@ namespace CALVATIA.Tests
 ";
                 Decode(dcmtk.Dump("palette.dcm", palette, "+te"), out frames);
                 Assert.Equal(gray.SelectMany(g => new[] { g, g, g }), frames[0]);
+
+                var twoFrames = palette.Replace("(0028,0010) US 8\n(0028,0011) US 8", "(0028,0008) IS [2]\n(0028,0010) US 3\n(0028,0011) US 3")
+                    .Replace(string.Join("\\", gray.Select(b => b.ToString("x2"))), string.Join("\\", gray.Take(18).Select(b => b.ToString("x2"))));
+                Decode(dcmtk.Dump("frames.dcm", twoFrames, "+te"), out frames);
+                Assert.Equal(gray.Skip(9).Take(9).SelectMany(g => new[] { g, g, g }), frames[1]);
             }
         }
     }

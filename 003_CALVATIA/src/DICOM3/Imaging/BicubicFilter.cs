@@ -687,10 +687,8 @@ namespace CALVATIA.DICOM3.Imaging
 							if (srcx < 0)
 								continue;
 
-							// This bound is >= Width, unlike the > Width - 1 used in pass one. For
-							// fractional z, the columns in between were never written to xBuf and
-							// read as 0.
-							if (z * srcx >= Image.Width)
+							// The same bound as pass one, so only columns written to xBuf are read.
+							if (z * srcx > Image.Width - 1)
 								continue;
 
 							ip = 0d;

@@ -323,12 +323,18 @@ namespace CALVATIA.DICOM3.Imaging
 				int a = 0, b = 0, w = sof.Height, h = sof.Width, x = 0;
 				var rdif = (int)Math.Pow(2, sof.Bit - dif - 1);
 				var d0 = 0;
-				var dataMul = dif + 1;
 				if (dri != 0 && dri != h)
 					throw new Exception("Can not decode restart interval.");
 
 				for (a = 0; a < w; a++)
 				{
+					// Each line is one restart interval: its marker is read and the prediction
+					// starts again from the initial value.
+					if (dri != 0 && a > 0)
+					{
+						ReadRestart();
+						rdif = (int)Math.Pow(2, sof.Bit - dif - 1);
+					}
 					d0 = rdif;
 					for (b = 0; b < h; b++)
 					{
@@ -336,7 +342,7 @@ namespace CALVATIA.DICOM3.Imaging
 						if (b == 0)
 							rdif = x;
 						d0 = x;
-						*data = (Byte)(x * dataMul);
+						*data = (Byte)(x << dif);
 						data += 3;
 					}
 				}

@@ -41,7 +41,6 @@ namespace CALVATIA.DICOM3.Imaging
 						var d0 = 0;
 						var rdif = (int)Math.Pow(2, sof.Bit - dif - 1);
 						var p0 = p;
-						var even = true;
 						for (a = 0; a < w; a++)
 						{
 							d0 = rdif;
@@ -51,23 +50,19 @@ namespace CALVATIA.DICOM3.Imaging
 								if (b == 0)
 									rdif = x;
 								d0 = x;
-								if (even)
+								switch (i)
 								{
-									switch (i)
-									{
-										case 1:
-											p0[2] = (Byte)(((x << dif) & (sof.Bit == 8 ? ~dif : ~(2 * dif))));
-											break;
-										case 2:
-											p0[1] = (Byte)(((x << dif) & (sof.Bit == 8 ? ~dif : ~(2 * dif))));
-											break;
-										case 3:
-											p0[0] = (Byte)(((x << dif) & (sof.Bit == 8 ? ~dif : ~(2 * dif))));
-											break;
-									}
-									p0 += 3;
+									case 1:
+										p0[2] = (Byte)(((x << dif) & (sof.Bit == 8 ? ~dif : ~(2 * dif))));
+										break;
+									case 2:
+										p0[1] = (Byte)(((x << dif) & (sof.Bit == 8 ? ~dif : ~(2 * dif))));
+										break;
+									case 3:
+										p0[0] = (Byte)(((x << dif) & (sof.Bit == 8 ? ~dif : ~(2 * dif))));
+										break;
 								}
-								even = !even;
+								p0 += 3;
 							}
 						}
 					}

@@ -36,7 +36,7 @@ namespace CALVATIA.DICOM3.Imaging
 				var x = 0;
 				var d0 = 0;
 				var maxV = 0;
-				var minV = 0;
+				var minV = int.MaxValue;
 				var rdif = (int)Math.Pow(2.0, sof.Bit - dif - 1);
 				var y = 0;
 				var d0l = 0;
@@ -53,6 +53,8 @@ namespace CALVATIA.DICOM3.Imaging
 							for (b = 0; b < h; b++)
 							{
 								x = ReadDCData(dhtbl) + d0;
+								if (b == 0)
+									rdif = x;
 								d0 = x;
 								y = (d0l + x) << dif;
 								d0l = x;
@@ -73,6 +75,8 @@ namespace CALVATIA.DICOM3.Imaging
 							for (b = 0; b < h; b++)
 							{
 								x = ReadDCData(dhtbl) + d0;
+								if (b == 0)
+									rdif = x;
 								d0 = x;
 								y = (d0l + x) << dif;
 								d0l = x;

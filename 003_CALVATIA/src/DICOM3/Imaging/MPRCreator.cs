@@ -266,9 +266,9 @@ namespace CALVATIA.DICOM3.Imaging
                 for (int ix = 0; ix < width; ix++)
                 {
                     value = 0;
-                    // Rows that fall exactly on a source row, or on the first or last source row,
-                    // are copied; the last row also has no row below it to blend with.
-                    if (dyy == 0.0 || iiy == height - 1 || iiy == 0)
+                    // Rows that fall exactly on a source row, or on the last source row, are copied;
+                    // the last row has no row below it to blend with.
+                    if (dyy == 0.0 || iiy == height - 1)
                     {
                         if (singleByte)
                         {

@@ -27,7 +27,7 @@ namespace CALVATIA.DICOM3.Imaging
                 return null;
             }
 
-            if (double.TryParse(value, out double result))
+            if (double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double result))
             {
                 return result;
             }

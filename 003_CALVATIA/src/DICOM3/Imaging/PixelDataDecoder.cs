@@ -150,7 +150,8 @@ namespace CALVATIA.DICOM3.Imaging
                                                 if (descriptorInfoExists && Image.VOILUTData.Data == null)
                                                 {
                                                     byte[] lutData = new byte[inItem.Data.Length];
-                                                    inItem.Data.GetStream().Read(lutData, 0, (int)inItem.Data.Length);
+                                                    using (var lutStream = inItem.Data.GetStream())
+                                                        lutStream.Read(lutData, 0, (int)inItem.Data.Length);
                                                     Image.VOILUTData.Data = ScaleFilter.GetVOILUT(lutData, Image.VOILUTData.DescriptorFirstValue, Image.VOILUTData.DescriptorBitsStored, Image.VOILUTData.DescriptorCount, Image.TransferSyntaxUID == "1.2.840.10008.1.2.2", Image.PixelRepresentation != 0);
                                                 }
                                                 break;

@@ -98,8 +98,8 @@ namespace CALVATIA.DICOM3.Imaging
             options.MaxDegreeOfParallelism = Util.ProcessorCount;
 
             // Bounds are inclusive: first (2, 2) and second (4, 5) give a 3 by 4 rectangle.
-            int height = (int)(second.Y - first.Y) + 1;
-            int width = (int)(second.X - first.X) + 1;
+            int height = (int)second.Y - (int)first.Y + 1;
+            int width = (int)second.X - (int)first.X + 1;
             long[] sum = new long[height];
             long[] product = new long[height];
             int[] max = new int[height];

@@ -242,15 +242,16 @@ namespace CALVATIA.DICOM3.Imaging
         /// <returns>VOILUT Int Array</returns>
         public static int[] GetVOILUT(byte[] data, ushort first, ushort stored, ushort count, bool isBigEndian, bool isSigned)
         {
-            if (data == null || data.Length == 0 || count == 0)
+            if (data == null || data.Length == 0)
                 return null;           
 
-            int[] dat = new int[count];
+            // A count of 0 stands for 65536 entries.
+            int[] dat = new int[count == 0 ? 65536 : count];
 
             bool is8bit = stored == 8;
 
             byte[] sample = new byte[2];
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < dat.Length; i++)
             {
                 if (is8bit)
                 {
@@ -305,7 +306,7 @@ namespace CALVATIA.DICOM3.Imaging
 
                     if (sub > -1)
                     {
-                        if (sub < this.Image.VOILUTData.DescriptorCount && sub < this.Image.VOILUTData.Data.Length)
+                        if (sub < this.Image.VOILUTData.Data.Length)
                         {
                             voi = this.Image.VOILUTData.Data[sub] + sabun;
                         }
@@ -316,7 +317,7 @@ namespace CALVATIA.DICOM3.Imaging
                     }
                     else
                     {
-                        voi = this.Image.VOILUTData.DescriptorFirstValue + sabun;
+                        voi = this.Image.VOILUTData.Data[0] + sabun;
                     }
 
                     if (voi <= 0)
@@ -497,7 +498,7 @@ namespace CALVATIA.DICOM3.Imaging
 
                 if (x + 1 != intCal)
                 {
-                    for (int n = x; n < intCal; n++)
+                    for (int n = x + 1; n < intCal; n++)
                     {
                         arrByte[n] = (byte)y;
                     }

@@ -52,9 +52,8 @@ namespace CALVATIA.DICOM3.Imaging
             for (var i = 0; i < this.Image.NumberOfFrames; i++)
             {
                 var raw = new byte[this.Image.Width * this.Image.Height * size];
+                // Frames follow each other with no padding between them.
                 fs.Position = raw.Length * i;
-                if (fs.Position != 0 && fs.Position % 2 == 1)
-                    fs.Position++;
 
                 fs.Read(raw, 0, raw.Length);
                 yield return this.DecodeFrame(raw, this.Image.PaletteColorTable.RedTable, this.Image.PaletteColorTable.GreenTable, this.Image.PaletteColorTable.BlueTable);

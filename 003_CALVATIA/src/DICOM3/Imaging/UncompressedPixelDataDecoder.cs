@@ -60,7 +60,8 @@ namespace CALVATIA.DICOM3.Imaging
             {
                 for (var i = 0; i < this.Image.NumberOfFrames; i++)
                 {
-                    var length = (int)Math.Ceiling(this.Image.Width * this.Image.Height * size);
+                    // YBR_FULL_422 stores two bytes a pixel and is decoded to three in the same array.
+                    var length = (int)Math.Ceiling(this.Image.Width * this.Image.Height * (this.Image.PhotometricInterpretation == "YBR_FULL_422" ? 2.0 : size));
                     var raw = new byte[(int)(this.Image.Width * this.Image.Height * Math.Max(1.0, size))];
                     this.PixelData.Read(raw, 0, length);
                     this.DecodeFrame(raw, i);
@@ -154,7 +155,8 @@ namespace CALVATIA.DICOM3.Imaging
                                                 if (isValid && this.Image.VOILUTData.Data == null)
                                                 {
                                                     var raw2 = new byte[(int)sq.Data.Length];
-                                                    sq.Data.GetStream().Read(raw2, 0, (int)sq.Data.Length);
+                                                    using (var lutStream = sq.Data.GetStream())
+                                                        lutStream.Read(raw2, 0, (int)sq.Data.Length);
                                                     this.Image.VOILUTData.Data = ScaleFilter.GetVOILUT(raw2, this.Image.VOILUTData.DescriptorFirstValue, this.Image.VOILUTData.DescriptorBitsStored, this.Image.VOILUTData.DescriptorCount, this.Image.TransferSyntaxUID == "1.2.840.10008.1.2.2", this.Image.PixelRepresentation != 0);
                                                 }
                                                 break;

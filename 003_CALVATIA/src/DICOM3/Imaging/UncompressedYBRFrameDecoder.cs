@@ -66,10 +66,16 @@ namespace CALVATIA.DICOM3.Imaging
             });
         }
 
+        /// <summary>
+        /// Each pair of pixels is stored as Y1 Y2 Cb Cr, full range as in YBR_FULL. The packed
+        /// samples are copied out first, because the three-byte pixels take more room.
+        /// </summary>
         private unsafe void YBR422DecodeFrame(void* data)
         {
             var width = this.Image.Width;
             var roof = this.Image.Height;
+            var packed = new byte[width * roof * 2];
+            System.Runtime.InteropServices.Marshal.Copy((IntPtr)data, packed, 0, packed.Length);
             Parallel.For(0, roof, Util.ParallelOptions, (y) =>
             {
                 double y1 = 0;
@@ -78,13 +84,14 @@ namespace CALVATIA.DICOM3.Imaging
                 var ptr = (byte*)data + y * width * 3;
                 for (var x = 0; x < width; x++)
                 {
-                    y1 = *ptr - 16;
-                    b = *(ptr + 1) - 128;
-                    r = *(ptr + 2) - 128;
+                    var pair = (y * width + x) / 2 * 4;
+                    y1 = packed[pair + (y * width + x) % 2];
+                    b = packed[pair + 2] - 128;
+                    r = packed[pair + 3] - 128;
 
-                    *ptr = (byte)Math.Min(255, Math.Max(0, (int)(298 * y1 + 409 * r + 128) >> 8));
-                    *(ptr + 1) = (byte)Math.Min(255, Math.Max(0, (int)(298 * y1 - 100 * b - 208 * r + 128) >> 8));
-                    *(ptr + 2) = (byte)Math.Min(255, Math.Max(0, (int)(298 * y1 + 516 * b + 128) >> 8));
+                    *ptr = (byte)Math.Min(255, Math.Max(0, (int)Math.Round((y1 + 1.402 * r))));
+                    *(ptr + 1) = (byte)Math.Min(255, Math.Max(0, (int)Math.Round((y1 - 0.34414 * b) - 0.71414 * r)));
+                    *(ptr + 2) = (byte)Math.Min(255, Math.Max(0, (int)Math.Round((y1 + 1.772 * b))));
                     ptr += 3;
                 }
             });

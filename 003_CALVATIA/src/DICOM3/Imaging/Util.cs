@@ -68,10 +68,10 @@ namespace CALVATIA.DICOM3.Imaging
         public static int SignedToUnsigned(int val, int bit)
         {
             var maxval = UnsignedMaxValue[bit];
-            if(val > maxval)
-                return maxval - (maxval - val);
+            if(val >= maxval)
+                return (int)(val & (maxval - 1));
             else if (val < 0)
-                return maxval + val;
+                return (int)(maxval + val);
             else
                 return val;
         }
@@ -80,12 +80,12 @@ namespace CALVATIA.DICOM3.Imaging
         {
             var maxval = SignedMaxValue[bit];
             if (val >= maxval)
-                return ((0 - maxval) - (maxval - val));
+                return (int)((0 - maxval) - (maxval - val));
             return val;
         }
 
-        private static int[] SignedMaxValue = new int[33] { 0, 0, 2, (int)Math.Pow(2, 2), (int)Math.Pow(2, 3), (int)Math.Pow(2, 4), (int)Math.Pow(2, 5), (int)Math.Pow(2, 6), (int)Math.Pow(2, 7), (int)Math.Pow(2, 8), (int)Math.Pow(2, 9), (int)Math.Pow(2, 10), (int)Math.Pow(2, 11), (int)Math.Pow(2, 12), (int)Math.Pow(2, 13), (int)Math.Pow(2, 14), (int)Math.Pow(2, 15), (int)Math.Pow(2, 16), (int)Math.Pow(2, 17), (int)Math.Pow(2, 18), (int)Math.Pow(2, 19), (int)Math.Pow(2, 20), (int)Math.Pow(2, 21), (int)Math.Pow(2, 22), (int)Math.Pow(2, 23), (int)Math.Pow(2, 24), (int)Math.Pow(2, 25), (int)Math.Pow(2, 26), (int)Math.Pow(2, 27), (int)Math.Pow(2, 28), (int)Math.Pow(2, 29), (int)Math.Pow(2, 30), (int)Math.Pow(2, 31) };
-        private static int[] UnsignedMaxValue = new int[33] { 0, (int)Math.Pow(2, 1), (int)Math.Pow(2, 2), (int)Math.Pow(2, 3), (int)Math.Pow(2, 4), (int)Math.Pow(2, 5), (int)Math.Pow(2, 6), (int)Math.Pow(2, 7), (int)Math.Pow(2, 8), (int)Math.Pow(2, 9), (int)Math.Pow(2, 10), (int)Math.Pow(2, 11), (int)Math.Pow(2, 12), (int)Math.Pow(2, 13), (int)Math.Pow(2, 14), (int)Math.Pow(2, 15), (int)Math.Pow(2, 16), (int)Math.Pow(2, 17), (int)Math.Pow(2, 18), (int)Math.Pow(2, 19), (int)Math.Pow(2, 20), (int)Math.Pow(2, 21), (int)Math.Pow(2, 22), (int)Math.Pow(2, 23), (int)Math.Pow(2, 24), (int)Math.Pow(2, 25), (int)Math.Pow(2, 26), (int)Math.Pow(2, 27), (int)Math.Pow(2, 28), (int)Math.Pow(2, 29), (int)Math.Pow(2, 30), (int)Math.Pow(2, 31), (int)Math.Pow(2, 32) };
+        private static long[] SignedMaxValue = new long[33] { 0, 0, 2, (long)Math.Pow(2, 2), (long)Math.Pow(2, 3), (long)Math.Pow(2, 4), (long)Math.Pow(2, 5), (long)Math.Pow(2, 6), (long)Math.Pow(2, 7), (long)Math.Pow(2, 8), (long)Math.Pow(2, 9), (long)Math.Pow(2, 10), (long)Math.Pow(2, 11), (long)Math.Pow(2, 12), (long)Math.Pow(2, 13), (long)Math.Pow(2, 14), (long)Math.Pow(2, 15), (long)Math.Pow(2, 16), (long)Math.Pow(2, 17), (long)Math.Pow(2, 18), (long)Math.Pow(2, 19), (long)Math.Pow(2, 20), (long)Math.Pow(2, 21), (long)Math.Pow(2, 22), (long)Math.Pow(2, 23), (long)Math.Pow(2, 24), (long)Math.Pow(2, 25), (long)Math.Pow(2, 26), (long)Math.Pow(2, 27), (long)Math.Pow(2, 28), (long)Math.Pow(2, 29), (long)Math.Pow(2, 30), (long)Math.Pow(2, 31) };
+        private static long[] UnsignedMaxValue = new long[33] { 0, (long)Math.Pow(2, 1), (long)Math.Pow(2, 2), (long)Math.Pow(2, 3), (long)Math.Pow(2, 4), (long)Math.Pow(2, 5), (long)Math.Pow(2, 6), (long)Math.Pow(2, 7), (long)Math.Pow(2, 8), (long)Math.Pow(2, 9), (long)Math.Pow(2, 10), (long)Math.Pow(2, 11), (long)Math.Pow(2, 12), (long)Math.Pow(2, 13), (long)Math.Pow(2, 14), (long)Math.Pow(2, 15), (long)Math.Pow(2, 16), (long)Math.Pow(2, 17), (long)Math.Pow(2, 18), (long)Math.Pow(2, 19), (long)Math.Pow(2, 20), (long)Math.Pow(2, 21), (long)Math.Pow(2, 22), (long)Math.Pow(2, 23), (long)Math.Pow(2, 24), (long)Math.Pow(2, 25), (long)Math.Pow(2, 26), (long)Math.Pow(2, 27), (long)Math.Pow(2, 28), (long)Math.Pow(2, 29), (long)Math.Pow(2, 30), (long)Math.Pow(2, 31), (long)Math.Pow(2, 32) };
 
 
         #region ProcessorCount
@@ -193,10 +193,10 @@ namespace CALVATIA.DICOM3.Imaging
                             }
 
                             if (mono1)
-                                *dst2 = (ushort)(*dst2 ^ 0xffff);
+                                *dst2 = (ushort)(*dst2 ^ 0x0fff);
 
                             if (invertColor)
-                                *dst2 = (ushort)(*dst2 ^ 0xffff);
+                                *dst2 = (ushort)(*dst2 ^ 0x0fff);
 
                             if (mins[y] > *dst2)
                                 mins[y] = *dst2;

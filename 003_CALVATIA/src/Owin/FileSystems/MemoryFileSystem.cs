@@ -22,15 +22,11 @@ namespace CALVATIA.Owin.FileSystems
 
         public MemoryFileSystem(string root)
         {
-            using (var enumerator = new PhysicalDirectoryEnumerator(root).GetEnumerator())
+            foreach (var item in new PhysicalDirectoryEnumerator(root))
             {
-                while (enumerator.MoveNext())
-                {
-                    var item = enumerator.Current;
-                    // Each disk item is copied into memory at construction, so later disk changes
-                    // are not seen.
-                    Add(new MemoryFileInfo(item));
-                }
+                // Each disk item is copied into memory at construction, so later disk changes
+                // are not seen.
+                Add(new MemoryFileInfo(item));
             }
         }
 

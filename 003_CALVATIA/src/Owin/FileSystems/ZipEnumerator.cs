@@ -69,7 +69,7 @@ namespace CALVATIA.Owin.FileSystems
                     if (i > -1)
                     {
                         subpath += fileName.Substring(0, i);
-                        fileName = fileName.Substring(i = i + 1);
+                        fileName = fileName.Substring(i + 1);
                     }
 
                     // Thumbs.db entries and folder entries, whose names end with "/", are dropped

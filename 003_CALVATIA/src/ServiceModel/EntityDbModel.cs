@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using CALVATIA.ServiceModel;
 
 namespace CALVATIA.ServiceModel
 {
@@ -30,7 +29,7 @@ namespace CALVATIA.ServiceModel
         /// A throwaway T1 is constructed only to read the key field name; T1 must therefore have a
         /// cheap parameterless constructor.
         /// </summary>
-        protected static readonly string KeyName = new T1().KeyFeildName;
+        protected static readonly string KeyName = new T1().KeyFieldName;
 
         protected static readonly Type T1Type = typeof(T1);
 

@@ -17,7 +17,7 @@ namespace CALVATIA.DSP.Entities
 
         [IgnoreDataMember]
         [NotMapped]
-        public string KeyFeildName
+        public string KeyFieldName
         {
             get { return "Id"; }
         }

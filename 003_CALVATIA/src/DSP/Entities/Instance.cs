@@ -7,7 +7,7 @@ namespace CALVATIA.DSP.Entities
     {
         [System.Runtime.Serialization.IgnoreDataMember]
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]
-        public string KeyFeildName { get { return nameof(SOPInstanceUID); } }
+        public string KeyFieldName { get { return nameof(SOPInstanceUID); } }
 
         public string GetKey()
         {

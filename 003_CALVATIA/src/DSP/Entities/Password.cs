@@ -10,7 +10,7 @@ namespace CALVATIA.DSP.Entities
 
         [System.Runtime.Serialization.IgnoreDataMember]
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]
-        public string KeyFeildName { get { return nameof(Id); } }
+        public string KeyFieldName { get { return nameof(Id); } }
 
         public string GetKey()
         {

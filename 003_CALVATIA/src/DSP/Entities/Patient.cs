@@ -9,7 +9,7 @@ namespace CALVATIA.DSP.Entities
     {
         [System.Runtime.Serialization.IgnoreDataMember]
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]
-        public string KeyFeildName { get { return nameof(PatientID); } }
+        public string KeyFieldName { get { return nameof(PatientID); } }
 
         public string GetKey()
         {

@@ -6,7 +6,7 @@ namespace CALVATIA.DSP.Entities
     {
         [System.Runtime.Serialization.IgnoreDataMember]
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]
-        public string KeyFeildName { get { return nameof(SeriesInstanceUID); } }
+        public string KeyFieldName { get { return nameof(SeriesInstanceUID); } }
 
         public string GetKey()
         {

@@ -21,7 +21,7 @@ namespace CALVATIA.DSP.Entities
 
         [IgnoreDataMember]
         [NotMapped]
-        public string KeyFeildName
+        public string KeyFieldName
         {
             get { return "No"; }
         }

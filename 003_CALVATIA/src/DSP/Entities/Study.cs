@@ -9,7 +9,7 @@ namespace CALVATIA.DSP.Entities
         /// </summary>
         [System.Runtime.Serialization.IgnoreDataMember]
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]
-        public string KeyFeildName { get { return "StudyInstanceUID"; } }
+        public string KeyFieldName { get { return "StudyInstanceUID"; } }
 
         public string GetKey()
         {

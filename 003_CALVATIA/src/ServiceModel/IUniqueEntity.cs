@@ -5,7 +5,7 @@ namespace CALVATIA.ServiceModel
     /// </summary>
     public interface IUniqueEntity<T>
     {
-        string KeyFeildName { get; }
+        string KeyFieldName { get; }
 
         T GetKey();
 

@@ -19,11 +19,11 @@ namespace CALVATIA.Diagnostics
         /// <returns>DescriptionAttribute의 Description 속성</returns>
         public static string ToDescription(this Enum value)
             => value.GetType().GetMember(value.ToString()).FirstOrDefault().ThrowIfNull(new InvalidOperationException(
-                $"{value.GetType().FullName}.{value.ToString()}"))
+                $"{value.GetType().FullName}.{value}"))
                 .GetCustomAttributes(typeof(DescriptionAttribute), false)
                 .Cast<DescriptionAttribute>()
                 .FirstOrDefault().ThrowIfNull(new DescriptionNullException(
-                    $"{value.GetType().FullName}.{value.ToString()}")).Description;
+                    $"{value.GetType().FullName}.{value}")).Description;
     }
 
     /// <summary>
@@ -32,9 +32,7 @@ namespace CALVATIA.Diagnostics
     public class DescriptionNullException : Exception
     {
         /// <summary>
-        /// ToDescription never uses this constructor. It always passes the enum's full type name
-        /// and member, for example "Ns.Color.Red", so the failing value can be seen from the
-        /// message alone.
+        /// 기본 생성자
         /// </summary>
         public DescriptionNullException()
         {

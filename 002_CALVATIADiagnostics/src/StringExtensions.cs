@@ -12,7 +12,7 @@ namespace CALVATIA.Diagnostics
         /// they stay as empty lines after trimming.
         /// </summary>
         public static string ToMultiLineTrim(this string value)
-            => value?.Split(NewLine, StringSplitOptions.RemoveEmptyEntries)?.Select(s =>
+            => value?.Split(NewLine, StringSplitOptions.RemoveEmptyEntries).Select(s =>
                    s.Trim()).ToArray() is string[] arr ? string.Join(Environment.NewLine, arr) : "";
     }
 }

@@ -64,7 +64,7 @@ namespace DICOMHost
 				SeriesDate = value.SeriesDate,
 				SeriesDescription = value.SeriesDescription,
 				SeriesInstanceUID = value.SeriesInstanceUID,
-				SeriesNumber = CALVATIA.DICOM3.Imaging.ParseExtensions.ToInt32(value.SeriesNumber),
+				SeriesNumber = value.SeriesNumber.ToInt32(),
 				SeriesTime = value.SeriesTime,
 				SpecificCharacterSet = value.SpecificCharacterSet,
 				StudyInstanceUID = value.StudyInstanceUID
@@ -96,8 +96,6 @@ namespace DICOMHost
 			entity.SeriesInstanceUID = value.SeriesInstanceUID;
 			entity.InstanceNumber = value.InstanceNumber.ToInt32();
 			entity.StudyInstanceUID = study.StudyInstanceUID;
-
-
 
 			entity.AccessionNumber = study.AccessionNumber;
 			entity.BodypartExamined = series.BodypartExamined;

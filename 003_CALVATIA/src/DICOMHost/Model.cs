@@ -28,7 +28,7 @@ namespace DICOMHost
         {
             // This one admin account is the only account. Lookups, updates and counts all answer
             // from it.
-            SignedAccount = new Account("sonicdicom_media_guest") { Authority = Authory.Admin, Name = "sonicdicom_media_guest", Settings = "" };
+            SignedAccount = new Account("sonicdicom_media_guest") { Authority = Authority.Admin, Name = "sonicdicom_media_guest", Settings = "" };
         }
 
         public Model(string startupPath) : this()
@@ -71,7 +71,7 @@ namespace DICOMHost
             // result do not reach the stored account.
             if (SignedAccount.Id.Equals(id, StringComparison.OrdinalIgnoreCase))
             {
-                return new Account(SignedAccount.Id) { Authority = Authory.Admin, Name = SignedAccount.Name, Settings = SignedAccount.Settings };
+                return new Account(SignedAccount.Id) { Authority = Authority.Admin, Name = SignedAccount.Name, Settings = SignedAccount.Settings };
             }
             return null;
         }
@@ -89,7 +89,7 @@ namespace DICOMHost
             {
                 return false;
             }
-            if (account.Authority != Authory.Admin)
+            if (account.Authority != Authority.Admin)
             {
                 return false;
             }
@@ -695,7 +695,7 @@ namespace DICOMHost
         public string GetTempFolder()
         {
             // All temp files sit under one folder named for the single built-in account.
-            return Path.Combine(System.IO.Path.GetTempPath(), "DICOM", SignedAccount.Id);
+            return Path.Combine(Path.GetTempPath(), "DICOM", SignedAccount.Id);
         }
 
         public ViewStatus View(string account)

@@ -1,8 +1,5 @@
 using System;
-using System.Windows;
 using Microsoft.VisualBasic.ApplicationServices;
-using System.Windows.Forms;
-using DICOMHost;
 
 namespace DICOMHost
 {
@@ -15,14 +12,14 @@ namespace DICOMHost
             myApp.Run(args);
         }
     }
-    class DICOMHost : Microsoft.VisualBasic.ApplicationServices.WindowsFormsApplicationBase
+    class DICOMHost : WindowsFormsApplicationBase
     {
         public DICOMHost()
         {
             EnableVisualStyles = true;
             // A second launch passes its arguments to the running instance and exits.
             IsSingleInstance = true;
-            MainForm = new Form1();             
+            MainForm = new Form1();
         }
     }
 }

@@ -30,7 +30,6 @@ namespace DICOMHost
         {
             TempClearTimer = new Timer();
             TempClearTimer.Elapsed += Timer_Elapsed;
-            // The interval is 180000 ms, which is 3 minutes.
             TempClearTimer.Interval = 180000; //3 dk
         }
 

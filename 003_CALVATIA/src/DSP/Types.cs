@@ -3,7 +3,7 @@ namespace CALVATIA.DSP
     /// <summary>
     /// Authority levels of an account: contracts treat Admin (1) and above as administrators.
     /// </summary>
-    public static class Authory
+    public static class Authority
     {
         public const int Admin = 1;
     }

@@ -27,10 +27,10 @@ namespace CALVATIA.DICOM3
 
         public DIR()
         {
-            _items.Add(CALVATIA.DICOM3.DirectoryRecodeType.PATIENT.ToString(), new DIRPatient[0]);
-            _items.Add(CALVATIA.DICOM3.DirectoryRecodeType.STUDY.ToString(), new DIRStudy[0]);
-            _items.Add(CALVATIA.DICOM3.DirectoryRecodeType.SERIES.ToString(), new DIRSeries[0]);
-            _items.Add(CALVATIA.DICOM3.DirectoryRecodeType.IMAGE.ToString(), new DIRImage[0]);
+            _items.Add(CALVATIA.DICOM3.DirectoryRecordType.PATIENT.ToString(), new DIRPatient[0]);
+            _items.Add(CALVATIA.DICOM3.DirectoryRecordType.STUDY.ToString(), new DIRStudy[0]);
+            _items.Add(CALVATIA.DICOM3.DirectoryRecordType.SERIES.ToString(), new DIRSeries[0]);
+            _items.Add(CALVATIA.DICOM3.DirectoryRecordType.IMAGE.ToString(), new DIRImage[0]);
         }
 
         public string SOPInstanceUID { get; set; }
@@ -46,7 +46,7 @@ namespace CALVATIA.DICOM3
         {
             get
             {
-                return _items[CALVATIA.DICOM3.DirectoryRecodeType.PATIENT.ToString()] as DIRPatient[];
+                return _items[CALVATIA.DICOM3.DirectoryRecordType.PATIENT.ToString()] as DIRPatient[];
             }
             set
             {
@@ -54,11 +54,11 @@ namespace CALVATIA.DICOM3
                 // last non-null assignment built.
                 if (value == null)
                 {
-                    _items[CALVATIA.DICOM3.DirectoryRecodeType.PATIENT.ToString()] = new DIRPatient[0];
+                    _items[CALVATIA.DICOM3.DirectoryRecordType.PATIENT.ToString()] = new DIRPatient[0];
                     return;
                 }
 
-                _items[CALVATIA.DICOM3.DirectoryRecodeType.PATIENT.ToString()] = value;
+                _items[CALVATIA.DICOM3.DirectoryRecordType.PATIENT.ToString()] = value;
             }
         }
 
@@ -66,17 +66,17 @@ namespace CALVATIA.DICOM3
         {
             get
             {
-                return _items[CALVATIA.DICOM3.DirectoryRecodeType.STUDY.ToString()] as DIRStudy[];
+                return _items[CALVATIA.DICOM3.DirectoryRecordType.STUDY.ToString()] as DIRStudy[];
             }
             set
             {
                 if (value == null)
                 {
-                    _items[CALVATIA.DICOM3.DirectoryRecodeType.STUDY.ToString()] = new DIRStudy[0];
+                    _items[CALVATIA.DICOM3.DirectoryRecordType.STUDY.ToString()] = new DIRStudy[0];
                     return;
                 }
 
-                _items[CALVATIA.DICOM3.DirectoryRecodeType.STUDY.ToString()] = value;
+                _items[CALVATIA.DICOM3.DirectoryRecordType.STUDY.ToString()] = value;
 
                 // The lookups are rebuilt from scratch, so assign Patients and Studies before
                 // Series and Images only as the data requires; each setter depends only on its own
@@ -105,17 +105,17 @@ namespace CALVATIA.DICOM3
         {
             get
             {
-                return _items[CALVATIA.DICOM3.DirectoryRecodeType.SERIES.ToString()] as DIRSeries[];
+                return _items[CALVATIA.DICOM3.DirectoryRecordType.SERIES.ToString()] as DIRSeries[];
             }
             set
             {
                 if (value == null)
                 {
-                    _items[CALVATIA.DICOM3.DirectoryRecodeType.SERIES.ToString()] = new DIRSeries[0];
+                    _items[CALVATIA.DICOM3.DirectoryRecordType.SERIES.ToString()] = new DIRSeries[0];
                     return;
                 }
 
-                _items[CALVATIA.DICOM3.DirectoryRecodeType.SERIES.ToString()] = value;
+                _items[CALVATIA.DICOM3.DirectoryRecordType.SERIES.ToString()] = value;
 
                 _seriesFromStudy.Clear();
                 _series.Clear();
@@ -142,17 +142,17 @@ namespace CALVATIA.DICOM3
         {
             get
             {
-                return _items[CALVATIA.DICOM3.DirectoryRecodeType.IMAGE.ToString()] as DIRImage[];
+                return _items[CALVATIA.DICOM3.DirectoryRecordType.IMAGE.ToString()] as DIRImage[];
             }
             set
             {
                 if (value == null)
                 {
-                    _items[CALVATIA.DICOM3.DirectoryRecodeType.IMAGE.ToString()] = new DIRImage[0];
+                    _items[CALVATIA.DICOM3.DirectoryRecordType.IMAGE.ToString()] = new DIRImage[0];
                     return;
                 }
 
-                _items[CALVATIA.DICOM3.DirectoryRecodeType.IMAGE.ToString()] = value;
+                _items[CALVATIA.DICOM3.DirectoryRecordType.IMAGE.ToString()] = value;
 
                 _imagesFromSeries.Clear();
                 _images.Clear();

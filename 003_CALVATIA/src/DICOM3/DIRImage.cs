@@ -7,7 +7,7 @@ namespace CALVATIA.DICOM3
             SeriesInstanceUID = seriesInstanceUID;
         }
 
-        protected override CodeString DirectoryRecodeType => CALVATIA.DICOM3.DirectoryRecodeType.IMAGE;
+        protected override CodeString DirectoryRecordType => CALVATIA.DICOM3.DirectoryRecordType.IMAGE;
 
         public string SeriesInstanceUID { get; }
 

@@ -37,7 +37,7 @@ namespace CALVATIA.DICOM3
 
         protected string TransferSyntax { get { return "1.2.840.10008.1.2.1"; } }
 
-        protected abstract CodeString DirectoryRecodeType { get; }
+        protected abstract CodeString DirectoryRecordType { get; }
 
         protected string[] SpecificCharacterSets { get; set; }
 
@@ -64,7 +64,7 @@ namespace CALVATIA.DICOM3
             elements.Add(creator.Create(new uint[] { OffsetChildDirectory }));
 
             creator = new ElementCreator(Tag.DIRECTORY_RECORD_TYPE, TransferSyntax);
-            elements.Add(creator.Create(new CodeString[] { DirectoryRecodeType }));
+            elements.Add(creator.Create(new CodeString[] { DirectoryRecordType }));
 
             creator = new ElementCreator(Tag.SPECIFIC_CHARACTER_SET, TransferSyntax);
             elements.Add(creator.Create(SpecificCharacterSets.Select(s => new CodeString(s, true)).ToArray()));

@@ -4,7 +4,7 @@ namespace CALVATIA.DICOM3
     {
         public DIRPatient(params string[] specificCharacterSets) : base(specificCharacterSets) { }
 
-        protected override CodeString DirectoryRecodeType => CALVATIA.DICOM3.DirectoryRecodeType.PATIENT;
+        protected override CodeString DirectoryRecordType => CALVATIA.DICOM3.DirectoryRecordType.PATIENT;
 
         public string PatientAge { get; set; }
 

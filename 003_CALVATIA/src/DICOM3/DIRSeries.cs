@@ -7,7 +7,7 @@ namespace CALVATIA.DICOM3
             StudyInstanceUID = studyInstanceUID;
         }
 
-        protected override CodeString DirectoryRecodeType => CALVATIA.DICOM3.DirectoryRecodeType.SERIES;
+        protected override CodeString DirectoryRecordType => CALVATIA.DICOM3.DirectoryRecordType.SERIES;
 
         public string StudyInstanceUID { get; }
 

@@ -7,7 +7,7 @@ namespace CALVATIA.DICOM3
             DIRPatient = patient;
         }
 
-        protected override CodeString DirectoryRecodeType => CALVATIA.DICOM3.DirectoryRecodeType.STUDY;
+        protected override CodeString DirectoryRecordType => CALVATIA.DICOM3.DirectoryRecordType.STUDY;
 
         public DIRPatient DIRPatient { get; }
 

@@ -116,7 +116,8 @@ namespace CALVATIA.DICOM3
             { Tag.LUT_EXPLANATION, "LO 1" },
             { Tag.LUT_DATA, "OW 1-n" },
             { Tag.VOI_LUT_SEQUENCE, "SQ 1" },
-            { Tag.PIXEL_DATA, "OW 1" },        };
+            { Tag.PIXEL_DATA, "OW 1" },
+        };
 
         static DictionaryExtensions()
         {

@@ -81,7 +81,7 @@ namespace CALVATIA.DICOM3.Imaging
                         case Tag.HIGH_BIT: result.HighBit = DataReader.ReadInt32(element) ?? 7; break;
                         case Tag.PIXEL_REPRESENTATION: result.PixelRepresentation = DataReader.ReadInt32(element) ?? 0; break;
                         case Tag.LOSSY_IMAGE_COMPRESSION: result.LossyImageCompression = DataReader.ReadString(element) == "01"; break;
-                        case Tag.PIXEL_DATA: result.PixelData = element.Data == null ? -1 : (int)(element.Data as StreamData).Posision; break;
+                        case Tag.PIXEL_DATA: result.PixelData = element.Data == null ? -1 : (int)(element.Data as StreamData).Position; break;
                     }
                 }
                 if (result.RescaleType == "Houndsfield Unit")

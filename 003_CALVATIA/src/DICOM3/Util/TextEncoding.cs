@@ -228,16 +228,16 @@ namespace CALVATIA.DICOM3.Util
                 }
                 else
                 {
-                    byte[] microsft = ToMicrosftJIS8(bytes);
+                    byte[] microsoft = ToMicrosoftJIS8(bytes);
 
-                    s = encoding.GetString(microsft, 0, microsft.Length);
+                    s = encoding.GetString(microsoft, 0, microsoft.Length);
                 }
             }
             else if (encoding.CodePage == 20949)
             {
-                byte[] byteMicrosft = ToMicrosftKS(bytes);
+                byte[] byteMicrosoft = ToMicrosoftKS(bytes);
 
-                s = encoding.GetString(byteMicrosft, 0, byteMicrosft.Length);
+                s = encoding.GetString(byteMicrosoft, 0, byteMicrosoft.Length);
             }
             else
             {
@@ -284,7 +284,7 @@ namespace CALVATIA.DICOM3.Util
         /// Once in a '$' mode, an out-of-range byte is wrapped in ESC '(' 'B' … ESC '$' 'B', and
         /// the method recurses.
         /// </summary>
-        private static byte[] ToMicrosftJIS8(byte[] src)
+        private static byte[] ToMicrosoftJIS8(byte[] src)
         {
             byte[] bytes = new byte[src.Length];
             Buffer.BlockCopy(src, 0, bytes, 0, src.Length);
@@ -357,7 +357,7 @@ namespace CALVATIA.DICOM3.Util
                             lb.Insert(i2, (byte)'$');
                             lb.Insert(i2, 0x1B);
 
-                            return ToMicrosftJIS8(lb.ToArray());
+                            return ToMicrosoftJIS8(lb.ToArray());
                         }
                     }
                 }
@@ -370,7 +370,7 @@ namespace CALVATIA.DICOM3.Util
         /// Two passes. The first drops every ESC '$' ')' 'C' designator and keeps any other ESC '$'
         /// sequence. The second drops ESC '(' 'B' and keeps every other ESC '(' sequence.
         /// </summary>
-        private static byte[] ToMicrosftKS(byte[] src)
+        private static byte[] ToMicrosoftKS(byte[] src)
         {
             List<byte> lb = new List<byte>();
 

@@ -4,7 +4,7 @@ namespace CALVATIA.DICOM3
     /// Record type codes; DIR uses their ToString text as dictionary keys, so each must stay
     /// distinct.
     /// </summary>
-    public static class DirectoryRecodeType
+    public static class DirectoryRecordType
     {
         public static readonly CodeString PATIENT = new CodeString("PATIENT");
         public static readonly CodeString STUDY = new CodeString("STUDY");

@@ -437,8 +437,8 @@ namespace DICOMHost
             });
 
             // MIN/MAX Values는 Decoding 시에 추출됨.
-            if (image.PhotoMatricInterpretation == "MONOCHROME1" ||
-                image.PhotoMatricInterpretation == "MONOCHROME2")
+            if (image.PhotometricInterpretation == "MONOCHROME1" ||
+                image.PhotometricInterpretation == "MONOCHROME2")
             {
                 // Only the first entry of the min/max values is used for the default window.
                 var max = image.MaxValues[0];
@@ -661,8 +661,8 @@ namespace DICOMHost
             // The fixed 8-bit window is used unless the photometric interpretation is monochrome.
             var wl = new WindowLevel(255, 127);
             // Calculate Window Level
-            if (image.PhotoMatricInterpretation == "MONOCHROME1" ||
-                image.PhotoMatricInterpretation == "MONOCHROME2")
+            if (image.PhotometricInterpretation == "MONOCHROME1" ||
+                image.PhotometricInterpretation == "MONOCHROME2")
             {
                 // WindowLevel Value가 없음.
                 if (image.WindowLevels != null && image.WindowLevels.Length > 0)

@@ -47,12 +47,12 @@ namespace CALVATIA.DICOM3.Imaging
                 {
                     throw new InvalidDataException("Encapsulated pixel data contains no fragments.");
                 }
-                if (this.Image.PhotoMatricInterpretation == "MONOCHROME2" || this.Image.PhotoMatricInterpretation == "MONOCHROME1")
+                if (this.Image.PhotometricInterpretation == "MONOCHROME2" || this.Image.PhotometricInterpretation == "MONOCHROME1")
                 {
                     this.Image.MaxValues = new int[this.Image.NumberOfFrames];
                     this.Image.MinValues = new int[this.Image.NumberOfFrames];
                 }
-                if (this.Image.PhotoMatricInterpretation == "PALETTE COLOR")
+                if (this.Image.PhotometricInterpretation == "PALETTE COLOR")
                 {
                     this.Image.LoadPaletteColorTable();
                 }
@@ -141,12 +141,12 @@ namespace CALVATIA.DICOM3.Imaging
                         items.Add(element);
                     }
                 }
-                if (this.Image.PhotoMatricInterpretation == "MONOCHROME2" || this.Image.PhotoMatricInterpretation == "MONOCHROME1")
+                if (this.Image.PhotometricInterpretation == "MONOCHROME2" || this.Image.PhotometricInterpretation == "MONOCHROME1")
                 {
                     this.Image.MaxValues = new int[this.Image.NumberOfFrames];
                     this.Image.MinValues = new int[this.Image.NumberOfFrames];
                 }
-                if (this.Image.PhotoMatricInterpretation == "PALETTE COLOR")
+                if (this.Image.PhotometricInterpretation == "PALETTE COLOR")
                 {
                     this.Image.LoadPaletteColorTable();
                 }
@@ -214,7 +214,7 @@ namespace CALVATIA.DICOM3.Imaging
                 case "1.2.840.10008.1.2.4.70":
                 case "1.2.840.10008.1.2.4.51":
                 case "1.2.840.10008.1.2.4.57":
-                    if (PhotoMatricInterpretation.IsColor(this.Image.PhotoMatricInterpretation))
+                    if (PhotometricInterpretation.IsColor(this.Image.PhotometricInterpretation))
                     {
                         return new JpegFrameDecoder(input).ColorFrameDecode();
                     }
@@ -224,7 +224,7 @@ namespace CALVATIA.DICOM3.Imaging
                     }
                 case "1.2.840.10008.1.2.4.91":
                 case "1.2.840.10008.1.2.4.90":
-                    if (PhotoMatricInterpretation.IsColor(this.Image.PhotoMatricInterpretation))
+                    if (PhotometricInterpretation.IsColor(this.Image.PhotometricInterpretation))
                     {
                         return new Jpeg2000FrameDecoder().ColorFrameDecode(input);
                     }

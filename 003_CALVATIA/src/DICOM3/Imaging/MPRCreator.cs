@@ -60,7 +60,7 @@ namespace CALVATIA.DICOM3.Imaging
             this.Image.LossyImageCompression = this.Images[0].LossyImageCompression;
             this.Image.NumberOfFrames = 1;
             this.Image.PatientOrientation = this.Images[0].PatientOrientation;
-            this.Image.PhotometricInterpretation = this.Images[0].PhotoMatricInterpretation;
+            this.Image.PhotometricInterpretation = this.Images[0].PhotometricInterpretation;
             this.Image.PixelAspectRatio = this.Images[0].PixelAspectRatio;
             this.Image.PixelData = 1;
             this.Image.PixelRepresentation = this.Images[0].PixelRepresentation;
@@ -118,7 +118,7 @@ namespace CALVATIA.DICOM3.Imaging
             this.Image.LossyImageCompression = this.Images[0].LossyImageCompression;
             this.Image.NumberOfFrames = 1;
             this.Image.PatientOrientation = this.Images[0].PatientOrientation;
-            this.Image.PhotometricInterpretation = this.Images[0].PhotoMatricInterpretation;
+            this.Image.PhotometricInterpretation = this.Images[0].PhotometricInterpretation;
             this.Image.PixelAspectRatio = this.Images[0].PixelAspectRatio;
             this.Image.PixelData = 1;
             this.Image.PixelRepresentation = this.Images[0].PixelRepresentation;
@@ -191,7 +191,7 @@ namespace CALVATIA.DICOM3.Imaging
             return (byte)(value + 0.5);
         }
 
-        private ushort TrimUsrhort(double value)
+        private ushort TrimUShort(double value)
         {
             if (value < 0)
             {
@@ -302,7 +302,7 @@ namespace CALVATIA.DICOM3.Imaging
                         {
                             value = pUnSrc[ix + (width * iiy)] * dyt;
                             value += (pUnSrc[ix + (width * (iiy + 1))] * dyy);
-                            *pusData++ = TrimUsrhort(value);
+                            *pusData++ = TrimUShort(value);
                         }
                         else
                         {

@@ -40,7 +40,7 @@ namespace CALVATIA.DICOM3.Imaging
             {
                 kernalpixel = 2;
             }
-            else if (PhotoMatricInterpretation.IsColor(this.Image.PhotoMatricInterpretation))
+            else if (PhotometricInterpretation.IsColor(this.Image.PhotometricInterpretation))
             {
                 kernalpixel = 3;
             }
@@ -81,7 +81,7 @@ namespace CALVATIA.DICOM3.Imaging
         /// the rectangle, RangeOfArea only the ones inside the image. Each row keeps its own
         /// partial results so the parallel rows never share a slot.
         /// </summary>
-        private MesureValue GetRectangleMesureValue(void* scan0, Point first, Point second)
+        private MeasureValue GetRectangleMeasureValue(void* scan0, Point first, Point second)
         {
             bool is8bit = (this.Image.BitsAllocated == 8);
             bool isUshort = (this.Image.Unsigned && this.Image.BitsStored == 16);
@@ -189,7 +189,7 @@ namespace CALVATIA.DICOM3.Imaging
                 }
             }
 
-            return new MesureValue(totalArea, totalRangeOfArea, max2, min2, sum2, product2);
+            return new MeasureValue(totalArea, totalRangeOfArea, max2, min2, sum2, product2);
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace CALVATIA.DICOM3.Imaging
         /// rasterised with WPF into a mask of its bounding box, and any non-zero mask pixel counts
         /// as inside, partially covered edges included.
         /// </summary>
-        private MesureValue GetCircleMesureValue(void* scan0, Point center, double radiusX, double radiusY)
+        private MeasureValue GetCircleMeasureValue(void* scan0, Point center, double radiusX, double radiusY)
         {
             bool is8bit = (this.Image.BitsAllocated == 8);
             bool isUshort = (this.Image.Unsigned && this.Image.BitsStored == 16);
@@ -327,7 +327,7 @@ namespace CALVATIA.DICOM3.Imaging
                 }
             }
 
-            return new MesureValue(totalArea, totalRangeOfArea, max2, min2, sum2, product2);
+            return new MeasureValue(totalArea, totalRangeOfArea, max2, min2, sum2, product2);
         }
 
         /// <summary>
@@ -335,7 +335,7 @@ namespace CALVATIA.DICOM3.Imaging
         /// rule into a mask of its bounding box, so self-intersecting parts that overlap an even
         /// number of times count as outside.
         /// </summary>
-        private MesureValue GetPolygonMesureValue(void* scan0, Point[] points)
+        private MeasureValue GetPolygonMeasureValue(void* scan0, Point[] points)
         {
             bool is8bit = (this.Image.BitsAllocated == 8);
             bool isUshort = (this.Image.Unsigned && this.Image.BitsStored == 16);
@@ -469,14 +469,14 @@ namespace CALVATIA.DICOM3.Imaging
                     product2 += product[i];
                 }
             }
-            return new MesureValue(totalArea, totalRangeOfArea, max2, min2, sum2, product2);
+            return new MeasureValue(totalArea, totalRangeOfArea, max2, min2, sum2, product2);
         }
 
         /// <summary>
         /// Public entry for polygon statistics on one frame. Fewer than three points or a colour
         /// image give null.
         /// </summary>
-        public MesureValue GetPolygonMesureValue(int frameIndex, Point[] points)
+        public MeasureValue GetPolygonMeasureValue(int frameIndex, Point[] points)
         {
             if (points == null || points.Length < 3)
             {
@@ -488,7 +488,7 @@ namespace CALVATIA.DICOM3.Imaging
             {
                 byteOfPixel = 2;
             }
-            else if (PhotoMatricInterpretation.IsColor(this.Image.PhotoMatricInterpretation))
+            else if (PhotometricInterpretation.IsColor(this.Image.PhotometricInterpretation))
             {
                 return null;
             }
@@ -510,7 +510,7 @@ namespace CALVATIA.DICOM3.Imaging
 
                     // The view is only valid inside this block; the statistics are finished and
                     // copied into the result before finally unmaps it.
-                    return this.GetPolygonMesureValue(pointer.ToPointer(), points);
+                    return this.GetPolygonMeasureValue(pointer.ToPointer(), points);
                 }
             }
             finally
@@ -524,7 +524,7 @@ namespace CALVATIA.DICOM3.Imaging
         /// <summary>
         /// Public entry for ellipse statistics; a non-positive radius or a colour image gives null.
         /// </summary>
-        public MesureValue GetCircleMesureValue(int frameIndex, Point center, double radiusX, double radiusY)
+        public MeasureValue GetCircleMeasureValue(int frameIndex, Point center, double radiusX, double radiusY)
         {
             if (radiusX <= 0 || radiusY <= 0)
             {
@@ -536,7 +536,7 @@ namespace CALVATIA.DICOM3.Imaging
             {
                 byteOfPixel = 2;
             }
-            else if (PhotoMatricInterpretation.IsColor(this.Image.PhotoMatricInterpretation))
+            else if (PhotometricInterpretation.IsColor(this.Image.PhotometricInterpretation))
             {
                 return null;
             }
@@ -552,7 +552,7 @@ namespace CALVATIA.DICOM3.Imaging
                     hMap = Util.CreateFileMapping(fs.SafeFileHandle.DangerousGetHandle(), IntPtr.Zero, 0x0002, 0, (uint)length, Guid.NewGuid().ToString("N"));
                     pointer = Util.MapViewOfFile(hMap, 0x0004, 0, 0, 0);
 
-                    return this.GetCircleMesureValue(pointer.ToPointer(), center, radiusX, radiusY);
+                    return this.GetCircleMeasureValue(pointer.ToPointer(), center, radiusX, radiusY);
                 }
             }
             finally
@@ -567,7 +567,7 @@ namespace CALVATIA.DICOM3.Imaging
         /// colour image, gives null. The first point is expected to be top-left, because a reversed
         /// pair gives a non-positive size.
         /// </summary>
-        public MesureValue GetRectangleMesureValue(int frameIndex, Point first, Point second)
+        public MeasureValue GetRectangleMeasureValue(int frameIndex, Point first, Point second)
         {
             if (first.X == second.X || first.Y == second.Y)
             {
@@ -579,7 +579,7 @@ namespace CALVATIA.DICOM3.Imaging
             {
                 byteOfPixel = 2;
             }
-            else if (PhotoMatricInterpretation.IsColor(this.Image.PhotoMatricInterpretation))
+            else if (PhotometricInterpretation.IsColor(this.Image.PhotometricInterpretation))
             {
                 return null;
             }
@@ -595,7 +595,7 @@ namespace CALVATIA.DICOM3.Imaging
                     hMap = Util.CreateFileMapping(fs.SafeFileHandle.DangerousGetHandle(), IntPtr.Zero, 0x0002, 0, (uint)length, Guid.NewGuid().ToString("N"));
                     pointer = Util.MapViewOfFile(hMap, 0x0004, 0, 0, 0);
 
-                    return this.GetRectangleMesureValue(pointer.ToPointer(), first, second);
+                    return this.GetRectangleMeasureValue(pointer.ToPointer(), first, second);
                 }
             }
             finally
@@ -610,10 +610,10 @@ namespace CALVATIA.DICOM3.Imaging
     /// Region statistics in calibrated units. SumValue and ProductValue hold the sum and the sum of
     /// squares over RangeOfArea pixels, so mean and variance can be derived from them.
     /// </summary>
-    public class MesureValue
+    public class MeasureValue
     {
-        protected MesureValue() { }
-        public MesureValue(long area, long range, int max, int min, long sum, long product)
+        protected MeasureValue() { }
+        public MeasureValue(long area, long range, int max, int min, long sum, long product)
         {
             this.Area = area;
             this.RangeOfArea = range;

@@ -116,15 +116,15 @@ namespace CALVATIA.DICOM3.Imaging
 
         #region Methods
 
-        public unsafe ushort[] Get12BitMonocrome2(byte[] data, int ww, int wc, int max, int min, bool invertColor, bool flipHorizontal, bool flipVertical, out int newMin, out int newMax)
+        public unsafe ushort[] Get12BitMonochrome2(byte[] data, int ww, int wc, int max, int min, bool invertColor, bool flipHorizontal, bool flipVertical, out int newMin, out int newMax)
         {
             fixed (void* pData = &data[0])
             {
-                return this.Get12BitMonocrome2(pData, ww, wc, max, min, invertColor, flipHorizontal, flipVertical, out newMin, out newMax);
+                return this.Get12BitMonochrome2(pData, ww, wc, max, min, invertColor, flipHorizontal, flipVertical, out newMin, out newMax);
             }
         }
 
-        protected unsafe ushort[] Get12BitMonocrome2(void* scan0, int ww, int wc, int max, int min, bool invertColor, bool flipHorizontal, bool flipVertical, out int newMin, out int newMax)
+        protected unsafe ushort[] Get12BitMonochrome2(void* scan0, int ww, int wc, int max, int min, bool invertColor, bool flipHorizontal, bool flipVertical, out int newMin, out int newMax)
         {
             var mono1 = this.Image.PhotometricInterpretation == "MONOCHROME1";
             var lut = new ushort[this.GetLUTLength(max, min)];

@@ -193,7 +193,7 @@ namespace CALVATIA.DSP.Web
         }
 
         [Get]
-        public Task<MesureValue> Rectangle(string id, string uid, int? index, int[] points)
+        public Task<MeasureValue> Rectangle(string id, string uid, int? index, int[] points)
         {
             return Run(() =>
             {
@@ -209,17 +209,17 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
 
                 var reader = new PixelReader(image);
-                var mesure = reader.GetRectangleMesureValue(index ?? 0, pt1, pt2);
+                var measure = reader.GetRectangleMeasureValue(index ?? 0, pt1, pt2);
 
-                if (mesure == null)
+                if (measure == null)
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
-                return mesure;
+                return measure;
             });
         }
 
         [Get]
-        public Task<MesureValue> Circle(string id, string uid, int? index, double x, double y, double radiusX, double radiusY)
+        public Task<MeasureValue> Circle(string id, string uid, int? index, double x, double y, double radiusX, double radiusY)
         {
             return Run(() =>
             {
@@ -234,17 +234,17 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
 
                 var reader = new PixelReader(image);
-                var mesure = reader.GetCircleMesureValue(index ?? 0, pt, radiusX, radiusY);
+                var measure = reader.GetCircleMeasureValue(index ?? 0, pt, radiusX, radiusY);
 
-                if (mesure == null)
+                if (measure == null)
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
-                return mesure;
+                return measure;
             });
         }
 
         [Get]
-        public Task<MesureValue> Polygon(string id, string uid, int? index, int[] points)
+        public Task<MeasureValue> Polygon(string id, string uid, int? index, int[] points)
         {
             return Run(() =>
             {
@@ -264,12 +264,12 @@ namespace CALVATIA.DSP.Web
                     throw new ReturnStatusCodeException(HttpStatusCode.NotFound);
 
                 var reader = new PixelReader(image);
-                var mesure = reader.GetPolygonMesureValue(index ?? 0, pts.ToArray());
+                var measure = reader.GetPolygonMeasureValue(index ?? 0, pts.ToArray());
 
-                if (mesure == null)
+                if (measure == null)
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
-                return mesure;
+                return measure;
             });
         }
     }

@@ -1,5 +1,3 @@
-using CALVATIA.DICOM3.IO;
-
 namespace CALVATIA.DICOM3.Imaging
 {
     public enum PseudoColor

@@ -175,8 +175,8 @@ namespace CALVATIA.DICOM3.Imaging
 			Dictionary<int, int[]> huffman = null;
 			UInt16 restart = 0;
 			Byte g1;
-			var getSostMaker = true;
-			while (getSostMaker)
+			var findSosMarker = true;
+			while (findSosMarker)
 			{
 				var t = (Byte)ReadByte();
 				if (t != 0xff)
@@ -205,7 +205,7 @@ namespace CALVATIA.DICOM3.Imaging
 						break;
 					case 0xda:
 						// StartofScan
-						getSostMaker = false;
+						findSosMarker = false;
 						break;
 					case 0xdb:
 						ReadDQT();
@@ -240,8 +240,8 @@ namespace CALVATIA.DICOM3.Imaging
             Dictionary<int, UInt16[]> qt = null;
             UInt16 restart = 0;
             Byte g1;
-			var getSostMaker = true;
-			while (getSostMaker)
+			var findSosMarker = true;
+			while (findSosMarker)
 			{
 				var t = (Byte)ReadByte();
 				if (t != 0xff)
@@ -269,7 +269,7 @@ namespace CALVATIA.DICOM3.Imaging
 						break;
 					case 0xda:
 						// StartofScan
-						getSostMaker = false;
+						findSosMarker = false;
 						break;
 					case 0xdb:
 						qt = ReadDQT();

@@ -42,13 +42,13 @@ namespace CALVATIA.DICOM3.Imaging
                         set.Add(reader.Read());
 
                     Element element = set[Tag.RED_PALETTE_COLOR_LOOKUP_TABLE_DESCRIPTOR];
-                    var descripterR = DataReader.Read(element).ToDoubleArray();
+                    var descriptorR = DataReader.Read(element).ToDoubleArray();
 
                     element = set[Tag.GREEN_PALETTE_COLOR_LOOKUP_TABLE_DESCRIPTOR];
-                    var descripterG = DataReader.Read(element).ToDoubleArray();
+                    var descriptorG = DataReader.Read(element).ToDoubleArray();
 
                     element = set[Tag.BLUE_PALETTE_COLOR_LOOKUP_TABLE_DESCRIPTOR];
-                    var descripterB = DataReader.Read(element).ToDoubleArray();
+                    var descriptorB = DataReader.Read(element).ToDoubleArray();
 
                     bool containsSegmented = set.Contains(Tag.SEGMENTED_RED_PALETTE_COLOR_LOOKUP_TABLE_DATA);
 
@@ -61,9 +61,9 @@ namespace CALVATIA.DICOM3.Imaging
                     element.Data.GetStream().Read(value.RedTable, 0, value.RedTable.Length);
 
                     if (containsSegmented)
-                        value.RedTable = DecodeSegmentedData((int)descripterR[0], value.RedTable);
+                        value.RedTable = DecodeSegmentedData((int)descriptorR[0], value.RedTable);
 
-                    if ((int)descripterR[2] == 16)
+                    if ((int)descriptorR[2] == 16)
                         To8bitColorTable(image, value.RedTable);
 
                     if (containsSegmented)
@@ -75,9 +75,9 @@ namespace CALVATIA.DICOM3.Imaging
                     element.Data.GetStream().Read(value.GreenTable, 0, value.GreenTable.Length);
 
                     if (containsSegmented)
-                        value.GreenTable = DecodeSegmentedData((int)descripterG[0], value.GreenTable);
+                        value.GreenTable = DecodeSegmentedData((int)descriptorG[0], value.GreenTable);
 
-                    if ((int)descripterG[2] == 16)
+                    if ((int)descriptorG[2] == 16)
                         To8bitColorTable(image, value.GreenTable);
 
                     if (containsSegmented)
@@ -89,9 +89,9 @@ namespace CALVATIA.DICOM3.Imaging
                     element.Data.GetStream().Read(value.BlueTable, 0, value.BlueTable.Length);
 
                     if (containsSegmented)
-                        value.BlueTable = DecodeSegmentedData((int)descripterB[0], value.BlueTable);
+                        value.BlueTable = DecodeSegmentedData((int)descriptorB[0], value.BlueTable);
 
-                    if ((int)descripterB[2] == 16)
+                    if ((int)descriptorB[2] == 16)
                         To8bitColorTable(image, value.BlueTable);
                 }
             }
@@ -133,7 +133,7 @@ namespace CALVATIA.DICOM3.Imaging
                 byteData[i] = (byte)(((byteData[i * 2] << 8) | (byteData[(i * 2) + 1])) >> 8);
         }
 
-        private static byte[] DecodeSegmentedData(int descripter, byte[] src)
+        private static byte[] DecodeSegmentedData(int descriptor, byte[] src)
         {
             throw new NotSupportedException("Segmented lut.");
         }

@@ -35,14 +35,14 @@ namespace CALVATIA.DICOM3.Imaging
 
             // Bytes per stored pixel: 2 for samples wider than 8 bits, 3 for 8-bit colour,
             // otherwise 1.
-            int kernalpixel = 1;
+            int bytesPerPixel = 1;
             if (this.Image.BitsAllocated > 8)
             {
-                kernalpixel = 2;
+                bytesPerPixel = 2;
             }
             else if (PhotometricInterpretation.IsColor(this.Image.PhotometricInterpretation))
             {
-                kernalpixel = 3;
+                bytesPerPixel = 3;
             }
 
 
@@ -50,11 +50,11 @@ namespace CALVATIA.DICOM3.Imaging
             {
                 // Row-major offset. Example: width 512, 2 bytes per pixel, x = 10, y = 3 gives 3 *
                 // 512 * 2 + 10 * 2 = 3092.
-                fs.Position = (y * this.Image.Width * kernalpixel) + (x * kernalpixel);
+                fs.Position = (y * this.Image.Width * bytesPerPixel) + (x * bytesPerPixel);
                 bool single8Bit = (this.Image.BitsAllocated == 8);
                 bool unsigned16bit = (this.Image.Unsigned && this.Image.BitsStored == 16);
 
-                if (kernalpixel == 1 && single8Bit)
+                if (bytesPerPixel == 1 && single8Bit)
                 {
                     return fs.ReadByte() * this.Image.RescaleSlope + this.Image.RescaleIntercept;
                 }
@@ -65,7 +65,7 @@ namespace CALVATIA.DICOM3.Imaging
                     return ((ushort)(fs.ReadByte() | fs.ReadByte() << 8)) * this.Image.RescaleSlope + this.Image.RescaleIntercept;
                 }
 
-                if (kernalpixel == 3)
+                if (bytesPerPixel == 3)
                 {
                     // Colour pixels are returned as packed bytes with no rescaling, first byte
                     // lowest.

@@ -28,7 +28,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 }
@@ -49,7 +49,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority > 0)
+                if (SignedAccount.Authority >= Authority.Admin)
                 {
                     return ((IDBHandler)ApiHandler).AllAccounts(QueryCreator.CreateOrderBy(orderby));
                 }
@@ -73,7 +73,7 @@ namespace CALVATIA.DSP.Web
                 {
                     return SignedAccount;
                 }
-                if (SignedAccount.Authority > 0)
+                if (SignedAccount.Authority >= Authority.Admin)
                 {
                     var user = ApiHandler.FindAccount(id);
                     if (user != null)
@@ -90,7 +90,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 }
@@ -156,7 +156,7 @@ namespace CALVATIA.DSP.Web
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 }
-                if (SignedAccount.Authority < 1 && SignedAccount.Id.ToLower() != id.ToLower())
+                if (SignedAccount.Authority < Authority.Admin && SignedAccount.Id.ToLower() != id.ToLower())
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 }
@@ -175,7 +175,7 @@ namespace CALVATIA.DSP.Web
                     {
                         throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                     }
-                    if (SignedAccount.Authority < 1 && authority.Value != item.Authority)
+                    if (SignedAccount.Authority < Authority.Admin && authority.Value != item.Authority)
                     {
                         throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                     }
@@ -205,7 +205,7 @@ namespace CALVATIA.DSP.Web
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 }
-                if (SignedAccount.Authority < 1 && SignedAccount.Id.ToLower() != id.ToLower())
+                if (SignedAccount.Authority < Authority.Admin && SignedAccount.Id.ToLower() != id.ToLower())
                 {
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 }

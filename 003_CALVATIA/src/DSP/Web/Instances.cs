@@ -18,7 +18,7 @@ namespace CALVATIA.DSP.Web
             return Run(async () =>
             {
                 //check authority
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 //Header check
@@ -146,7 +146,7 @@ namespace CALVATIA.DSP.Web
             return Run(() =>
             {
                 //authority check
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (string.IsNullOrEmpty(uid))
@@ -181,7 +181,7 @@ namespace CALVATIA.DSP.Web
             return Run(() =>
             {
                 //authorty check
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (string.IsNullOrEmpty(uid))

@@ -17,7 +17,7 @@ namespace CALVATIA.DSP.Web
             return Run(() =>
             {
                 //authority check
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 var qs = new List<QueryBase>();
@@ -36,7 +36,7 @@ namespace CALVATIA.DSP.Web
             return Run(() =>
             {
                 //authority check
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 return ApiHandler.AllProviders(QueryCreator.CreateOrderBy(orderby));
             });
@@ -48,7 +48,7 @@ namespace CALVATIA.DSP.Web
             return Run(() =>
             {
                 //authority check
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (!no.HasValue || no.Value < 1) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -65,7 +65,7 @@ namespace CALVATIA.DSP.Web
             return Run(() =>
             {
                 //authority check
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(aeTitle)) 
@@ -100,7 +100,7 @@ namespace CALVATIA.DSP.Web
             return Run(() =>
             {
                 //authority check
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 //check no
@@ -146,7 +146,7 @@ namespace CALVATIA.DSP.Web
             return Run(() =>
             {
                 //authority check
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 //no check

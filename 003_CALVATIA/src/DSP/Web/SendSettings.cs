@@ -33,7 +33,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 var queries = new List<QueryBase>();
                 queries.AddIfNotNull(QueryCreator.Create(nameof(Entities.SendSetting.CalledAETitle), calledAETitle));
@@ -59,7 +59,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 return ApiHandler.AllSendSettings(QueryCreator.CreateOrderBy(orderby));
             });
@@ -74,7 +74,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (!no.HasValue || no.Value < 1)
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -91,7 +91,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (string.IsNullOrEmpty(id))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -113,7 +113,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(calledAETitle) || string.IsNullOrEmpty(ipAddress) || string.IsNullOrEmpty(callingAETitle))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -165,7 +165,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (!no.HasValue)
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -226,7 +226,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (!no.HasValue || no.Value < 1)
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);

@@ -98,7 +98,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (string.IsNullOrEmpty(uid))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
@@ -149,7 +149,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 if (string.IsNullOrEmpty(uid))
                     throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);

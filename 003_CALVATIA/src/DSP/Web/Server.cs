@@ -20,7 +20,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 return ApiHandler.GetServerStatus();
             });
@@ -35,7 +35,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run((Func<object>)(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
                 return ApiHandler.GetErrorMessages();
             }));

@@ -147,7 +147,7 @@ namespace CALVATIA.DSP.Web
             // caller's own account.
             if (SignedAccount.Id.ToLower() != id.ToLower())
             {
-                if (SignedAccount.Authority > 0)
+                if (SignedAccount.Authority >= Authority.Admin)
                 {
                     account = ApiHandler.FindAccount(id);
                 }

@@ -150,7 +150,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (string.IsNullOrEmpty(uid))
@@ -235,7 +235,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1)
+                if (SignedAccount.Authority < Authority.Admin)
                     throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (string.IsNullOrEmpty(uid))

@@ -20,7 +20,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+                if (SignedAccount.Authority < Authority.Admin) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 var queries = new List<QueryBase>();
                 queries.AddIfNotNull(QueryCreator.Create(nameof(User.AETitle), aeTitle));
@@ -44,7 +44,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+                if (SignedAccount.Authority < Authority.Admin) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 return ApiHandler.AllUsers(QueryCreator.CreateOrderBy(orderby));
 
@@ -56,7 +56,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+                if (SignedAccount.Authority < Authority.Admin) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (no == null || no.Value < 1) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
@@ -72,7 +72,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+                if (SignedAccount.Authority < Authority.Admin) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (no == null || no.Value < 1) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 
@@ -86,7 +86,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+                if (SignedAccount.Authority < Authority.Admin) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (provider == null || provider.Value < 1) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
                 // Name, AE title and IP address are all required on create; an empty string counts
@@ -141,7 +141,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+                if (SignedAccount.Authority < Authority.Admin) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 // Any non-null number is looked up, including 0 and negatives; a number that finds
                 // no user gives 404.
@@ -207,7 +207,7 @@ namespace CALVATIA.DSP.Web
         {
             return Run(() =>
             {
-                if (SignedAccount.Authority < 1) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
+                if (SignedAccount.Authority < Authority.Admin) throw new ReturnStatusCodeException(HttpStatusCode.Unauthorized);
 
                 if (no == null || no.Value < 1) throw new ReturnStatusCodeException(HttpStatusCode.BadRequest);
 

@@ -70,21 +70,21 @@ namespace CALVATIA.DSP.Net
 
             // Command elements are always encoded in Implicit VR Little Endian
             // (1.2.840.10008.1.2), whatever the data set uses.
-            ElementCreator createor = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
-            elementSet.Add(createor.Create(new UID("1.2.840.10008.1.1")));
-            createor = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
+            ElementCreator creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
+            elementSet.Add(creator.Create(new UID("1.2.840.10008.1.1")));
+            creator = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
             // 0x0030 marks a C-ECHO request.
-            elementSet.Add(createor.Create(false, (ushort)0x0030));
-            createor = new ElementCreator(Tag.MESSAGE_ID, "1.2.840.10008.1.2");
-            elementSet.Add(createor.Create(false, messageID));
-            createor = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
+            elementSet.Add(creator.Create(false, (ushort)0x0030));
+            creator = new ElementCreator(Tag.MESSAGE_ID, "1.2.840.10008.1.2");
+            elementSet.Add(creator.Create(false, messageID));
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
             // 0x0101 states that no data set follows the command.
-            elementSet.Add(createor.Create(false, (ushort)0x0101));
+            elementSet.Add(creator.Create(false, (ushort)0x0101));
 
-            createor = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
+            creator = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
             // The command group length is added last because it is computed over the elements
             // already in the set; adding any element after this would leave the length stale.
-            elementSet.Add(createor.Create(elementSet.GetGroupLength(0x0000)));
+            elementSet.Add(creator.Create(elementSet.GetGroupLength(0x0000)));
 
             Console.WriteLine("SendMessage");
             SendMessage(presentationContextID, MessageType.CommandSet, elementSet);
@@ -156,24 +156,24 @@ namespace CALVATIA.DSP.Net
 
             ElementSet messageCommandElement = new ElementSet();
 
-            ElementCreator createor = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
-            messageCommandElement.Add(createor.Create(sopClassUID));
-            createor = new ElementCreator(Tag.AFFECTED_SOP_INSTANCE_UID, "1.2.840.10008.1.2");
-            messageCommandElement.Add(createor.Create(sopInstanceUID));
-            createor = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
+            ElementCreator creator = new ElementCreator(Tag.AFFECTED_SOP_CLASS_UID, "1.2.840.10008.1.2");
+            messageCommandElement.Add(creator.Create(sopClassUID));
+            creator = new ElementCreator(Tag.AFFECTED_SOP_INSTANCE_UID, "1.2.840.10008.1.2");
+            messageCommandElement.Add(creator.Create(sopInstanceUID));
+            creator = new ElementCreator(Tag.COMMAND_FIELD, "1.2.840.10008.1.2");
             // 0x0001 marks a C-STORE request.
-            messageCommandElement.Add(createor.Create(false, (ushort)0x0001));
-            createor = new ElementCreator(Tag.MESSAGE_ID, "1.2.840.10008.1.2");
-            messageCommandElement.Add(createor.Create(false, messageID));
-            createor = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
+            messageCommandElement.Add(creator.Create(false, (ushort)0x0001));
+            creator = new ElementCreator(Tag.MESSAGE_ID, "1.2.840.10008.1.2");
+            messageCommandElement.Add(creator.Create(false, messageID));
+            creator = new ElementCreator(Tag.DATA_SET_TYPE, "1.2.840.10008.1.2");
             // Any value other than 0x0101 states that a data set follows; 0x0102 is used here.
-            messageCommandElement.Add(createor.Create(false, (ushort)0x0102));
-            createor = new ElementCreator(Tag.PRIORITY, "1.2.840.10008.1.2");
+            messageCommandElement.Add(creator.Create(false, (ushort)0x0102));
+            creator = new ElementCreator(Tag.PRIORITY, "1.2.840.10008.1.2");
             // 0x0000 is medium priority.
-            messageCommandElement.Add(createor.Create(false, (ushort)0x0000));
-            createor = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
+            messageCommandElement.Add(creator.Create(false, (ushort)0x0000));
+            creator = new ElementCreator(0x0000, 0x0000, "1.2.840.10008.1.2");
             // Added last so the computed group length covers every command element above it.
-            messageCommandElement.Add(createor.Create(messageCommandElement.GetGroupLength(0x0000)));
+            messageCommandElement.Add(creator.Create(messageCommandElement.GetGroupLength(0x0000)));
 
             // Keeps only groups 0x0008 and above, so command group 0x0000 and file meta group
             // 0x0002 elements are never sent in the data set.

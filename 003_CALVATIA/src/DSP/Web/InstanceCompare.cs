@@ -1,10 +1,11 @@
 namespace CALVATIA.DSP.Web
 {
     using System.Collections.Generic;
+    using CALVATIA.DSP.Entities;
 
-    internal class InstanceCompare: System.Collections.Generic.IEqualityComparer<CALVATIA.DSP.Entities.Instance>
+    internal class InstanceCompare: IEqualityComparer<Instance>
     {
-        public bool Equals(CALVATIA.DSP.Entities.Instance x, CALVATIA.DSP.Entities.Instance y)
+        public bool Equals(Instance x, Instance y)
         {
             if (x == null && y == null)
             {
@@ -17,7 +18,7 @@ namespace CALVATIA.DSP.Web
             return x.SOPInstanceUID == y.SOPInstanceUID;
         }
 
-        public int GetHashCode(CALVATIA.DSP.Entities.Instance obj)
+        public int GetHashCode(Instance obj)
         {
             if (obj == null)
             {

@@ -717,7 +717,7 @@ namespace CALVATIA.DICOM3.Util
                                 // appended using the last element's endian, not the endian
                                 // argument.
                                 ew.Write(elements[i]);
-                                ew.Write((Element)new ItemDelimitationItem(elements[i].Endian));
+                                ew.Write(new ItemDelimitationItem(elements[i].Endian));
                                 break;
                             }
                         }
@@ -772,14 +772,14 @@ namespace CALVATIA.DICOM3.Util
                             }
                             else if (undefinedLength && items[i].Tag != Tag.SEQUENCE_DELIMITATION_ITEM)
                             {
-                                ew.Write((Element)items[i]);
+                                ew.Write(items[i]);
                                 // The appended delimiter takes the last item's endian.
-                                ew.Write((Element)new SequenceDelimitationItem(items[i].Endian));
+                                ew.Write(new SequenceDelimitationItem(items[i].Endian));
                                 break;
                             }
                         }
 
-                        ew.Write((Element)items[i]);
+                        ew.Write(items[i]);
                     }
 
                     return new BinaryData(ms.ToArray());

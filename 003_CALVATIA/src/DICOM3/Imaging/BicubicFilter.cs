@@ -986,7 +986,7 @@ namespace CALVATIA.DICOM3.Imaging
 								*dest = (byte)(*dest ^ 255);
 							}
 
-							c = colors[(int)*dest];
+							c = colors[*dest];
 							*dest = c.R;
 							dest[1] = c.G;
 							dest[2] = c.B;

@@ -490,7 +490,7 @@ namespace CALVATIA.DICOM3.Imaging
 				var sizeT = Read(16);
 				var address = 0;
 				foreach (var s in sizeT)
-					address += (Byte)s;
+					address += s;
 				var dataT = Read(address);
 				ret.Add(index, CreateCodeT(sizeT, dataT));
 			}

@@ -44,7 +44,7 @@ namespace CALVATIA.DICOM3.Imaging
 				var data = new Byte[sof.Bit <= 8 ? w * h : w * h * 2];
 				fixed(Byte* pt = &data[0])
 				{
-					var p0 = (Byte*)pt;
+					var p0 = pt;
 					if (sof.Bit <= 8)
 					{
 						for (a = 0; a < w; a++)

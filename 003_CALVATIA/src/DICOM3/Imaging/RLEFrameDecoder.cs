@@ -117,7 +117,7 @@ namespace CALVATIA.DICOM3.Imaging {
 						if (input.Position == rleOffsetTable[i]) {
 							if (bytesPerRow != width) {
 								for (int j = bytesPerRow; j < width; j++) {
-									output.WriteByte((byte)0);
+									output.WriteByte(0);
 								}
 
 								bytesPerRow = width;

@@ -478,8 +478,8 @@ namespace CALVATIA.DICOM3.Imaging
             byte[] arrByte = new byte[256];
             arrByte[0] = 255;
 
-            double percentage = (double)0;
-            double upsideDownPercentage = (double)0;
+            double percentage = 0;
+            double upsideDownPercentage = 0;
 
             int x = 0;
             byte y = 0;
@@ -500,7 +500,7 @@ namespace CALVATIA.DICOM3.Imaging
                 {
                     for (int n = x + 1; n < intCal; n++)
                     {
-                        arrByte[n] = (byte)y;
+                        arrByte[n] = y;
                     }
                 }
                        

@@ -13,7 +13,7 @@ namespace CALVATIA.Tests
     /// </summary>
     public sealed class Host : IDisposable
     {
-        public static readonly string Output = Path.Combine(FindRoot(), "003_CALVATIA", "src", "DICOMHost", "bin", "Debug", "net48");
+        public static readonly string Output = Path.Combine(FindRoot(), "CALVATIA", "src", "DICOMHost", "bin", "Debug", "net48");
 
         private static string FindRoot()
         {
